@@ -1,0 +1,74 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.IO;
+using WelneDex;
+
+namespace FileToText
+{
+    /// <summary>
+    /// Extracts values from Java style properties files.
+    /// </summary>
+    public class Properties
+    {
+        public static string GetProperties(byte[] data)
+        {
+            int itmp = 0;
+            StringBuilder output = new StringBuilder();
+            string str = "";
+            string strtmp = "";
+            using (MemoryStream tmpData = new MemoryStream(data))
+            {
+                try
+                {
+                    using (StreamReader tmpRead = new StreamReader(tmpData, true))
+                    {
+                        while (tmpRead.Peek() >= 0)
+                        {
+                            str = tmpRead.ReadLine();
+                            // Escapes are converted before the comment test, so an escaped leading
+                            // # or ! is treated like a literal one.
+                            str = Utilities.ConvertHexToString(str);
+                            if (string.IsNullOrWhiteSpace(str) == false && str[0] != '#' && str[0] != '!')
+                            {
+                                str = str.Replace(" = ", "=");
+                                str = str.Replace(" : ", ":");
+                                strtmp = str + "\n";
+                                // A line ending in a backslash continues on the next line, whose
+                                // leading spaces are trimmed; a missing next line makes ReadLine
+                                // return null and Trim throws, ending parsing.
+                                while (strtmp.Contains("\\\n"))
+                                {
+                                    str = strtmp;
+                                    str = str.Replace("\\\n", "");
+                                    str += tmpRead.ReadLine().Trim();
+                                    strtmp = str + "\n";
+                                }
+                                // Escaped spaces are masked so they are not taken for the key
+                                // separator, then restored.
+                                str = str.Replace(@"\ ", @"\#");
+                                for (int cnt = 0; cnt < str.Length; cnt++)
+                                {
+                                    // itmp is not reset per line, so a line with no separator
+                                    // reuses the previous line's position.
+                                    if (str[cnt] == ' ' || str[cnt] == '=' || str[cnt] == ':')
+                                    {
+                                        itmp = cnt;
+                                        break;
+                                    }
+                                }
+                                str = str.Replace(@"\#", @"\ ");
+                                if (itmp > 0)
+                                {
+                                    output.AppendLine(str.Substring(itmp + 1, str.Length - itmp - 1));
+                                }
+                            }
+                        }
+                    }
+                }
+                catch { };
+            }
+            return output.ToString();
+        }
+    }
+}

@@ -1,0 +1,117 @@
+using System;
+using System.ComponentModel.Design;
+
+
+using System.Linq;
+using System.Text;
+using System.Xml.XPath;
+using System.Windows.Forms;
+
+using WelneDex;
+
+
+namespace FileToText
+{
+    /// <summary>
+    /// Extracts segment text from TTX Tuv elements, stripping inline tags.
+    /// </summary>
+    public class TTX
+    {
+        public static string GetTTX(byte[] data)
+        {
+            string text = Utilities.GetStringFromByteArray(data);
+
+            StringBuilder sb = new StringBuilder();
+
+            int start = 0;
+            int from = 0;
+            int end = 0;
+
+            string start_string = "<Tuv Lang=\"";
+
+            try
+            {
+                if (text.Contains("Tuv") || text.Contains("</Tuv"))
+                {
+                    while (text.IndexOf("<Tuv") > -1)
+                    {
+                        start = text.IndexOf("<Tuv");
+                        // Skips past the opening tag by a fixed length of the prefix plus seven
+                        // characters.
+                        start = start + start_string.Length + 7;
+
+                        end = text.IndexOf("</Tuv>", start);
+
+                        string x = " " + text.Substring(start, (end - start));
+
+                        from = text.IndexOf("<Tuv", start);
+                        from = from + start_string.Length + 7;
+
+                        int to = text.IndexOf("</Tuv>", from);
+
+                        // Text is cut forward to the next Tuv's closing tag, so each pass consumes
+                        // two Tuv elements and records only the first.
+                        text = text.Substring(from);
+
+                        end = text.IndexOf("</Tuv>");
+                        text = text.Substring(end);
+
+                        x = ReplaceTTXCodes(x) + "\r\n\t\t\t\r\n";
+                        sb.Append(x);
+                    }
+                    sb.Append(" ");
+                }
+            }
+            catch { }
+            return sb.ToString();
+        }
+
+       
+        /// <summary>
+        /// Replaces ut placeholders, df opening tags and df closing tags with spaces.
+        /// </summary>
+        private static string ReplaceTTXCodes(string text)
+        {
+            int start = 0;
+            int end = 0;
+
+            while (text.IndexOf("<ut") > -1)
+            {
+                start = text.IndexOf("<ut");
+                end = text.IndexOf("</ut>") + 5;
+
+                // Replace removes every identical copy of the tag, not only the first.
+                text = text.Replace(text.Substring(start, (end - start)), " ");
+            }
+
+            int index = 0;
+
+            while (text.IndexOf("<df") > -1)
+            {
+                start = text.IndexOf("<df");
+
+                index = start + 1;
+
+                while (index < text.Length && text[index].ToString() != ">")
+                {
+                    index++;
+                }
+
+                end = index + 1;
+
+                text = text.Replace(text.Substring(start, (end - start)), " ");
+
+            }
+
+            while (text.IndexOf("</df") > -1)
+            {
+                start = text.IndexOf("</df");
+                end = text.IndexOf("</df>") + 5;
+
+                text = text.Replace(text.Substring(start, (end - start)), " ");
+
+            }
+            return text.Trim();
+        }
+    }
+}

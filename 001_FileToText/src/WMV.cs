@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+using NAudio.Wave;
+
+
+
+namespace FileToText
+{
+    using WelneDex;    
+    using TagLib;
+
+    public class WMV
+    {                   
+        /// <summary>
+        /// Length is read from a temporary .wmv file that is deleted in all cases.
+        /// </summary>
+        public static GetTextResult GetWMVLength(byte[] data)
+        {
+            GetTextResult r = new GetTextResult();
+            r.IsMediaTranscription = true;
+            String path = GetTextUtility.SaveOutFile(data, ".wmv");
+            try
+            {
+                TagLib.File aa = TagLib.File.Create(path);
+                r.MediaLength = aa.Properties.Duration.TotalSeconds;
+            }
+            finally
+            {
+                Utilities.DeleteFile(path);
+            }
+            return r;
+        }
+    }
+}
