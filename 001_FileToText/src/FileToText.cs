@@ -298,7 +298,7 @@ namespace FileToText
         // INTERNAL //
         private static string AddRedundantCodeValue(string value, CachedDictionary<string, string> codeTable, char type)
         {
-            ArgCheck.NotNull(codeTable, nameof(codeTable));
+            ArgCheck.NonNull(codeTable, nameof(codeTable));
 
             // A value already in the table reuses the last key mapped to it instead of adding a
             // duplicate.

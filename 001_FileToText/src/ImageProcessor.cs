@@ -33,7 +33,7 @@ namespace FileToText
                     {
                         // Raises small images to at least 1200 before saving.
                         wsi.SetMinImageSize(1200);
-                        wsi.SaveImage(filename, WSImage.ImageExt.Tiff, 100);
+                        wsi.SaveImage(filename, WSImage.ImageExt.TIFF, 100);
                     }
                 }
             }

@@ -93,7 +93,7 @@ namespace FileToText
                                     // black-and-white, at least 1200 minimum size, then TIFF at
                                     // quality 100.
                                     wsImage.SetMinImageSize(1200);
-                                    wsImage.SaveImage(finalImagePath, WSImage.ImageExt.EXT_TIFF, 100);
+                                    wsImage.SaveImage(finalImagePath, WSImage.ImageExt.TIFF, 100);
                                     OCRPage ocrPage = new OCRPage();
                                     ocrPage.ImageLocation = finalImagePath;
                                     resultOCRPages.Add(ocrPage);
@@ -139,7 +139,7 @@ namespace FileToText
                             catch (Exception) { }
                             wsImage.ConvertBlackWhite();
                             wsImage.SetMinImageSize(1200);
-                            wsImage.SaveImage(finalImagePath, WSImage.ImageExt.EXT_TIFF, 100);
+                            wsImage.SaveImage(finalImagePath, WSImage.ImageExt.TIFF, 100);
                         }
                         resultFiles.Add(finalImagePath);
                     }

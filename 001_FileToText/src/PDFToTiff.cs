@@ -188,7 +188,7 @@ namespace FileToText
                                 catch (Exception) { }
                                 wsImage.ConvertBlackWhite();
                                 wsImage.SetMinImageSize(1200);
-                                wsImage.SaveImage(filename, WSImage.ImageExt.EXT_TIFF, 100);
+                                wsImage.SaveImage(filename, WSImage.ImageExt.TIFF, 100);
                             }
                             break;
                         case "/FLATEDECODE":
@@ -228,7 +228,7 @@ namespace FileToText
                                     catch { }
                                     wsImage.ConvertBlackWhite();
                                     wsImage.SetMinImageSize(1200);
-                                    wsImage.SaveImage(filename, WSImage.ImageExt.EXT_TIFF, 100);
+                                    wsImage.SaveImage(filename, WSImage.ImageExt.TIFF, 100);
                                 }
                             }
                             break;
@@ -258,7 +258,7 @@ namespace FileToText
                                     catch { }
                                     wsImage.ConvertBlackWhite();
                                     wsImage.SetMinImageSize(1200);
-                                    wsImage.SaveImage(filename, WSImage.ImageExt.EXT_TIFF, 100);
+                                    wsImage.SaveImage(filename, WSImage.ImageExt.TIFF, 100);
                                 }
                             }
                             break;
@@ -286,7 +286,7 @@ namespace FileToText
                                     catch { }
                                     wsImage.ConvertBlackWhite();
                                     wsImage.SetMinImageSize(1200);
-                                    wsImage.SaveImage(filename, WSImage.ImageExt.EXT_TIFF, 100);
+                                    wsImage.SaveImage(filename, WSImage.ImageExt.TIFF, 100);
                                 }
                             }
                             break;

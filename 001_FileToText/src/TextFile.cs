@@ -129,7 +129,7 @@ namespace FileToText
 
         private string Escape(string val)
         {
-            ArgCheck.NotNull(val, "val");
+            ArgCheck.NonNull(val, "val");
 
             switch (escapeType)
             {
@@ -169,7 +169,7 @@ namespace FileToText
         {
             if (escapeType == EscapeType.NONE)
             {
-                return Collections.SingletonList<string>(groupSource.ToString());
+                return CollectionUtils.SingletonList<string>(groupSource.ToString());
             }
 
             bool slashEscapes = escapeType == EscapeType.SLASH;

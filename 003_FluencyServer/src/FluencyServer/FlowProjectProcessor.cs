@@ -9,7 +9,6 @@ using System.IO;
 using FileToText;
 using WelneDex.WSRegEx;
 using System;
-using WelneDex.Encrypt;
 using FluencyFlow.Core.ProjectsQueues;
 using System.Linq;
 using System.Threading.Tasks;
