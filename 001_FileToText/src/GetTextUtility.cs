@@ -22,7 +22,7 @@ namespace FileToText
         public static bool DoLogging = false;
 
         /// <summary>
-        /// Derived once from the assembly location: the path is lower-cased and cut before the
+        /// Derived once from the assembly location: the path is cut before the
         /// first "bin", then "Temp" is placed beside it.
         /// </summary>
         public static string TempDirectory
@@ -32,7 +32,7 @@ namespace FileToText
                 if (_tempDirectory == "")
                 {
                     UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-                    string path = Uri.UnescapeDataString(uri.Path).ToLower();
+                    string path = Uri.UnescapeDataString(uri.Path);
 
                     // For "c:/app/bin/debug/x.dll" this gives "c:/app/", whose directory part is
                     // "c:\app", so the temp folder is "c:\app\Temp".
@@ -49,7 +49,7 @@ namespace FileToText
         }
 
         /// <summary>
-        /// Lower-cased folder holding the running assembly, cached after the first read.
+        /// Folder holding the running assembly, cached after the first read.
         /// </summary>
         public static string AssemblyDirectory
         {
@@ -58,7 +58,7 @@ namespace FileToText
                 if (_assemblyDirectory == "")
                 {
                     UriBuilder uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-                    _assemblyDirectory = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path).ToLower());
+                    _assemblyDirectory = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
                 }
 
                 return _assemblyDirectory;
@@ -352,7 +352,7 @@ namespace FileToText
         /// This function is largely copied and included here to try and speed things up just a little bit.
         /// Gets the source and target language pairing from a given FTFX, SDLXLIFF, XLF, or OM.
         /// </summary>
-        public static BriroRia3 GetLanguagePair(BriroRia3 file)
+        public static WSTFile3 GetLanguagePair(WSTFile3 file)
         {
             //Fluency Flow files always store their language pairs by longcode, so we don't have to convert them like the other files
             if (Path.GetExtension(file.Filename).ToLower().EndsWith("ftfx"))

@@ -41,7 +41,7 @@ namespace FileToText
             string addFile = GetTextUtility.SaveOutFile(addArray, "pdf");
             try
             {
-                using (PdfDocument writer = PdfReader.Open(baseFile, PdfDocumentOpenMode.Import))
+                using (PdfDocument writer = PdfReader.Open(baseFile, PdfDocumentOpenMode.Modify))
                 {
                     using (PdfDocument content = PdfReader.Open(addFile, PdfDocumentOpenMode.Import))
                     {

@@ -56,12 +56,12 @@ namespace FileToText
             // Shapes drawn by the user on a master or layout are real content and are kept.
             if ((bool?)nvPr.Attribute((XName)"userDrawn") == true)
                 return true;
-            string Type = (from XAttribute Attrib in nvPr.XPathEvaluate("p:ph/@type", Namespaces.RESOLVER).Cast<XAttribute>() select Attrib.Value).FirstOrDefault();
+            string Type = (from XAttribute Attrib in ((System.Collections.IEnumerable)nvPr.XPathEvaluate("p:ph/@type", Namespaces.RESOLVER)).Cast<XAttribute>() select Attrib.Value).FirstOrDefault();
             ST_PlaceholderType pht;
             // An unknown or absent placeholder type is kept only when the placeholder has no idx
             // either.
             if (Type == null || !Enum.TryParse<ST_PlaceholderType>(Type, out pht))
-                return (from XAttribute Attrib in nvPr.XPathEvaluate("p:ph/@idx", Namespaces.RESOLVER).Cast<XAttribute>()
+                return (from XAttribute Attrib in ((System.Collections.IEnumerable)nvPr.XPathEvaluate("p:ph/@idx", Namespaces.RESOLVER)).Cast<XAttribute>()
                         select (uint?)Attrib).FirstOrDefault() == null;
             switch (pht)
             {

@@ -26,7 +26,7 @@ namespace FileToText
         public TesseractOCR(List<string> languageCodes)
         {
             _tessAppPath = Path.Combine(GetTextUtility.AssemblyDirectory, "Tesseract\\tesseract.exe");
-            _tessDataPath = Path.Combine(GetTextUtility.AssemblyDirectory, "Tesseract\\tessdata");
+            _tessDataPath = Path.Combine(GetTextUtility.AssemblyDirectory, "Tesseract", "tessdata");
             _tessConfigPath = Path.Combine(_tessDataPath, "tessconfigs");
             _languageCodes = languageCodes;
             // Codes are rewritten in place, so the caller's list is changed as well as stored
@@ -61,7 +61,7 @@ namespace FileToText
             // the strip steps below.
             if (_languageCodes.Count > 0)
             {
-                string command = "\"" + _tessAppPath + "\"";
+                string command = _tessAppPath;
                 // The output base is the input path without its extension, so tesseract writes
                 // e.g. scan.tif to scan.txt in the same folder.
                 string arguments = "\"" + filename + "\" \"" + Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename)) + "\" -l " + GetLanguageList(_languageCodes) + " --psm 1";
@@ -137,7 +137,7 @@ namespace FileToText
         {
             if (_languageCodes.Count > 0)
             {
-                string command = "\"" + _tessAppPath + "\"";
+                string command = _tessAppPath;
                 string arguments = "\"" + filename + "\" \"" + Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename)) + "\" -l ";
                 arguments += GetLanguageList(_languageCodes) + " --psm 1";
                 arguments += " \"" + Path.Combine(_tessConfigPath, "pdf") + "\"";

@@ -23,7 +23,12 @@ namespace WelneDex
             PARAMETER_ERROR = 2,
             SERVER_ERROR = 3,
             ATTACHMENT_ERROR = 4,
-            UNKNOWN_FAILED = 15
+            UNKNOWN_FAILED = 15,
+            Sent = SUCCESS,
+            UnableToSend = SERVER_ERROR,
+            AttachmentsNotFound = ATTACHMENT_ERROR,
+            AttachmentSizeExceeded = 5,
+            SuccessButNoConfirmation = 6
         }
 
         public EasyMail(EmailParameters parameters)

@@ -406,7 +406,8 @@ namespace WelneDex
         {
             using (var img = new Bitmap(_image.Width, _image.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb))
             {
-                img.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
+                if (_image.HorizontalResolution > 0 && _image.VerticalResolution > 0)
+                    img.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
 
                 using (var gg = Graphics.FromImage(img))
                 {

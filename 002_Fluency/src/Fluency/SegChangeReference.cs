@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Fluency.BaseUtility;
 using Fluency.DataStructures;
-using Fluency.Ui;
-using Fluency.Utility;
-using Fluency.Utility.Serialization;
 using WelneDex;
 
 namespace Fluency

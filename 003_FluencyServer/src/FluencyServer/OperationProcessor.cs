@@ -229,7 +229,7 @@ namespace FluencyServer {
                 total = -1;
                 tObj.Response = ResponseCode.BadQuery;
             }
-            tObj.Result = "<seats>" + _systemDAL.Lic.Seats + "</seats><curseats>" + allTotal + "</curseats><floating>" + _systemDAL.Lic.Floating + "</floating><curfloating>" + total + "</curfloating><dbip>" + _systemDAL.ServerSettings._serverInstance + "</<dbip>";
+            tObj.Result = "<seats>" + _systemDAL.Lic.Seats + "</seats><curseats>" + allTotal + "</curseats><floating>" + _systemDAL.Lic.Floating + "</floating><curfloating>" + total + "</curfloating><dbip>" + _systemDAL.ServerSettings._serverInstance + "</dbip>";
             return tObj;
         }
         #endregion
@@ -636,8 +636,8 @@ namespace FluencyServer {
             TMQuery qItem = new TMQuery();
             qItem.Dict = srcLang + tarLang;
             qItem.SourceText = text;
-            qItem.SrcLang = srcLang2;
-            qItem.TarLang = tarLang2;
+            qItem.SrcLang = srcLang;
+            qItem.TarLang = tarLang;
             qItem.DefaultClientFilter = client.Trim();
             qItem.QueryFilters = null;
             try {

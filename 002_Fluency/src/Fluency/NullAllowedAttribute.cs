@@ -1,0 +1,12 @@
+using System;
+
+namespace Fluency
+{
+    /// <summary>
+    /// Marks a property, field, parameter or return value that may hold null.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class NullAllowedAttribute : Attribute
+    {
+    }
+}

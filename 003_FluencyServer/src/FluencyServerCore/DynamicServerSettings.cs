@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using System.Xml.Serialization;
+
+namespace Fluency.Enterprise {
+    public class DynamicServerSettings {
+        public static string SettingsFile { get; set; } = "DynamicSettings.xml";
+
+        [XmlIgnore]
+        public DateTime LoadTime { get; set; }
+        public bool RequireApproval { get; set; }
+        public bool RequireTMClientFilter { get; set; }
+
+        public static DynamicServerSettings GetDynamicSettings() {
+            DynamicServerSettings settings = new DynamicServerSettings();
+            if (File.Exists(SettingsFile)) {
+                using (StreamReader reader = new StreamReader(SettingsFile))
+                    settings = (DynamicServerSettings)new XmlSerializer(typeof(DynamicServerSettings)).Deserialize(reader);
+            }
+            settings.LoadTime = DateTime.UtcNow;
+            return settings;
+        }
+
+        public static void SaveDynamicSettings(DynamicServerSettings settings) {
+            using (StreamWriter writer = new StreamWriter(SettingsFile))
+                new XmlSerializer(typeof(DynamicServerSettings)).Serialize(writer, settings);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace WelneDex
+{
+    public class DevException : Exception
+    {
+        public DevException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,49 @@
+using RtfObjects;
+using Xunit;
+
+namespace Tests
+{
+    public class FluencyTests
+    {
+        private static StyleRestrictionsItem Item(string name, StyleRestrictions master = null)
+        {
+            return new StyleRestrictionsItem(master ?? new StyleRestrictions()) { StyleName = name };
+        }
+
+        [Fact]
+        public void StyleRestrictionsItem_WritesLatentStyleEntryFromMasterDefaults()
+        {
+            var master = new StyleRestrictions { PriorityDefault = 9, HiddenDefault = true, HideUntilUsedDefault = true, ImportantDefault = true };
+            var item = Item("heading 1", master);
+            master.PriorityDefault = 1;
+            master.LockedDefault = true;
+
+            Assert.Equal(@"\lsdsemihidden1 \lsdunhideused1 \lsdqformat1 \lsdpriority9 \lsdlocked0 heading 1;", item.ToString());
+        }
+
+        [Fact]
+        public void StyleRestrictionsItem_EscapesNameForRtf()
+        {
+            Assert.Equal(@"\lsdsemihidden0 \lsdunhideused0 \lsdqformat0 \lsdpriority99 \lsdlocked0 a\\b\{c\}\'3b\u233?;", Item("a\\b{c};é").ToString());
+            Assert.EndsWith(@"\lsdlocked0 ;", Item(null).ToString());
+        }
+
+        [Fact]
+        public void StyleRestrictionsItem_EqualityIgnoresMaster()
+        {
+            var a = Item("Title", new StyleRestrictions { LockedDefault = true });
+            var b = Item("Title");
+            b.Locked = true;
+
+            Assert.True(a.Equals((object)b));
+            Assert.Equal(a.GetHashCode(), b.GetHashCode());
+            Assert.True(Item(null).Equals(Item(null)));
+
+            b.Priority = 1;
+            Assert.False(a.Equals(b));
+            Assert.False(a.Equals(Item("title", new StyleRestrictions { LockedDefault = true })));
+            Assert.False(a.Equals((object)"Title"));
+            Assert.False(a.Equals(null));
+        }
+    }
+}
