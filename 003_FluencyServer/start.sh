@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 RUN="$PWD/run"
 mkdir -p "$RUN"
-[ -f "$RUN/FluencyServer.config" ] || cp 003_FluencyServer/FluencyServer.config "$RUN/"
+for f in FluencyServer.config NotificationSettings.xml; do [ -f "$RUN/$f" ] || cp "003_FluencyServer/$f" "$RUN/"; done
 dotnet build stubs/SqlServer/SqlServer.csproj -v q -nologo
 dotnet build 003_FluencyServer/FluencyServer.csproj -v q -nologo
 open() { (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
@@ -14,7 +14,7 @@ if ! open 14330; then
   until open 14330; do sleep 1; done
 fi
 if ! open 2525; then
-  python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/mail" > "$RUN/smtp.log" 2>&1 &
+  /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/mail" > "$RUN/smtp.log" 2>&1 &
   until open 2525; do sleep 1; done
 fi
 export MONO_IOMAP=all

@@ -92,10 +92,11 @@ namespace Tests {
 
         private string SqlServerDll() {
             string project = Path.Combine(Root, "stubs", "SqlServer");
-            string dll = Directory.GetFiles(Path.Combine(project, "bin"), "SqlServer.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault();
+            string bin = Path.Combine(project, "bin");
+            string dll = Directory.Exists(bin) ? Directory.GetFiles(bin, "SqlServer.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault() : null;
             if (dll == null) {
                 Run("dotnet", "build " + Quote(Path.Combine(project, "SqlServer.csproj")));
-                dll = Directory.GetFiles(Path.Combine(project, "bin"), "SqlServer.dll", SearchOption.AllDirectories).First();
+                dll = Directory.GetFiles(bin, "SqlServer.dll", SearchOption.AllDirectories).First();
             }
             return dll;
         }

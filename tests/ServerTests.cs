@@ -207,10 +207,13 @@ namespace Tests {
 
         [Fact]
         public void SearchTMConcordance_MatchesWordPrefixesOnEitherSide() {
-            Row("AraEngTM", Palace, "qasr qadim");
+            Row("AraEngTM", Palace, "qasr qadim", client: "Acme");
+            Row("AraEngTM", Palace + " again", "qasr akhar", client: "Other");
             Row("AraEngTM", "a new house", "bayt jadid");
-            TransferObject found = _p.SearchTMConcordance(TmRequest("AraEng", "ancient sto"));
-            Assert.Equal("qasr qadim", found.TmList.Single().Target);
+            Assert.Equal(2, _p.SearchTMConcordance(TmRequest("AraEng", "ancient sto")).TmList.Count);
+            TransferObject filtered = TmRequest("AraEng", "ancient sto");
+            filtered.TmQuery.QueryFilters.client = "o'neil, acme";
+            Assert.Equal("qasr qadim", _p.SearchTMConcordance(filtered).TmList.Single().Target);
             TransferObject other = TmRequest("AraEng", "bayt");
             other.Query = "true";
             Assert.Equal("bayt jadid", _p.SearchTMConcordance(other).TmList.Single().Source);

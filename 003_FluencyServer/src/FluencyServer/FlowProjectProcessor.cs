@@ -1,5 +1,4 @@
 using Fluency;
-using Fluency.DataDef.TransferQueue;
 using Fluency.Enterprise;
 using FluencyFlow.Core;
 using FluencyFlow.DAL;

@@ -1,3 +1,0 @@
-namespace Fluency.DataDef.TransferQueue
-{
-}
