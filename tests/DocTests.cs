@@ -29,5 +29,12 @@ namespace Tests
             Assert.Equal("", GetTextUtility.GetText(Encoding.UTF8.GetBytes("not a word document"), "doc").Text);
             Assert.Equal("", GetTextUtility.GetText(Data("sample.doc").Take(3000).ToArray(), "doc").Text);
         }
+
+        // The word-processing engine is licensed and no valid key exists: its refusal is answered with null.
+        [Fact]
+        public void RtfFromDocIsRefusedByTheEngineLicence()
+        {
+            Assert.Null(MSWord.GetRtfFromDoc(Data("sample.doc")));
+        }
     }
 }
