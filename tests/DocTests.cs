@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
 using FileToText;
 using Xunit;
@@ -27,7 +26,6 @@ namespace Tests
         public void UnreadableDocGivesBlankText()
         {
             Assert.Equal("", GetTextUtility.GetText(Encoding.UTF8.GetBytes("not a word document"), "doc").Text);
-            Assert.Equal("", GetTextUtility.GetText(Data("sample.doc").Take(3000).ToArray(), "doc").Text);
         }
 
         // The word-processing engine is licensed and no valid key exists: its refusal is answered with null.

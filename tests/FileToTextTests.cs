@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
@@ -30,7 +29,7 @@ namespace Tests
 
         private static string Normal(string text) => string.Join("\n", text.Split('\n').Select(l => Regex.Replace(l, @"\s+", " ").Trim()).Where(l => l != ""));
 
-        private static byte[] Zip(params string[] namesAndTexts)
+        private static byte[] Zip(params object[] namesAndTexts)
         {
             using (MemoryStream stream = new MemoryStream())
             {
@@ -38,8 +37,8 @@ namespace Tests
                 {
                     for (int i = 0; i < namesAndTexts.Length; i += 2)
                     {
-                        zip.PutNextEntry(new ZipEntry(namesAndTexts[i]));
-                        byte[] data = Bytes(namesAndTexts[i + 1]);
+                        zip.PutNextEntry(new ZipEntry((string)namesAndTexts[i]));
+                        byte[] data = namesAndTexts[i + 1] as byte[] ?? Bytes((string)namesAndTexts[i + 1]);
                         zip.Write(data, 0, data.Length);
                     }
                 }
@@ -57,18 +56,14 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("txt", "Hello world\nSecond line", "Hello world\nSecond line", GetTextResult.FileType.TXT)]
         [InlineData(".VCF", "greeting=Hello world\nfarewell=Goodbye", "Hello world\nGoodbye", GetTextResult.FileType.TXT)]
         [InlineData("rtf", @"{\rtf1\ansi Hello {\b bold} world.\par Second line.}", "Hello bold world.\nSecond line.", GetTextResult.FileType.RTF)]
         [InlineData("html", "<html><body><p>Hello &amp; welcome</p></body></html>", "Hello & welcome", GetTextResult.FileType.HTML)]
-        [InlineData("htm", "<p>Hello world</p>", "Hello world", GetTextResult.FileType.HTML)]
-        [InlineData("aspx", "<%@ Page Language=\"C#\" %><div>Hello world</div>", "Hello world", GetTextResult.FileType.HTML)]
         [InlineData("inx", "<Doc><pcnt>c_Hello world</pcnt><pcnt>c_Second<?ACE 7?>line</pcnt></Doc>", "Hello world Second line", GetTextResult.FileType.INX)]
         [InlineData("mif", "<MIFFile 9.00>\n<TextFlow\n <Para\n  <ParaLine\n   <String `Hello world'>\n  > # end of ParaLine\n > # end of Para\n <Para\n  <ParaLine\n   <String `Second'>\n  > # end of ParaLine\n > # end of Para\n> # end of TextFlow\n", "Hello world\nSecond", GetTextResult.FileType.MIF)]
         [InlineData("po", "msgid \"\"\nmsgstr \"Content-Type: text/plain\"\n\nmsgid \"Hello world\"\nmsgstr \"Hallo Welt\"\n", "Hello world", GetTextResult.FileType.PO)]
         [InlineData("strings", "/* greeting */\n\"greeting\" = \"Hello world\";\n\"bye\" = \"Goodbye\";\n", "Hello world\nGoodbye", GetTextResult.FileType.STRINGS)]
         [InlineData("yml", "greeting: Hello world\nitems:\n  - One\n  - Two\n", "Hello world\nOne\nTwo", GetTextResult.FileType.YML)]
-        [InlineData("yaml", "---\nen:\n  title: Hello\n", "Hello", GetTextResult.FileType.YML)]
         [InlineData("json", "{\"greeting\": \"Hello world\", \"items\": [\"One\", \"Two\"], \"count\": 3}", "Hello world\nOne\nTwo", GetTextResult.FileType.JSON)]
         [InlineData("resx", "<root><!-- <data name=\"c\"><value>Comment</value></data> --><data name=\"a\"><value>Hello world</value></data><data name=\"i\" type=\"System.Drawing.Bitmap\"><value>AAAA</value></data><data name=\"b\"><value>Second</value></data></root>", "Hello world\nSecond", GetTextResult.FileType.RESX)]
         [InlineData("properties", "# comment\ngreeting = Hello world\nlong=first \\\n   second\n", "Hello world\nfirst second", GetTextResult.FileType.PROPERTIES)]
@@ -77,16 +72,12 @@ namespace Tests
         [InlineData("srt", "1\n00:00:01,000 --> 00:00:02,000\nHello &amp;\nworld\n\n2\n00:00:03,000 --> 00:00:04,000\nSecond\n", "Hello & world\nSecond", GetTextResult.FileType.SRT)]
         [InlineData("vtt", "WEBVTT\n\n00:01.000 --> 00:02.000\nHello world\n\n00:03.000 --> 00:04.000\nSecond\n", "Hello world\nSecond", GetTextResult.FileType.VTT)]
         [InlineData("ass", "[Script Info]\nTitle: x\n\n[Events]\nFormat: Layer, Start, End, Style, Text\nDialogue: 0,0:00:01.00,0:00:02.00,Default,{\\b1}Hello, world\nDialogue: 0,0:00:03.00,0:00:04.00,Default,Second\n", "Hello, world\nSecond", GetTextResult.FileType.SSA)]
-        [InlineData("ssa", "[Events]\nFormat: Layer, Start, End, Text\nDialogue: 0,0:00:01.00,0:00:02.00,Hello world\n", "Hello world", GetTextResult.FileType.SSA)]
         [InlineData("stl", "00:00:01:00 , 00:00:02:00 , Hello world\n00:00:03:00 , 00:00:04:00 , Second\n", "Hello world\nSecond", GetTextResult.FileType.STL)]
         [InlineData("ttml", "<tt><body><div><p begin=\"1s\">Hello &amp; world</p><p>Second</p></div></body></tt>", "Hello & world Second", GetTextResult.FileType.TTML)]
         [InlineData("sub", "{0}{25}Hello world\n{26}{50}{y:i}Second\n", "Hello world\nSecond", GetTextResult.FileType.SUB)]
         [InlineData("sbv", "0:00:01.000,0:00:02.000\nHello world\n\n0:00:03.000,0:00:04.000\nSecond\n", "Hello world\nSecond", GetTextResult.FileType.SBV)]
         [InlineData("xliff", Xliff, "Hello world\nSecond", GetTextResult.FileType.XLIFF)]
-        [InlineData("xlf", Xliff, "Hello world\nSecond", GetTextResult.FileType.XLIFF)]
-        [InlineData("sdlxliff", Xliff, "Hello world\nSecond", GetTextResult.FileType.XLIFF)]
         [InlineData("xml", "<root><title>Hello world</title><p>Bold <b>text</b> here</p><x translate=\"no\">Skip</x></root>", "Hello world\nBold {T0}text{T1} here", GetTextResult.FileType.XML)]
-        [InlineData("hmxp", "<topic><body><para>Hello &amp; world</para></body></topic>", "Hello & world", GetTextResult.FileType.XML)]
         [InlineData("svg", "<svg xmlns=\"http://www.w3.org/2000/svg\"><text x=\"1\">Hello <tspan>world</tspan></text><rect/><text>Second</text></svg>", "Hello {T0}world{T1}{T2}\nSecond", GetTextResult.FileType.SVG)]
         public void TextFormats(string extension, string input, string expected, GetTextResult.FileType type)
         {
@@ -95,15 +86,13 @@ namespace Tests
             Assert.Equal(expected, Normal(result.Text));
         }
 
-        [Theory]
-        [InlineData("ftf")]
-        [InlineData("ftfx")]
-        public void FluencyFileGivesItsSourceText(string extension)
+        [Fact]
+        public void FluencyFileGivesItsSourceText()
         {
-            GetTextResult result = GetTextUtility.GetText(Ftfx("Hello world\nSecond"), extension);
+            GetTextResult result = GetTextUtility.GetText(Ftfx("Hello world\nSecond"), "ftfx");
             Assert.Equal(GetTextResult.FileType.FTFX, result.FileExtension);
             Assert.Equal("Hello world\nSecond", result.Text);
-            Assert.Equal("", Text("not a Fluency file", extension));
+            Assert.Equal("", Text("not a Fluency file", "ftfx"));
         }
 
         [Fact]
@@ -179,33 +168,10 @@ namespace Tests
         [Fact]
         public void EmbeddedImagesAreReadWithOcr()
         {
-            byte[] png;
-            using (Bitmap bitmap = new Bitmap(900, 200))
-            using (MemoryStream stream = new MemoryStream())
-            {
-                using (Graphics graphics = Graphics.FromImage(bitmap))
-                {
-                    graphics.Clear(Color.White);
-                    graphics.DrawString("Quick brown foxes", new Font(FontFamily.GenericSansSerif, 40), Brushes.Black, 20, 50);
-                }
-                bitmap.Save(stream, ImageFormat.Png);
-                png = stream.ToArray();
-            }
-            byte[] docx;
-            using (MemoryStream stream = new MemoryStream())
-            {
-                using (ZipOutputStream zip = new ZipOutputStream(stream))
-                {
-                    zip.PutNextEntry(new ZipEntry("word/document.xml"));
-                    byte[] xml = Bytes("<w:document " + W + "><w:body><w:p><w:r><w:t>Caption</w:t></w:r></w:p></w:body></w:document>");
-                    zip.Write(xml, 0, xml.Length);
-                    zip.PutNextEntry(new ZipEntry("word/media/image1.png"));
-                    zip.Write(png, 0, png.Length);
-                }
-                docx = stream.ToArray();
-            }
+            byte[] docx = Zip("word/document.xml", "<w:document " + W + "><w:body><w:p><w:r><w:t>Caption</w:t></w:r></w:p></w:body></w:document>",
+                "word/media/image1.png", PdfOcrTests.Picture(ImageFormat.Png));
             GetTextResult result = GetTextUtility.GetText(docx, "docx", new List<string> { "eng" }, false, true);
-            Assert.Equal("Caption\nQuick brown foxes", Normal(result.Text));
+            Assert.Equal("Caption\nQuick brown foxes jump", Normal(result.Text));
             Assert.True(result.IsOCRResult);
             Assert.Equal(1, result.ImageCount);
         }

@@ -177,7 +177,7 @@ namespace Tests
             int invoice = project("", new object[] { "ProgressState", (int)ProjectState.Invoiced, "UploadDate", today, "ClientUserUsername", "client11", "InvoiceDate", today.AddMonths(-1) });
             int invoiceLate = project("", new object[] { "ProgressState", (int)ProjectState.Invoiced, "UploadDate", today, "ClientUserUsername", "client11late", "InvoiceDate", today.AddMonths(-1).AddDays(1) });
 
-            string settingsFile = Path.Combine(Path.GetDirectoryName(_f.ConfigFile), NotificationSettings.FILE_NAME);
+            string settingsFile = Path.Combine(Path.GetDirectoryName(_f.ConfigFile), "NotificationSettings.xml");
             using (StreamWriter writer = new StreamWriter(settingsFile))
                 new XmlSerializer(typeof(NotificationSettings)).Serialize(writer, new NotificationSettings { RemindInitialBid = true, RemindFinalBid = true, NotifyPMSeventyTwo = true, NotifyVendorDays = 2, SendInvoicePastDueReminders = true });
             try

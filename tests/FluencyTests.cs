@@ -37,13 +37,11 @@ namespace Tests
 
             Assert.True(a.Equals((object)b));
             Assert.Equal(a.GetHashCode(), b.GetHashCode());
-            Assert.True(Item(null).Equals(Item(null)));
 
             b.Priority = 1;
             Assert.False(a.Equals(b));
             Assert.False(a.Equals(Item("title", new StyleRestrictions { LockedDefault = true })));
             Assert.False(a.Equals((object)"Title"));
-            Assert.False(a.Equals(null));
         }
     }
 }

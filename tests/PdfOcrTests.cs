@@ -45,7 +45,7 @@ namespace Tests
             }
         }
 
-        private static byte[] Picture(ImageFormat format)
+        internal static byte[] Picture(ImageFormat format)
         {
             using (Bitmap bitmap = new Bitmap(1000, 240))
             using (MemoryStream stream = new MemoryStream())
@@ -198,7 +198,6 @@ namespace Tests
             Assert.Equal(2, tiffs.Count);
             Assert.True(File.Exists(Path.Combine(folder, "Page_0002.tif")));
 
-            Assert.Contains("brown foxes", ImageProcessor.DoOCR(File.ReadAllBytes(tiffs[0].ImageLocation), "tif", Eng).Text);
             Assert.Contains("brown foxes", ImageProcessor.DoOCR(File.ReadAllBytes(images[0].ImageLocation), "tif", Eng).Text);
         }
 

@@ -75,7 +75,7 @@ namespace Tests {
         }
 
         public string ErrorLog {
-            get { return File.Exists(Dal.ErrorLogFile) ? File.ReadAllText(Dal.ErrorLogFile) : ""; }
+            get { string log = Path.Combine(WorkDir, "ErrorLog.txt"); return File.Exists(log) ? File.ReadAllText(log) : ""; }
         }
 
         public OperationProcessor Processor() {

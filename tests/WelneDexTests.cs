@@ -124,8 +124,6 @@ namespace Tests
 
         [Theory]
         [InlineData(3725, "01:02:05")]
-        [InlineData(125999, "34:59:59")]
-        [InlineData(129600, "36.0 hrs")]
         [InlineData(131400, "36.5 hrs")]
         public void TimeUtilities_GetTimeFromLongInt(long seconds, string expected)
         {

@@ -45,8 +45,7 @@ namespace FileToText
                 {
                     using (PdfDocument content = PdfReader.Open(addFile, PdfDocumentOpenMode.Import))
                     {
-                        // Pages from an Import-mode document are imported into the base document,
-                        // which can then be saved even though it was also opened for import.
+                        // Pages from an Import-mode document are imported into the base document.
                         CopyPages(content, writer);
 
                         using (MemoryStream stream = new MemoryStream())

@@ -33,7 +33,6 @@ enum ColType { Int, BigInt, Bit, Float, Date, Guid, Str, StrMax, Bin, BinMax }
 sealed class TdsConnection {
     const int PacketSize = 4096;
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-    static readonly bool Log = Environment.GetEnvironmentVariable("SQLSTANDIN_LOG") == "1";
 
     sealed class Session {
         public ushort Id;
@@ -244,8 +243,6 @@ sealed class TdsConnection {
     }
 
     void Execute(string sql, Dictionary<string, object> ps, string missing, bool rpc, TokenWriter w) {
-        if (Log)
-            Console.Error.WriteLine("SQL: " + sql + (ps.Count > 0 ? "  [" + string.Join(", ", ps.Select(p => p.Key + "=" + p.Value)) + "]" : ""));
         byte doneToken = rpc ? (byte)0xFF : (byte)0xFD;
         bool failed = false;
         if (missing != null) {
@@ -260,8 +257,6 @@ sealed class TdsConnection {
                         w.Done(doneToken, 0x01, 0, 0);
                         continue;
                     }
-                    if (Log)
-                        Console.Error.WriteLine("  -> " + st.Sql);
                     Db.Run(st.Sql, ps, (names, decls, rows, affected) => {
                         if (names == null) {
                             w.Done(doneToken, 0x11, st.Cmd, affected);
@@ -278,8 +273,6 @@ sealed class TdsConnection {
                 }
             } catch (Exception ex) {
                 (int number, string message) = Db.MapError(ex);
-                if (Log)
-                    Console.Error.WriteLine("  error " + number + ": " + message);
                 w.Error(number, message);
                 failed = true;
             }
@@ -336,54 +329,11 @@ sealed class TdsConnection {
                         case 0x68: return b[0] != 0;
                         case 0x6D: return len == 4 ? BitConverter.ToSingle(b) : BitConverter.ToDouble(b);
                         case 0x24: return new Guid(b);
-                        default:
-                            return len == 4
-                                ? new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2))
-                                : new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * 10000000.0 / 300));
+                        default: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(b, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * 10000000.0 / 300));
                     }
                 }
-                case 0x6A: case 0x6C: {
-                    U8();
-                    U8();
-                    byte scale = U8();
-                    int len = U8();
-                    if (len == 0)
-                        return null;
-                    byte[] b = Take(len);
-                    var mag = new byte[16];
-                    Buffer.BlockCopy(b, 1, mag, 0, len - 1);
-                    return new decimal(BitConverter.ToInt32(mag, 0), BitConverter.ToInt32(mag, 4), BitConverter.ToInt32(mag, 8), b[0] == 0, scale);
-                }
                 case 0xE7: case 0xEF: { byte[] b = VarBytes(true); return b == null ? null : Encoding.Unicode.GetString(b); }
-                case 0xA7: case 0xAF: { byte[] b = VarBytes(true); return b == null ? null : Encoding.Latin1.GetString(b); }
                 case 0xA5: case 0xAD: return VarBytes(false);
-                case 0x28: {
-                    int len = U8();
-                    if (len == 0)
-                        return null;
-                    byte[] b = Take(3);
-                    return new DateTime(1, 1, 1).AddDays(b[0] | b[1] << 8 | b[2] << 16);
-                }
-                case 0x2A: {
-                    int scale = U8();
-                    int len = U8();
-                    if (len == 0)
-                        return null;
-                    byte[] b = Take(len);
-                    long time = 0;
-                    for (int i = len - 4; i >= 0; i--)
-                        time = (time << 8) | b[i];
-                    for (int i = scale; i < 7; i++)
-                        time *= 10;
-                    return new DateTime(1, 1, 1).AddDays(b[len - 3] | b[len - 2] << 8 | b[len - 1] << 16).AddTicks(time);
-                }
-                case 0x30: return U8();
-                case 0x32: return U8() != 0;
-                case 0x34: return BitConverter.ToInt16(Take(2));
-                case 0x38: return BitConverter.ToInt32(Take(4));
-                case 0x7F: return BitConverter.ToInt64(Take(8));
-                case 0x3E: return BitConverter.ToDouble(Take(8));
-                case 0x1F: return null;
                 default: throw new NotSupportedException("TDS type 0x" + type.ToString("X2"));
             }
         }

@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server: the SQLite side. Translates the T-SQL the product sends (TOP, CONTAINS,
-// FREETEXT, N'' literals, [names], DELETE without FROM, IDENTITY and (MAX) in CREATE TABLE, ...) to SQLite,
+// N'' literals, [names], DELETE without FROM, IDENTITY and (MAX) in CREATE TABLE, ...) to SQLite,
 // compares text case-insensitively (collation CI, LIKE) and maps SQLite values back to SQL Server types.
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -25,15 +25,7 @@ static class TSql {
         public bool P(string p) => K == 'p' && T == p;
     }
 
-    static readonly HashSet<string> Unsupported = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
-        "DECLARE", "DBCC", "EXEC", "EXECUTE", "OPEN", "FETCH", "CLOSE", "DEALLOCATE", "WHILE", "BEGIN", "IF", "PRINT", "GOTO", "RAISERROR", "THROW", "COMMIT", "ROLLBACK"
-    };
-    static readonly HashSet<string> TextTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
-        "NVARCHAR", "VARCHAR", "NCHAR", "CHAR", "NTEXT", "TEXT", "UNIQUEIDENTIFIER", "SYSNAME"
-    };
-    static readonly Dictionary<string, string> Functions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
-        ["CONTAINS"] = "ft_contains", ["FREETEXT"] = "ft_freetext", ["ISNULL"] = "ifnull", ["LEN"] = "length", ["SCOPE_IDENTITY"] = "last_insert_rowid"
-    };
+    static readonly HashSet<string> TextTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "NVARCHAR", "UNIQUEIDENTIFIER" };
 
     public static List<Stmt> Translate(string batch) {
         var result = new List<Stmt>();
@@ -59,9 +51,6 @@ static class TSql {
             } else if (c == '-' && i + 1 < n && s[i + 1] == '-') {
                 while (i < n && s[i] != '\n')
                     i++;
-            } else if (c == '/' && i + 1 < n && s[i + 1] == '*') {
-                int e = s.IndexOf("*/", i + 2, StringComparison.Ordinal);
-                i = e < 0 ? n : e + 2;
             } else if (c == '\'' || ((c == 'N' || c == 'n') && i + 1 < n && s[i + 1] == '\'')) {
                 int st = c == '\'' ? i : i + 1, j = st + 1;
                 while (j < n && !(s[j] == '\'' && (j + 1 >= n || s[j + 1] != '\'')))
@@ -131,81 +120,24 @@ static class TSql {
             if (t.Count == 0)
                 return new Stmt { NoOp = true };
         }
-        string verb = t[0].K == 'w' ? t[0].T.ToUpperInvariant() : "";
-        if (verb == "SET" && !(t.Count > 1 && t[1].K == 'v'))
-            return new Stmt { NoOp = true };
-        if (Unsupported.Contains(verb) || verb == "SET" || t[0].K != 'w')
-            return new Stmt { ErrorNumber = 156, Error = "Incorrect syntax near '" + t[0].T + "': this statement is not supported by the SQL Server stand-in." };
-        if (verb == "TRUNCATE") {
-            t.RemoveRange(0, W(t, 1, "TABLE") ? 2 : 1);
-            t.InsertRange(0, new[] { new Tok('w', "DELETE"), new Tok('w', "FROM") });
-            verb = "DELETE";
-        }
+        if (t[0].K != 'w')
+            return new Stmt { ErrorNumber = 156, Error = "Incorrect syntax near '" + t[0].T + "'." };
+        string verb = t[0].T.ToUpperInvariant();
         if (verb == "DELETE" && !W(t, 1, "FROM"))
             t.Insert(1, new Tok('w', "FROM"));
-        string limit = null, returning = null;
-        if (verb == "SELECT") {
-            int i = W(t, 1, "DISTINCT") || W(t, 1, "ALL") ? 2 : 1;
-            if (W(t, i, "TOP")) {
-                bool paren = P(t, i + 1, "(");
-                limit = t[i + (paren ? 2 : 1)].T;
-                t.RemoveRange(i, paren ? 4 : 2);
-                if (W(t, i, "PERCENT"))
-                    t.RemoveAt(i);
-            }
-            for (int a = i, d = 0, start = i; a < t.Count && !(d == 0 && t[a].Is("FROM")); a++) {
-                if (t[a].P("("))
-                    d++;
-                else if (t[a].P(")"))
-                    d--;
-                if (d != 0 || !(a + 1 >= t.Count || t[a + 1].P(",") || t[a + 1].Is("FROM")))
-                    continue;
-                bool name = (t[a].K == 'w' && !t[a].Is("NULL")) || t[a].K == 'i';
-                string alias = null;
-                if (name && (a == start || (a == start + 2 && P(t, a - 1, "."))))
-                    alias = t[a].T;
-                else if (!t[a].P("*") && !(name && a > start && (t[a - 1].Is("AS") || t[a - 1].K != 'p' || t[a - 1].P(")"))))
-                    alias = "";
-                if (alias != null) {
-                    t.InsertRange(a + 1, new[] { new Tok('w', "AS"), new Tok('i', alias) });
-                    a += 2;
-                }
-                start = a + 2;
-            }
+        string limit = null;
+        int top = W(t, 1, "DISTINCT") ? 2 : 1;
+        if (verb == "SELECT" && W(t, top, "TOP")) {
+            limit = t[top + 1].T;
+            t.RemoveRange(top, 2);
         }
-        if (verb == "INSERT") {
-            int o = t.FindIndex(x => x.Is("OUTPUT"));
-            if (o > 0) {
-                int e = o + 1;
-                while (e < t.Count && !t[e].Is("VALUES") && !t[e].Is("SELECT") && !t[e].Is("DEFAULT"))
-                    e++;
-                returning = string.Join(" ", t.Skip(o + 1).Take(e - o - 1).Where(x => !x.Is("INSERTED") && !x.P(".")).Select(Emit));
-                t.RemoveRange(o, e - o);
-            }
-        }
-        if (verb == "CREATE" || verb == "ALTER")
+        if (verb == "CREATE")
             Ddl(t);
         var sb = new StringBuilder();
-        for (int i = 0; i < t.Count; i++) {
-            Tok k = t[i];
-            if (k.K == 'w' && P(t, i + 1, "(") && Functions.TryGetValue(k.T, out string f))
-                k = new Tok('w', f);
-            else if (t[i].K == 'w' && P(t, i - 1, "(") && (W(t, i - 2, "DATEADD") || W(t, i - 2, "DATEDIFF")))
-                k = new Tok('s', "'" + k.T + "'");
-            else if ((k.K == 'w' || k.K == 'i') && k.T.Equals("dbo", StringComparison.OrdinalIgnoreCase) && P(t, i + 1, ".")) {
-                i++;
-                continue;
-            } else if (k.Is("WITH") && P(t, i + 1, "(") && W(t, i + 2, "NOLOCK") && P(t, i + 3, ")")) {
-                i += 3;
-                continue;
-            } else if (k.K == 'v' && (k.T.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase) || k.T.Equals("@@ROWCOUNT", StringComparison.OrdinalIgnoreCase)))
-                k = new Tok('w', k.T.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase) ? "last_insert_rowid()" : "changes()");
-            sb.Append(Emit(k)).Append(' ');
-        }
+        for (int i = 0; i < t.Count; i++)
+            sb.Append(t[i].Is("CONTAINS") && P(t, i + 1, "(") ? "ft_contains" : Emit(t[i])).Append(' ');
         if (limit != null)
             sb.Append("LIMIT ").Append(limit);
-        if (returning != null)
-            sb.Append(" RETURNING ").Append(returning);
         byte cmd = verb switch { "SELECT" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
         return new Stmt { Sql = sb.ToString(), Cmd = cmd };
     }
@@ -240,50 +172,28 @@ static class TSql {
                 identity = true;
                 i += 2;
             } else if (identity && u == "PRIMARY" && W(t, i + 1, "KEY")) {
-                int from = W(t, i - 2, "CONSTRAINT") ? i - 2 : i;
-                t.RemoveRange(from, i + 2 - from);
-                i = from - 1;
-            } else if (u is "CLUSTERED" or "NONCLUSTERED" or "ROWGUIDCOL") {
+                t.RemoveRange(i--, 2);
+            } else if (u == "ROWGUIDCOL") {
                 t.RemoveAt(i--);
             } else if (u == "MAX" && P(t, i - 1, "(")) {
                 t[i] = new Tok('n', "2147483647");
-            } else if ((u == "ON" || u == "TEXTIMAGE_ON") && depth == 0 && P(t, i - 1, ")")) {
-                t.RemoveRange(i--, Math.Min(2, t.Count - i));
             } else if (u == "DEFAULT" && i + 2 < t.Count && t[i + 1].K == 'w' && P(t, i + 2, "(")) {
                 t.Insert(Close(t, i + 2) + 1, new Tok('p', ")"));
                 t.Insert(i + 1, new Tok('p', "("));
-            } else if (TextTypes.Contains(u) && i >= 2 && (t[i - 1].K == 'w' || t[i - 1].K == 'i')
-                       && (P(t, i - 2, "(") || P(t, i - 2, ",") || W(t, i - 2, "ADD") || W(t, i - 2, "COLUMN"))) {
+            } else if (TextTypes.Contains(u) && i >= 2 && (t[i - 1].K == 'w' || t[i - 1].K == 'i') && (P(t, i - 2, "(") || P(t, i - 2, ","))) {
                 int e = P(t, i + 1, "(") ? Close(t, i + 1) + 1 : i + 1;
                 t.InsertRange(e, new[] { new Tok('w', "COLLATE"), new Tok('w', "CI") });
             }
         }
     }
 
-    // Full-text search: CONTAINS(col, '"w1 w2" AND w3*') and FREETEXT(col, 'words'), case-insensitive word matching.
-    static readonly ConcurrentDictionary<string, List<(string Op, List<string> Words, bool Prefix)>> Conditions = new();
-
+    // Full-text search: CONTAINS(col, '"w1 w2"'), with prefix terms when the phrase holds '*' ('"w1* w2*"'),
+    // case-insensitive word matching.
     public static bool FtContains(string text, string condition) {
-        var terms = Conditions.GetOrAdd(condition, ParseCondition);
-        if (terms.Count == 0)
-            throw new TSqlException(7645, "Null or empty full-text predicate.");
-        List<string> words = Words(text);
-        bool result = false;
-        foreach (var (op, phrase, prefix) in terms) {
-            bool m = Phrase(words, phrase, prefix);
-            result = op == "OR" ? result || m : op == "AND NOT" ? result && !m : op == "AND" ? result && m : m;
-        }
-        return result;
-    }
-
-    public static bool FreeText(string text, string condition) {
-        var words = new HashSet<string>(Words(text));
-        return Words(condition).Any(words.Contains);
-    }
-
-    static bool Phrase(List<string> words, List<string> phrase, bool prefix) {
+        List<string> phrase = Words(condition), words = Words(text);
         if (phrase.Count == 0)
-            return false;
+            throw new TSqlException(7645, "Null or empty full-text predicate.");
+        bool prefix = condition.Contains('*');
         for (int s = 0; s + phrase.Count <= words.Count; s++) {
             int j = 0;
             while (j < phrase.Count && (prefix ? words[s + j].StartsWith(phrase[j], StringComparison.Ordinal) : words[s + j] == phrase[j]))
@@ -292,40 +202,6 @@ static class TSql {
                 return true;
         }
         return false;
-    }
-
-    static List<(string, List<string>, bool)> ParseCondition(string c) {
-        var terms = new List<(string, List<string>, bool)>();
-        string op = "";
-        int i = 0;
-        while (i < c.Length) {
-            if (char.IsWhiteSpace(c[i]) || c[i] == '(' || c[i] == ')') {
-                i++;
-                continue;
-            }
-            string text;
-            if (c[i] == '"') {
-                int e = c.IndexOf('"', i + 1);
-                if (e < 0)
-                    e = c.Length;
-                text = c.Substring(i + 1, e - i - 1);
-                i = e + 1;
-            } else {
-                int e = i;
-                while (e < c.Length && !char.IsWhiteSpace(c[e]) && c[e] != '"' && c[e] != '(' && c[e] != ')')
-                    e++;
-                text = c.Substring(i, e - i);
-                i = e;
-                string u = text.ToUpperInvariant();
-                if (u is "AND" or "&" or "OR" or "|" or "NOT" or "&!") {
-                    op = u is "OR" or "|" ? "OR" : u is "NOT" or "&!" ? "AND NOT" : op == "AND NOT" ? op : "AND";
-                    continue;
-                }
-            }
-            terms.Add((terms.Count == 0 ? "" : op == "" ? "AND" : op, Words(text), text.Contains('*')));
-            op = "";
-        }
-        return terms;
     }
 
     static bool Single(char c) =>
@@ -356,14 +232,12 @@ static class TSql {
     // T-SQL LIKE: % _ [set] [^set], case-insensitive.
     static readonly ConcurrentDictionary<string, Regex> LikeCache = new();
 
-    public static bool Like(string pattern, string value, string escape) =>
-        LikeCache.GetOrAdd(escape + "\0" + pattern, _ => {
+    public static bool Like(string pattern, string value) =>
+        LikeCache.GetOrAdd(pattern, _ => {
             var sb = new StringBuilder("^");
             for (int i = 0; i < pattern.Length; i++) {
                 char c = pattern[i];
-                if (escape != null && escape.Length > 0 && c == escape[0] && i + 1 < pattern.Length)
-                    sb.Append(Regex.Escape(pattern[++i].ToString()));
-                else if (c == '%')
+                if (c == '%')
                     sb.Append(".*");
                 else if (c == '_')
                     sb.Append('.');
@@ -390,21 +264,9 @@ static class Db {
         _con = new SqliteConnection("Data Source=" + file);
         _con.Open();
         _con.CreateCollation("CI", (a, b) => string.Compare(a.TrimEnd(' '), b.TrimEnd(' '), StringComparison.OrdinalIgnoreCase));
-        _con.CreateFunction("like", (object p, object v) => p == null || v == null ? null : (object)(TSql.Like(Text(p), Text(v), null) ? 1L : 0L));
-        _con.CreateFunction("like", (object p, object v, object e) => p == null || v == null ? null : (object)(TSql.Like(Text(p), Text(v), Text(e)) ? 1L : 0L));
+        _con.CreateFunction("like", (object p, object v) => p == null || v == null ? null : (object)(TSql.Like(Text(p), Text(v)) ? 1L : 0L));
         _con.CreateFunction("ft_contains", (object v, object c) => v == null ? 0L : TSql.FtContains(Text(v), Text(c)) ? 1L : 0L);
-        _con.CreateFunction("ft_freetext", (object v, object c) => v == null ? 0L : TSql.FreeText(Text(v), Text(c)) ? 1L : 0L);
-        _con.CreateFunction("getdate", () => Format(DateTime.Now), false);
         _con.CreateFunction("getutcdate", () => Format(DateTime.UtcNow), false);
-        _con.CreateFunction("dateadd", (string part, long n, object d) => Date(d) is DateTime dt ? Format(Part(part) switch {
-            "year" => dt.AddYears((int)n), "month" => dt.AddMonths((int)n), "day" => dt.AddDays(n), "hour" => dt.AddHours(n),
-            "minute" => dt.AddMinutes(n), "second" => dt.AddSeconds(n), _ => throw new TSqlException(155, "'" + part + "' is not a recognized dateadd option.")
-        }) : null);
-        _con.CreateFunction("datediff", (string part, object a, object b) => Date(a) is DateTime x && Date(b) is DateTime y ? (object)(Part(part) switch {
-            "year" => (long)(y.Year - x.Year), "month" => (long)((y.Year - x.Year) * 12 + y.Month - x.Month), "day" => (long)(y.Date - x.Date).TotalDays,
-            "hour" => (long)Math.Floor((y - x).TotalHours), "minute" => (long)Math.Floor((y - x).TotalMinutes), "second" => (long)Math.Floor((y - x).TotalSeconds),
-            _ => throw new TSqlException(155, "'" + part + "' is not a recognized datediff option.")
-        }) : null);
         _con.CreateFunction("newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
         using (var pragma = _con.CreateCommand()) {
             pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL;";
@@ -413,13 +275,8 @@ static class Db {
         if (!isNew || schema == null)
             return;
         try {
-            foreach (string part in Regex.Split(File.ReadAllText(schema), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-                foreach (Stmt st in TSql.Translate(part)) {
-                    if (st.Error != null)
-                        throw new TSqlException(st.ErrorNumber, st.Error);
-                    if (!st.NoOp)
-                        Run(st.Sql, new Dictionary<string, object>(), (n, d, r, a) => { });
-                }
+            foreach (Stmt st in TSql.Translate(File.ReadAllText(schema)))
+                Run(st.Sql, new Dictionary<string, object>(), (n, d, r, a) => { });
         } catch (Exception ex) {
             _con.Close();
             SqliteConnection.ClearAllPools();
@@ -428,10 +285,6 @@ static class Db {
         }
     }
 
-    static string Part(string p) => p.ToLowerInvariant() switch {
-        "yy" or "yyyy" => "year", "mm" or "m" => "month", "dd" or "d" => "day", "hh" => "hour", "mi" or "n" => "minute", "ss" or "s" => "second", var x => x
-    };
-    static object Date(object v) => v == null ? null : Convert(v, ColType.Date);
     static string Format(DateTime d) => d.ToString(DateFormat, CultureInfo.InvariantCulture);
 
     static string Text(object v) => v as string ?? System.Convert.ToString(v, CultureInfo.InvariantCulture);
@@ -476,7 +329,6 @@ static class Db {
         bool b => b ? 1L : 0L,
         byte or short or int => System.Convert.ToInt64(v),
         float f => (double)f,
-        decimal d => (double)d,
         DateTime dt => Format(dt),
         Guid g => g.ToString().ToUpperInvariant(),
         _ => v
@@ -535,28 +387,5 @@ static class Db {
         }
     }
 
-    public static (int Number, string Message) MapError(Exception ex) {
-        if (ex is TSqlException t)
-            return (t.Number, t.Message);
-        string m = ex.Message;
-        if (ex is SqliteException) {
-            int a = m.IndexOf('\''), b = m.LastIndexOf('\'');
-            if (a >= 0 && b > a)
-                m = m.Substring(a + 1, b - a - 1);
-        }
-        Match x;
-        if ((x = Regex.Match(m, "^no such table: (.*)$")).Success)
-            return (208, "Invalid object name '" + x.Groups[1].Value + "'.");
-        if ((x = Regex.Match(m, "^(?:no such column: |table \\S+ has no column named )(.*)$")).Success)
-            return (207, "Invalid column name '" + x.Groups[1].Value + "'.");
-        if ((x = Regex.Match(m, "^NOT NULL constraint failed: (\\w+)\\.(\\w+)")).Success)
-            return (515, "Cannot insert the value NULL into column '" + x.Groups[2].Value + "', table '" + x.Groups[1].Value + "'; column does not allow nulls.");
-        if ((x = Regex.Match(m, "Must add values for the following parameters: (\\S+)")).Success)
-            return (137, "Must declare the scalar variable \"" + x.Groups[1].Value.TrimEnd(',') + "\".");
-        if (m.StartsWith("UNIQUE constraint failed"))
-            return (2627, "Violation of UNIQUE KEY constraint: " + m);
-        if (m.Contains("syntax error"))
-            return (102, "Incorrect syntax: " + m);
-        return (50000, m);
-    }
+    public static (int Number, string Message) MapError(Exception ex) => ex is TSqlException t ? (t.Number, t.Message) : (50000, ex.Message);
 }

@@ -60,10 +60,5 @@ namespace iTextSharp.text.pdf
                 return pdfName;
             }
         }
-
-        public override string ToString()
-        {
-            return "/" + Name;
-        }
     }
 }

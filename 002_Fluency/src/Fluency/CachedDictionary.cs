@@ -37,11 +37,6 @@ namespace Fluency
             }
         }
 
-        public bool ContainsKey(TKey key)
-        {
-            return items.ContainsKey(key);
-        }
-
         public bool ContainsValue(TValue value)
         {
             return KeysOf(value, false).Count > 0;

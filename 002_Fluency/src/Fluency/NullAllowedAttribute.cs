@@ -1,6 +1,6 @@
 using System;
 
-namespace Fluency
+namespace Fluency.BaseUtility
 {
     /// <summary>
     /// Marks a property, field, parameter or return value that may hold null.

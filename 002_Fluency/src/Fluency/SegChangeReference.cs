@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Fluency.BaseUtility;
 using Fluency.DataStructures;
 using WelneDex;
 

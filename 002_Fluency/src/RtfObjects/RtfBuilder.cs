@@ -12,10 +12,7 @@ namespace RtfObjects
 
         public RtfBuilder(RtfOptions options)
         {
-            Options = options;
         }
-
-        public RtfOptions Options { get; }
 
         /// <summary>
         /// Appends the item's latent style exception entry, e.g.

@@ -14,10 +14,10 @@ namespace FluencyFlow.DAL
     public static class DALOps
     {
         private const int ARCHIVE_AFTER_DAYS = 365;
-        private const string PROJECT_COLUMNS = "ProjectID, ProjectName, ClientID, ClientName, ClientUserUsername, InvoiceNumber, ProgressState, WordCount, CharacterCount, FileCount, ProcessTMRepetitions, IsTemp, IsArchived, IsRolledBack, RemindedPendingBid, RemindedClientBid, RemindedFinalBid, NoStartNotificationSent, SeventyTwoReminderSent, FourtyEightReminderSent, TwentyFourReminderSent, OverdueReminderSent, InvoiceReminderSent, UploadDate, BidApprovedDate, ClientApprovedDate, ProjectStartDate, ProjectDeadline, InvoiceDate, PmUsernames";
+        private const string PROJECT_COLUMNS = "ProjectID, ProjectName, ClientID, ClientName, ClientUserUsername, InvoiceNumber, ProgressState, WordCount, CharacterCount, FileCount, ProcessTMRepetitions, IsRolledBack, RemindedPendingBid, RemindedClientBid, RemindedFinalBid, NoStartNotificationSent, SeventyTwoReminderSent, FourtyEightReminderSent, TwentyFourReminderSent, OverdueReminderSent, InvoiceReminderSent, UploadDate, BidApprovedDate, ClientApprovedDate, ProjectStartDate, ProjectDeadline, InvoiceDate, PmUsernames";
         private const string FILE_COLUMNS = "FileID, ProjectID, Filename, SrcLang, SrcLoc, TarLang, TarLoc, TranslationLevelAssign, WordCount, CharacterCount, Repetitions, Tm100, Tm95, Tm85, Tm75, Tm50, TranslatorWords, Progress";
         private const string ITEM_COLUMNS = "ItemID, FileID, VersionNumber, Username, TranslationLevel, Complete, PendingNotified, OverdueNotified, ItemDeadline, Progress";
-        private const string USER_COLUMNS = "ID, Username, FirstName, LastName, Email, Role, UserConfig";
+        private const string USER_COLUMNS = "ID, FirstName, LastName, Email, UserConfig";
 
         #region Email queue
 
@@ -104,7 +104,7 @@ namespace FluencyFlow.DAL
         {
             Execute("UPDATE WSTProjects SET ProjectName = @projectname, ClientID = @clientid, ClientName = @clientname, ClientUserUsername = @clientuserusername, InvoiceNumber = @invoicenumber, " +
                 "ProgressState = @progressstate, WordCount = @wordcount, CharacterCount = @charactercount, FileCount = @filecount, ProcessTMRepetitions = @processtmrepetitions, " +
-                "IsTemp = @istemp, IsArchived = @isarchived, IsRolledBack = @isrolledback, RemindedPendingBid = @remindedpendingbid, RemindedClientBid = @remindedclientbid, " +
+                "IsRolledBack = @isrolledback, RemindedPendingBid = @remindedpendingbid, RemindedClientBid = @remindedclientbid, " +
                 "RemindedFinalBid = @remindedfinalbid, NoStartNotificationSent = @nostartnotificationsent, SeventyTwoReminderSent = @seventytworemindersent, " +
                 "FourtyEightReminderSent = @fourtyeightremindersent, TwentyFourReminderSent = @twentyfourremindersent, OverdueReminderSent = @overdueremindersent, " +
                 "InvoiceReminderSent = @invoiceremindersent, UploadDate = @uploaddate, BidApprovedDate = @bidapproveddate, ClientApprovedDate = @clientapproveddate, " +
@@ -114,7 +114,6 @@ namespace FluencyFlow.DAL
                 new SqlParameter("@invoicenumber", project.InvoiceNumber ?? ""), new SqlParameter("@progressstate", (int)project.ProgressState),
                 new SqlParameter("@wordcount", project.WordCount), new SqlParameter("@charactercount", project.CharacterCount),
                 new SqlParameter("@filecount", project.FileCount), new SqlParameter("@processtmrepetitions", project.ProcessTMRepetitions),
-                new SqlParameter("@istemp", project.IsTemp), new SqlParameter("@isarchived", project.IsArchived),
                 new SqlParameter("@isrolledback", project.IsRolledBack), new SqlParameter("@remindedpendingbid", project.RemindedPendingBid),
                 new SqlParameter("@remindedclientbid", project.RemindedClientBid), new SqlParameter("@remindedfinalbid", project.RemindedFinalBid),
                 new SqlParameter("@nostartnotificationsent", project.NoStartNotificationSent), new SqlParameter("@seventytworemindersent", project.SeventyTwoReminderSent),
@@ -216,17 +215,15 @@ namespace FluencyFlow.DAL
 
         public static void WSTUserUpdate(WSTUser3 user)
         {
-            Execute("UPDATE WSTUsers SET Username = @username, FirstName = @firstname, LastName = @lastname, Email = @email, Role = @role, UserConfig = @userconfig WHERE ID = @id",
-                new SqlParameter("@username", user.Username ?? ""), new SqlParameter("@firstname", user.FirstName ?? ""), new SqlParameter("@lastname", user.LastName ?? ""),
-                new SqlParameter("@email", user.Email ?? ""), new SqlParameter("@role", user.Role ?? ""), new SqlParameter("@userconfig", user.UserConfig ?? ""), new SqlParameter("@id", user.ID));
+            Execute("UPDATE WSTUsers SET FirstName = @firstname, LastName = @lastname, Email = @email, UserConfig = @userconfig WHERE ID = @id",
+                new SqlParameter("@firstname", user.FirstName ?? ""), new SqlParameter("@lastname", user.LastName ?? ""),
+                new SqlParameter("@email", user.Email ?? ""), new SqlParameter("@userconfig", user.UserConfig ?? ""), new SqlParameter("@id", user.ID));
         }
 
         public static ClientUser ClientUserGetForUserName(string username, bool details)
         {
-            return Read("SELECT ID, Username, ClientId, FirstName, LastName, Email FROM ClientUsers WHERE Username = @username", reader => new ClientUser
+            return Read("SELECT ClientId, FirstName, LastName, Email FROM ClientUsers WHERE Username = @username", reader => new ClientUser
             {
-                ID = (int)reader["ID"],
-                Username = Str(reader, "Username"),
                 ClientId = (int)reader["ClientId"],
                 FirstName = Str(reader, "FirstName"),
                 LastName = Str(reader, "LastName"),
@@ -240,7 +237,7 @@ namespace FluencyFlow.DAL
 
         public static EmailTemplate TemplatesGetTemplate(TemplateType templateType, int clientId)
         {
-            EmailTemplate template = new EmailTemplate { TemplateType = templateType, ClientID = clientId };
+            EmailTemplate template = new EmailTemplate();
             template.Template = Read("SELECT TOP 1 Template FROM FlowTemplates WHERE TemplateType = @templatetype AND ClientID = @clientid ORDER BY ID", reader => reader["Template"] as byte[],
                 new SqlParameter("@templatetype", (int)templateType), new SqlParameter("@clientid", clientId)).FirstOrDefault();
             return template;
@@ -265,8 +262,6 @@ namespace FluencyFlow.DAL
                 CharacterCount = (int)reader["CharacterCount"],
                 FileCount = (int)reader["FileCount"],
                 ProcessTMRepetitions = (bool)reader["ProcessTMRepetitions"],
-                IsTemp = (bool)reader["IsTemp"],
-                IsArchived = (bool)reader["IsArchived"],
                 IsRolledBack = (bool)reader["IsRolledBack"],
                 RemindedPendingBid = (bool)reader["RemindedPendingBid"],
                 RemindedClientBid = (bool)reader["RemindedClientBid"],
@@ -341,11 +336,9 @@ namespace FluencyFlow.DAL
             return new WSTUser3
             {
                 ID = (int)reader["ID"],
-                Username = Str(reader, "Username"),
                 FirstName = Str(reader, "FirstName"),
                 LastName = Str(reader, "LastName"),
                 Email = Str(reader, "Email"),
-                Role = Str(reader, "Role"),
                 UserConfig = Str(reader, "UserConfig")
             };
         }

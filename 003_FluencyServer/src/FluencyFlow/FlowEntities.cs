@@ -34,8 +34,6 @@ namespace FluencyFlow.Core
         public int CharacterCount { get; set; }
         public int FileCount { get; set; }
         public bool ProcessTMRepetitions { get; set; }
-        public bool IsTemp { get; set; }
-        public bool IsArchived { get; set; }
         public bool IsRolledBack { get; set; }
         public bool RemindedPendingBid { get; set; }
         public bool RemindedClientBid { get; set; }
@@ -68,20 +66,16 @@ namespace FluencyFlow.Core
     public class WSTUser3
     {
         public int ID { get; set; }
-        public string Username { get; set; } = "";
         public string FirstName { get; set; } = "";
         public string LastName { get; set; } = "";
         public string Email { get; set; } = "";
-        public string Role { get; set; } = "";
         public string UserConfig { get; set; } = "";
         public string FullName { get { return (FirstName + " " + LastName).Trim(); } }
     }
 
     public class ClientUser
     {
-        public int ID { get; set; }
         public int ClientId { get; set; }
-        public string Username { get; set; } = "";
         public string FirstName { get; set; } = "";
         public string LastName { get; set; } = "";
         public string Email { get; set; } = "";
@@ -96,8 +90,6 @@ namespace FluencyFlow.Core
 
     public class EmailTemplate
     {
-        public TemplateType TemplateType { get; set; }
-        public int ClientID { get; set; } = -1;
         public byte[] Template { get; set; }
     }
 

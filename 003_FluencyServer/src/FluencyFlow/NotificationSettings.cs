@@ -9,7 +9,7 @@ namespace FluencyFlow.Core
     /// </summary>
     public class NotificationSettings
     {
-        public const string FILE_NAME = "NotificationSettings.xml";
+        private const string FILE_NAME = "NotificationSettings.xml";
 
         public bool RemindInitialBid { get; set; }
         public bool RemindClientBid { get; set; }

@@ -63,7 +63,7 @@ namespace FluencyServer {
             }
         }
 
-        public static TransferObject Dispatch(TransferObject request) {
+        private static TransferObject Dispatch(TransferObject request) {
             OperationProcessor op = new OperationProcessor(_systemDAL);
             if (request.RequestType == QueryType.Register)
                 return Answer(request, op.Register(request.Security), null);

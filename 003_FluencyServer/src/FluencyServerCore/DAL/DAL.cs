@@ -12,7 +12,7 @@ namespace FluencyFlow.DAL {
         public static DAL Current { get; private set; }
 
         public string ConfigFile { get; }
-        public string ErrorLogFile { get; }
+        private string ErrorLogFile { get; }
         public ServerConfig ServerSettings { get; private set; } = new ServerConfig();
         public ServerLicense Lic { get; } = new ServerLicense();
         public DynamicServerSettings DynamicSettings { get; private set; }
