@@ -32,7 +32,7 @@ namespace Tests {
             string dir = Path.Combine(_f.WorkDir, "start");
             Directory.CreateDirectory(dir);
             string config = Path.Combine(dir, "FluencyServer.config");
-            ServerConfig settings = (ServerConfig)new XmlSerializer(typeof(ServerConfig)).Deserialize(new StringReader(File.ReadAllText(_f.ConfigFile)));
+            ServerConfig settings = Utilities.Deserialize<ServerConfig>(File.ReadAllText(_f.ConfigFile));
             settings._httpPrefix = _prefix;
             using (StreamWriter writer = new StreamWriter(config))
                 new XmlSerializer(typeof(ServerConfig)).Serialize(writer, settings);

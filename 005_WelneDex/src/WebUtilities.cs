@@ -7,7 +7,6 @@ namespace WelneDex
     {
         private static readonly Regex Blocks = new Regex(@"<(script|style)\b[^>]*>.*?</\1\s*>|<!--.*?-->|<\?.*?\?>", RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
         private static readonly Regex BlockTags = new Regex(@"</?(p|div|br|li|tr|h[1-6]|table|ul|ol|blockquote|pre|title)\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex Tags = new Regex(@"<[^<>]+>", RegexOptions.Compiled);
         private static readonly Regex Spaces = new Regex(@"[ \t\u00A0]+", RegexOptions.Compiled);
         private static readonly Regex SpaceAroundBreaks = new Regex(@" *\n\s*", RegexOptions.Compiled);
 
@@ -26,7 +25,7 @@ namespace WelneDex
 
             string text = Blocks.Replace(html, " ");
             text = BlockTags.Replace(text, "\n");
-            text = Tags.Replace(text, " ");
+            text = XMLUtilities.XmlTags.Replace(text, " ");
             text = WebUtility.HtmlDecode(text);
             text = Spaces.Replace(text.Replace("\r", ""), " ");
             return SpaceAroundBreaks.Replace(text, "\n").Trim();

@@ -1,5 +1,5 @@
 using System.IO;
-using System.Xml.Serialization;
+using WelneDex;
 
 namespace FluencyFlow.Core
 {
@@ -28,10 +28,7 @@ namespace FluencyFlow.Core
             NotificationSettings settings = new NotificationSettings();
             string file = Path.Combine(Path.GetDirectoryName(global::FluencyFlow.DAL.DAL.Current.ConfigFile), FILE_NAME);
             if (File.Exists(file))
-            {
-                using (StreamReader reader = new StreamReader(file))
-                    settings = (NotificationSettings)new XmlSerializer(typeof(NotificationSettings)).Deserialize(reader);
-            }
+                settings = Utilities.Deserialize<NotificationSettings>(File.ReadAllText(file));
             return settings;
         }
     }

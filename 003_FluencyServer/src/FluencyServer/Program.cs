@@ -30,12 +30,13 @@ namespace FluencyServer {
             if (!Monitor.TryEnter(_flowLock))
                 return;
             try {
-                Run(() => new FlowEmailProcessor(_systemDAL).ProcessEmailQueue());
-                Run(() => new FlowImportProcessor(_systemDAL).ProcessImportQueue());
-                Run(() => new FlowProjectProcessor(_systemDAL).ProcessFlowBidding());
-                Run(() => new FlowProjectProcessor(_systemDAL).ProcessFlowProjectMaintenance());
-                Run(() => new FlowReminderProcessor(_systemDAL).ProcessReminders());
-                Run(() => new OperationProcessor(_systemDAL).ClearControlLogs());
+                FlowProjectProcessor projects = new FlowProjectProcessor(_systemDAL);
+                Run(new FlowEmailProcessor(_systemDAL).ProcessEmailQueue);
+                Run(new FlowImportProcessor(_systemDAL).ProcessImportQueue);
+                Run(projects.ProcessFlowBidding);
+                Run(projects.ProcessFlowProjectMaintenance);
+                Run(new FlowReminderProcessor(_systemDAL).ProcessReminders);
+                Run(new OperationProcessor(_systemDAL).ClearControlLogs);
             } finally {
                 Monitor.Exit(_flowLock);
             }

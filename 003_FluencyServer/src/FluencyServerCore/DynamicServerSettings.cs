@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
+using WelneDex;
 
 namespace Fluency.Enterprise {
     public class DynamicServerSettings {
@@ -13,10 +14,8 @@ namespace Fluency.Enterprise {
 
         public static DynamicServerSettings GetDynamicSettings() {
             DynamicServerSettings settings = new DynamicServerSettings();
-            if (File.Exists(SettingsFile)) {
-                using (StreamReader reader = new StreamReader(SettingsFile))
-                    settings = (DynamicServerSettings)new XmlSerializer(typeof(DynamicServerSettings)).Deserialize(reader);
-            }
+            if (File.Exists(SettingsFile))
+                settings = Utilities.Deserialize<DynamicServerSettings>(File.ReadAllText(SettingsFile));
             settings.LoadTime = DateTime.UtcNow;
             return settings;
         }

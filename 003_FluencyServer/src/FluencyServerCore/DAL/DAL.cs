@@ -2,7 +2,7 @@ using Fluency;
 using Fluency.Enterprise;
 using System;
 using System.IO;
-using System.Xml.Serialization;
+using WelneDex;
 
 namespace FluencyFlow.DAL {
     public class DAL {
@@ -29,8 +29,7 @@ namespace FluencyFlow.DAL {
 
         public bool LoadServerConfig() {
             try {
-                using (StreamReader reader = new StreamReader(ConfigFile))
-                    ServerSettings = (ServerConfig)new XmlSerializer(typeof(ServerConfig)).Deserialize(reader);
+                ServerSettings = Utilities.Deserialize<ServerConfig>(File.ReadAllText(ConfigFile));
                 return true;
             } catch (Exception ex) {
                 SaveErrorLog("Unable to read the server configuration " + ConfigFile + ": " + ex.ToString());
