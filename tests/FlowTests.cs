@@ -122,7 +122,8 @@ namespace Tests
             new FlowProjectProcessor(_f.Dal).ProcessFlowBidding();
 
             Func<string, int, int> file = (column, id) => Convert.ToInt32(Value("SELECT " + column + " FROM WSTFiles WHERE FileID = @p0", id));
-            Assert.Equal(Convert.ToInt32(Words.WordCountSpecific("ENG", txt) * 1.02), file("WordCount", txtFile));
+            // 29 words, raised by 2%.
+            Assert.Equal(30, file("WordCount", txtFile));
             Assert.Equal(Convert.ToInt32(txt.Length * 1.02), file("CharacterCount", txtFile));
             Assert.Equal(new[] { 13, 0, 0 }, new[] { file("Tm100", txtFile), file("Tm95", txtFile), file("Repetitions", txtFile) });
             Assert.Equal(new[] { 7, 8, 0 }, new[] { file("Tm100", docxFile), file("Tm95", docxFile), file("Repetitions", docxFile) });

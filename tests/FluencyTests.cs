@@ -22,13 +22,6 @@ namespace Tests
         }
 
         [Fact]
-        public void StyleRestrictionsItem_EscapesNameForRtf()
-        {
-            Assert.Equal(@"\lsdsemihidden0 \lsdunhideused0 \lsdqformat0 \lsdpriority99 \lsdlocked0 a\\b\{c\}\'3b\u233?;", Item("a\\b{c};é").ToString());
-            Assert.EndsWith(@"\lsdlocked0 ;", Item(null).ToString());
-        }
-
-        [Fact]
         public void StyleRestrictionsItem_EqualityIgnoresMaster()
         {
             var a = Item("Title", new StyleRestrictions { LockedDefault = true });

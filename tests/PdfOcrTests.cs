@@ -15,6 +15,7 @@ namespace Tests
     public class PdfOcrTests : IDisposable
     {
         private const string Words = "Quick brown foxes jump";
+        private const string LaterWords = "Lazy dogs sleep late";
         private readonly string folder = Path.Combine(Path.GetTempPath(), "pdfocr" + Guid.NewGuid().ToString("N"));
 
         // TesseractOCR rewrites the codes of the list it is given, so each call gets its own list.
@@ -45,7 +46,7 @@ namespace Tests
             }
         }
 
-        internal static byte[] Picture(ImageFormat format)
+        internal static byte[] Picture(ImageFormat format, string words = Words)
         {
             using (Bitmap bitmap = new Bitmap(1000, 240))
             using (MemoryStream stream = new MemoryStream())
@@ -53,14 +54,15 @@ namespace Tests
                 using (Graphics graphics = Graphics.FromImage(bitmap))
                 {
                     graphics.Clear(Color.White);
-                    graphics.DrawString(Words, new Font(FontFamily.GenericSansSerif, 40), Brushes.Black, 30, 70);
+                    graphics.DrawString(words, new Font(FontFamily.GenericSansSerif, 40), Brushes.Black, 30, 70);
                 }
                 bitmap.Save(stream, format);
                 return stream.ToArray();
             }
         }
 
-        private static byte[] Pdf(int pages, bool scanFirstAndLast, params string[] lines)
+        // A scanned page shows Words when it is the first of them, LaterWords otherwise.
+        private static byte[] Pdf(int pages, int[] scanned, params string[] lines)
         {
             using (PdfDocument document = new PdfDocument())
             using (MemoryStream stream = new MemoryStream())
@@ -70,8 +72,8 @@ namespace Tests
                     PdfPage page = document.AddPage();
                     using (XGraphics graphics = XGraphics.FromPdfPage(page))
                     {
-                        if (scanFirstAndLast && (i == 0 || i == pages - 1))
-                            graphics.DrawImage(XImage.FromStream(new MemoryStream(Picture(ImageFormat.Jpeg))), 20, 20, 500, 120);
+                        if (Array.IndexOf(scanned, i) >= 0)
+                            graphics.DrawImage(XImage.FromStream(new MemoryStream(Picture(ImageFormat.Jpeg, i == scanned[0] ? Words : LaterWords))), 20, 20, 500, 120);
                         for (int l = 0; i == 0 && l < lines.Length; l++)
                             graphics.DrawString(lines[l], new XFont("DejaVu Sans", 10), XBrushes.Black, 40, 200 + 14 * l);
                     }
@@ -140,7 +142,7 @@ namespace Tests
         public void TextPdfIsExtractedAndNeedsNoIndex()
         {
             string[] lines = { "The lazy dog sleeps in the warm sun all after-", "noon while the quick fox runs around the yard.", "Nobody in the house seems to care about it at all." };
-            byte[] pdf = Pdf(1, false, lines);
+            byte[] pdf = Pdf(1, new int[0], lines);
 
             string text = new PDFToText().ExtractText(Save(pdf, "pdf"));
             Assert.Contains("The lazy dog sleeps", text);
@@ -153,13 +155,13 @@ namespace Tests
         [Fact]
         public void PdfTextAndPageImagesStayBehindThePdfFocusLicence()
         {
-            GetTextResult text = GetTextUtility.GetText(Pdf(1, false, "Some words on a page"), "pdf");
+            GetTextResult text = GetTextUtility.GetText(Pdf(1, new int[0], "Some words on a page"), "pdf");
             Assert.Equal("", text.Text);
             Assert.Equal(-1, text.ImageCount);
             Assert.True(text.IsOCRResult);
             Assert.Equal(GetTextResult.FileType.PDF, text.FileExtension);
 
-            byte[] scan = Pdf(1, true);
+            byte[] scan = Pdf(1, new[] { 0 });
             GetTextResult ocr = GetTextUtility.GetText(scan, "pdf", Eng, true);
             Assert.Equal("", ocr.Text);
             Assert.Empty(ocr.Pages);
@@ -170,21 +172,22 @@ namespace Tests
         public void ScansOfMoreThan150PagesAreReadAndIndexed()
         {
             // Up to 150 pages are rendered by PdfFocus, which refuses; past that PDFToTiff takes the page images.
-            byte[] scan = Pdf(151, true);
+            // Page 75 is where a second worker starts, so it finishes before page 74 unless pages are put back in order.
+            byte[] scan = Pdf(151, new[] { 74, 75 });
 
             GetTextResult result = GetTextUtility.GetText(scan, "pdf", Eng, true);
-            Assert.Contains("brown foxes", result.Text);
+            Assert.Matches("(?s)brown foxes.*dogs sleep", result.Text);
             Assert.Equal(2, result.ImageCount);
 
             byte[] indexed = ConvertFile.IndexPDF(scan, Eng);
             Assert.Equal(2, PageCount(indexed));
-            Assert.Contains("brown foxes", new PDFToText().ExtractText(Save(indexed, "pdf")));
+            Assert.Matches("(?s)brown foxes.*dogs sleep", new PDFToText().ExtractText(Save(indexed, "pdf")));
         }
 
         [Fact]
         public void PageImagesAreExtractedAndOcred()
         {
-            string pdf = Save(Pdf(3, true), "pdf");
+            string pdf = Save(Pdf(3, new[] { 0, 2 }), "pdf");
 
             Assert.Equal(1, PdfImageExtractor.GetPageCount(pdf));
             Assert.False(PdfImageExtractor.IsPDFPageHaveImages(pdf, 2));
@@ -204,12 +207,12 @@ namespace Tests
         [Fact]
         public void MergedPdfsHoldAllPages()
         {
-            Assert.Equal(3, PageCount(PDFMerge.MergePDFs(Pdf(2, false), Pdf(1, false))));
+            Assert.Equal(3, PageCount(PDFMerge.MergePDFs(Pdf(2, new int[0]), Pdf(1, new int[0]))));
 
             GetTextResult result = new GetTextResult();
             Assert.Null(PDFMerge.MergePDFArray(result));
             for (int i = 1; i <= 3; i++)
-                result.Pages.Add(new OCRPage { IndexedPDF = Pdf(i, false) });
+                result.Pages.Add(new OCRPage { IndexedPDF = Pdf(i, new int[0]) });
             Assert.Equal(6, PageCount(PDFMerge.MergePDFArray(result)));
         }
     }

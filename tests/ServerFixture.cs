@@ -36,11 +36,9 @@ namespace Tests {
             WorkDir = Path.Combine(Path.GetTempPath(), "fluency-server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(WorkDir);
             MailDir = Path.Combine(WorkDir, "mail");
-            int sqlPort = FreePort();
+            int sqlPort = StartDatabase(Path.Combine(WorkDir, "fluency.db"));
             int smtpPort = FreePort();
-            Start("dotnet", Quote(SqlServerDll()) + " " + sqlPort + " " + Quote(Path.Combine(WorkDir, "fluency.db")) + " " + Quote(Path.Combine(Root, "003_FluencyServer", "Database", "schema.sql")));
             Start(File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3", "-m aiosmtpd -n -l 127.0.0.1:" + smtpPort + " -c aiosmtpd.handlers.Mailbox " + Quote(MailDir));
-            WaitForPort(sqlPort);
             WaitForPort(smtpPort);
             Config = new ServerConfig {
                 _serverInstance = "127.0.0.1," + sqlPort,
@@ -76,6 +74,14 @@ namespace Tests {
 
         public string ErrorLog {
             get { string log = Path.Combine(WorkDir, "ErrorLog.txt"); return File.Exists(log) ? File.ReadAllText(log) : ""; }
+        }
+
+        // Starts a SQL Server stand-in on a new database file made from the schema; returns its port.
+        public int StartDatabase(string file) {
+            int port = FreePort();
+            Start("dotnet", Quote(SqlServerDll()) + " " + port + " " + Quote(file) + " " + Quote(Path.Combine(Root, "003_FluencyServer", "Database", "schema.sql")));
+            WaitForPort(port);
+            return port;
         }
 
         public OperationProcessor Processor() {

@@ -527,9 +527,9 @@ namespace Tests {
         }
 
         [Fact]
-        public void RebuildIndexes_LogsTheDatabaseAnswer() {
+        public void RebuildIndexes_RunsWithoutAnError() {
             _p.RebuildIndexes();
-            Assert.Contains("Error in Rebuild Indexes", _f.ErrorLog);
+            Assert.DoesNotContain("Error in Rebuild Indexes", _f.ErrorLog);
         }
 
         [Fact]

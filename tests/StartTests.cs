@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -20,20 +21,17 @@ namespace Tests {
 
         public StartTests(ServerFixture fixture) {
             _f = fixture;
-            _f.Sql("DELETE FROM Users");
-            _f.Sql("DELETE FROM AraEngTM");
-            _f.Sql("INSERT INTO Users (Username, Password, SecurityLevel, Active) VALUES ('anna', @p0, 2, 1)", Fluencyx32.Encrypt("secret"));
-            _f.Sql("INSERT INTO AraEngTM (Source, Target, SourceStr, TargetStr, SrcLang, TarLang, Username, Client, Domain, Project, SrcLocale, TarLocale, Approved) VALUES (@p0, 'qasr', @p1, 'qasr', 'ARA', 'ENG', 'anna', '', '', '', 'EG', 'US', 1)",
-                "the stone palace", Utilities.DBTextNormalizer("the stone palace", true));
+            string dir = Path.Combine(_f.WorkDir, "start");
+            Directory.CreateDirectory(dir);
+            int sqlPort = _f.StartDatabase(Path.Combine(dir, "fluency.db"));
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             _prefix = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
             free.Stop();
-            string dir = Path.Combine(_f.WorkDir, "start");
-            Directory.CreateDirectory(dir);
             string config = Path.Combine(dir, "FluencyServer.config");
             ServerConfig settings = Utilities.Deserialize<ServerConfig>(File.ReadAllText(_f.ConfigFile));
             settings._httpPrefix = _prefix;
+            settings._serverInstance = "127.0.0.1," + sqlPort;
             using (StreamWriter writer = new StreamWriter(config))
                 new XmlSerializer(typeof(ServerConfig)).Serialize(writer, settings);
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FluencyServer.exe") + "\" \"" + config + "\"") { UseShellExecute = false };
@@ -56,26 +54,33 @@ namespace Tests {
             }
         }
 
+        private static QuerySecurity Admin(string password) {
+            return new QuerySecurity { Login = "admin", Password = password, MacAddress = "00-11" };
+        }
+
         private static TransferObject Search(string password) {
             return new TransferObject {
                 RequestType = QueryType.SearchTMStandard,
-                Security = new QuerySecurity { Login = "anna", Password = password, MacAddress = "00-11" },
+                Security = Admin(password),
                 TmQuery = new TMQuery { Dict = "AraEng", SourceText = "the stone palace", QueryFilters = new TMFilters(), ResultLimit = 10, AutoPopPercent = 70 }
             };
         }
 
         [Fact]
-        public void Server_AnswersAnAuthorizedTmSearchOverHttp() {
-            TransferObject answer = Post(Search("secret"));
+        public void NewDatabase_LetsTheFirstAdministratorWorkAndChangeItsPassword() {
+            TM unit = new TM { TableName = "AraEng", Source = "the stone palace", Target = "qasr", SrcLang = "ar", TarLang = "en", SrcLocale = "EG", TarLocale = "US", Username = "admin" };
+            Assert.Equal(ResponseCode.Success, Post(new TransferObject { RequestType = QueryType.SaveTUs, Security = Admin("admin"), TmList = new List<TM> { unit } }).Response);
+            TransferObject answer = Post(Search("admin"));
             Assert.Equal(ResponseCode.Success, answer.Response);
             Assert.Equal("qasr", Assert.Single(answer.TmList).Target);
-        }
 
-        [Fact]
-        public void Server_RefusesAWrongPassword() {
-            TransferObject answer = Post(Search("wrong"));
-            Assert.Equal(ResponseCode.Fail, answer.Response);
-            Assert.Empty(answer.TmList);
+            TransferObject change = new TransferObject { RequestType = QueryType.ChangePassword, Security = Admin("admin") };
+            change.Adminuser = new AdminUser { UpdateList = new List<UserList> { new UserList { Username = "admin", Password = "changed" } } };
+            Assert.Equal("True", Post(change).Result);
+            TransferObject refused = Post(Search("admin"));
+            Assert.Equal(ResponseCode.Fail, refused.Response);
+            Assert.Empty(refused.TmList);
+            Assert.Equal(ResponseCode.Success, Post(Search("changed")).Response);
         }
 
         public void Dispose() {

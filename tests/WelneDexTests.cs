@@ -60,13 +60,22 @@ namespace Tests
 
                 Assert.InRange(Math.Abs(image.GetSkewAngle()), 0, 1);
             }
+
+            using (WSImage image = new WSImage())
+            using (Bitmap page = SkewedLines(94))
+            {
+                image.LoadImage(page);
+                image.ResizeImage(200, 150);
+                image.RotatImage(WSImage.FluencyImageRotation.ROTATE270);
+                Assert.InRange(Math.Abs(image.GetSkewAngle()), 3, 5);
+            }
         }
 
         [Fact]
-        public void WSImage_BlackWhiteAndMinimumSize()
+        public void WSImage_ColourConversionsAndMinimumSize()
         {
             using (WSImage image = new WSImage())
-            using (Bitmap red = new Bitmap(100, 50, PixelFormat.Format24bppRgb))
+            using (Bitmap red = new Bitmap(100, 50))
             {
                 using (Graphics g = Graphics.FromImage(red))
                     g.Clear(Color.FromArgb(200, 40, 10));
@@ -76,12 +85,34 @@ namespace Tests
                 Color pixel = image.Img.GetPixel(10, 10);
                 Assert.Equal(pixel.R, pixel.G);
                 Assert.Equal(pixel.G, pixel.B);
+                image.LoadImage(red);
+                image.ConvertGrayscale();
+                Color grey = image.Img.GetPixel(10, 10);
+                Assert.Equal(new[] { grey.R, grey.R }, new[] { grey.G, grey.B });
+                Assert.InRange(grey.R, pixel.R - 1, pixel.R + 1);
 
                 image.SetMinImageSize(200);
                 Assert.Equal(new Size(400, 200), image.Img.Size);
 
                 image.SetMinImageSize(100);
                 Assert.Equal(new Size(400, 200), image.Img.Size);
+            }
+
+            using (WSImage image = new WSImage())
+            using (Bitmap page = new Bitmap(400, 300, PixelFormat.Format24bppRgb))
+            using (MemoryStream bmp = new MemoryStream())
+            {
+                using (Graphics g = Graphics.FromImage(page))
+                {
+                    g.Clear(Color.White);
+                    g.FillRectangle(Brushes.DarkBlue, 0, 0, 200, 300);
+                }
+                page.Save(bmp, ImageFormat.Bmp);
+                image.LoadImage(bmp.ToArray());
+                image.ConvertTo1bpp();
+                Assert.Equal(PixelFormat.Format1bppIndexed, image.Img.PixelFormat);
+                Assert.Equal(Color.Black.ToArgb(), image.Img.GetPixel(150, 10).ToArgb());
+                Assert.Equal(Color.White.ToArgb(), image.Img.GetPixel(250, 10).ToArgb());
             }
         }
 
@@ -148,6 +179,9 @@ namespace Tests
 
             Assert.Equal("ab", TextUtilities.ExtractIndicies("a##b", "#", "##", out indicies));
             Assert.Equal(new[] { new[] { 1, 1 } }, indicies);
+
+            Assert.Equal("ab", TextUtilities.ExtractIndicies("a[b", "[", "]", out indicies));
+            Assert.Equal(new[] { new[] { 1, -1 } }, indicies);
         }
 
         [Fact]

@@ -336,9 +336,7 @@ namespace FileToText
                 LogError("Error at main level: " + x.ToString());
             }
 
-            // A reader that set Text to null would fail here, and the outer catch does not cover
-            // this line.
-            if (string.IsNullOrWhiteSpace(result.Text.Trim()))
+            if (string.IsNullOrWhiteSpace(result.Text))
             {
                 result.Text = "";
             }
@@ -589,9 +587,8 @@ namespace FileToText
             {
                 try
                 {
-                    // The log sits in the temp folder's parent; the path must contain "\Temp" with
-                    // that casing, otherwise Substring throws and nothing is logged.
-                    FileInfo fi = new FileInfo(Path.Combine(TempDirectory.Substring(0, TempDirectory.IndexOf("\\Temp")), "ErrorLog.txt"));
+                    // The log sits in the temp folder's parent.
+                    FileInfo fi = new FileInfo(Path.Combine(Path.GetDirectoryName(TempDirectory), "ErrorLog.txt"));
                     using (var file = fi.AppendText())
                     { 
                         file.WriteLine(errorMessage);

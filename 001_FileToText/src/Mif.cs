@@ -11,7 +11,7 @@ namespace FileToText
         /// </summary>
         public static string GetMIF(byte[] data)
         {
-            string tempdat = WelneDex.Utilities.GetStringFromByteArray(data);
+            string tempdat = WelneDex.Utilities.GetStringFromByteArray(data).Replace("\r\n", "\n");
             StringBuilder sb = new StringBuilder();
             int intCodesLeft = 0;
 
@@ -29,12 +29,12 @@ namespace FileToText
                         while(tempdat.ToLower().IndexOf("<tbltag `mapping table'>", i) > -1)
                         {
                             i = tempdat.ToLower().IndexOf("<tbltag `mapping table'>", i);
-                            i = tempdat.ToLower().IndexOf("> # end of tbl\r\n", i);
+                            i = tempdat.ToLower().IndexOf("> # end of tbl\n", i);
                         }
                         while (tempdat.IndexOf("<TblTag `UnstructMasterPageMaps", i) > -1)
                         {
                             i = tempdat.IndexOf("<TblTag `UnstructMasterPageMaps", i);
-                            i = tempdat.ToLower().IndexOf("> # end of tbl\r\n", i);
+                            i = tempdat.ToLower().IndexOf("> # end of tbl\n", i);
                         }
                     }
 
@@ -60,12 +60,12 @@ namespace FileToText
                         else
                         {
                             i = tempdat.ToLower().IndexOf("<para", i) + 1;
-                            while (tempdat.ToLower().IndexOf("<paraline", i) > -1 && (tempdat.ToLower().IndexOf("<paraline", i) < tempdat.ToLower().IndexOf("> # end of para", i) || tempdat.ToLower().IndexOf("> # end of para", i) == -1))
+                            while (tempdat.ToLower().IndexOf("<paraline", i) > -1 && (tempdat.ToLower().IndexOf("<paraline", i) < tempdat.ToLower().IndexOf("> # end of para\n", i) || tempdat.ToLower().IndexOf("> # end of para\n", i) == -1))
                             {
                                 i = tempdat.ToLower().IndexOf("<paraline", i) + 1;
                                 if (tempdat.ToLower().IndexOf("<string", i) > -1)
                                 {
-                                    if (tempdat.ToLower().IndexOf("<string", i) < tempdat.ToLower().IndexOf("> # end of paraline", i) || tempdat.ToLower().IndexOf("> # end of paraline", i) == -1)
+                                    while (tempdat.ToLower().IndexOf("<string", i) > -1 && (tempdat.ToLower().IndexOf("<string", i) < tempdat.ToLower().IndexOf("> # end of paraline", i) || tempdat.ToLower().IndexOf("> # end of paraline", i) == -1))
                                     {
                                         // A string is taken only when its closing "'>" is on the
                                         // same line. Otherwise the search moves 7 characters past

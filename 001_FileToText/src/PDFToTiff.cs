@@ -45,9 +45,8 @@ namespace FileToText
                     {
                         var po = new ParallelOptions();
                         po.MaxDegreeOfParallelism = SystemInfo.CoreCount;
-                        // Pages are processed in parallel, so the order of results follows
-                        // completion order, not page order. Page position is kept only in the file
-                        // name.
+                        // Pages are processed in parallel and added as they finish; the list is
+                        // put back in page order, which the zero-padded file names give.
                         Parallel.For(0, pdf.Pages.Count, po, i =>
                         {
                             if (!breakAll)
@@ -71,6 +70,7 @@ namespace FileToText
                                 }
                             }
                         });
+                        filenames.Sort((a, b) => string.CompareOrdinal(a.ImageLocation, b.ImageLocation));
                     }
                     else
                     {

@@ -30,9 +30,9 @@ namespace FileToText
                 {
                     string lineString = dataLines[cntLine];
                     lineString = lineString.Substring(lineString.GetIndexOfNth(",", commaCount) + 1);
-                    // Brace blocks are override codes and \N is a forced line break; both are
-                    // removed.
-                    lineString = RTFCode.Replace(lineString, "").Replace("\\N", "");
+                    // Brace blocks are override codes and are removed; \N is a forced line break
+                    // and becomes a space.
+                    lineString = RTFCode.Replace(lineString, "").Replace("\\N", " ");
                     textString.AppendLine(lineString.Trim());
                 }
             }

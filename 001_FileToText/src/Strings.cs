@@ -21,9 +21,9 @@ namespace FileToText
                 {
                     if (dataLines[cntLine].StartsWith(SRC_MARKER))
                     {
-                        string[] firstSplit = dataLines[cntLine].Split(new char[] { '=' });
-                        // Lines with no or several '=' signs are skipped, so values containing '='
-                        // are not extracted.
+                        // Split at the first '=' only, so a value may contain '='; lines with no '='
+                        // are skipped.
+                        string[] firstSplit = dataLines[cntLine].Split(new char[] { '=' }, 2);
                         if (firstSplit.Length == 2)
                         {
                             try

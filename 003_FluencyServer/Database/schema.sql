@@ -9,6 +9,10 @@ CREATE TABLE Users (
     Active BIT NOT NULL DEFAULT 1
 );
 
+-- The first administrator, admin with the password admin (stored as Fluencyx32.Encrypt gives it), at the highest
+-- security level the server uses. Change the password with a ChangePassword request.
+INSERT INTO Users (Username, Password, SecurityLevel, Active) VALUES ('admin', 'JwgYDAA=', 2, 1);
+
 CREATE TABLE ControlLogs (
     ID INT IDENTITY(1,1) PRIMARY KEY,
     MACAddress NVARCHAR(100) NOT NULL,

@@ -1,3 +1,4 @@
+// Stand-in for the licensed word-processing engine, which is not rebuilt: the base operation class and document state that CRtfr needs.
 using System;
 using System.Diagnostics;
 using tc = TableCs2.tcDeclarations;

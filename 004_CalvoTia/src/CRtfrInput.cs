@@ -1,3 +1,4 @@
+// Stand-in for the licensed word-processing engine, which is not rebuilt: the RTF word reader and the other CRtfr members it would give.
 using System.Globalization;
 using System.Text;
 using tc = TableCs2.tcDeclarations;

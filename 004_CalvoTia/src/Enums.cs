@@ -1,3 +1,4 @@
+// Stand-in for the licensed word-processing engine, which is not rebuilt: the enums and constants CRtfr uses, with fixed values.
 using System;
 
 namespace CalvoTia

@@ -1,3 +1,4 @@
+// Stand-in for the licensed word-processing engine, which is not rebuilt: the engine tables that CRtfr fills.
 using System;
 
 namespace TableCs2

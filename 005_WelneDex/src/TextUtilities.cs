@@ -457,8 +457,8 @@ namespace WelneDex
                     break;
 
                 // This is false when startMarker is absent, so a lone endMarker takes the branch
-                // that records {-1, end}.
-                bool isStart = firstStart < firstEnd && firstStart > -1;
+                // that records {-1, end}; a start with no end after it takes the start branch.
+                bool isStart = (firstStart < firstEnd || firstEnd < 0) && firstStart > -1;
 
                 // special case that happens when start and end are same
                 if (firstEnd == firstStart)

@@ -390,7 +390,7 @@ namespace WelneDex
                         resizedImageGraphicsImage.DrawImage(_image, 0, 0, width, height);
                     }
 
-                    _image = new Bitmap(resizedImage);
+                    Img = new Bitmap(resizedImage);
                 }
             }
             catch { }
@@ -430,9 +430,11 @@ namespace WelneDex
             {
                 case FluencyImageRotation.ROTATE90:
                     _image.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                    Img = _image;
                     break;
                 case FluencyImageRotation.ROTATE270:
                     _image.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                    Img = _image;
                     break;
                 case FluencyImageRotation.ROTATE180:
                     _image.RotateFlip(RotateFlipType.Rotate180FlipNone);
@@ -483,7 +485,8 @@ namespace WelneDex
         {
             using (var img = new Bitmap(_image.Width, _image.Height, System.Drawing.Imaging.PixelFormat.Format32bppPArgb))
             {
-                img.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
+                if (_image.HorizontalResolution > 0 && _image.VerticalResolution > 0)
+                    img.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
 
                 using (Graphics gg = Graphics.FromImage(img))
                 {
@@ -518,7 +521,7 @@ namespace WelneDex
         {
             // This conversion guarantees 4 bytes per pixel for the index calculation below.
             if (_image.PixelFormat != PixelFormat.Format32bppPArgb)
-                _image = _image.Clone(new Rectangle(0, 0, _image.Width, _image.Height), PixelFormat.Format32bppPArgb);
+                _image = new Bitmap(_image);
 
             //lock the original data
             var originaldata = _image.LockBits(new Rectangle(0, 0, _image.Width, _image.Height), ImageLockMode.ReadOnly, _image.PixelFormat);
@@ -549,10 +552,11 @@ namespace WelneDex
 
                 //Unlock the new image
                 copy.UnlockBits(cpydata);
-            }
 
-            //unlock the original image
-            _image.UnlockBits(originaldata);
+                //unlock the original image
+                _image.UnlockBits(originaldata);
+                Img = (Bitmap)copy.Clone();
+            }
         }
 
         #region Lower level callers

@@ -59,7 +59,8 @@ sealed class TdsConnection {
         try {
             while (ReadFull(head, 0, 1)) {
                 if (_mars && head[0] == 0x53) {
-                    ReadFull(head, 1, 15);
+                    if (!ReadFull(head, 1, 15))
+                        break;
                     byte flags = head[1];
                     ushort sid = BitConverter.ToUInt16(head, 2);
                     byte[] payload = ReadBytes((int)BitConverter.ToUInt32(head, 4) - 16);
@@ -73,7 +74,8 @@ sealed class TdsConnection {
                         Packet(s, payload[0], payload[1], payload, 8);
                     }
                 } else {
-                    ReadFull(head, 1, 7);
+                    if (!ReadFull(head, 1, 7))
+                        break;
                     byte[] body = ReadBytes(((head[2] << 8) | head[3]) - 8);
                     Packet(plain, head[0], head[1], body, 0);
                 }
@@ -254,6 +256,14 @@ sealed class TdsConnection {
                     if (st.Error != null)
                         throw new TSqlException(st.ErrorNumber, st.Error);
                     if (st.NoOp) {
+                        w.Done(doneToken, 0x01, 0, 0);
+                        continue;
+                    }
+                    if (st.ForEach != null) {
+                        var values = new List<object>();
+                        Db.Run(st.Sql, ps, (names, decls, rows, affected) => values.AddRange(rows.Select(r => r[0])));
+                        foreach (object value in values)
+                            Db.Run(string.Format(st.ForEach, "\"" + Convert.ToString(value)!.Replace("\"", "\"\"") + "\""), ps, (names, decls, rows, affected) => { });
                         w.Done(doneToken, 0x01, 0, 0);
                         continue;
                     }

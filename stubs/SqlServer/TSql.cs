@@ -1,6 +1,7 @@
 // Stand-in for Microsoft SQL Server: the SQLite side. Translates the T-SQL the product sends (TOP, CONTAINS,
-// N'' literals, [names], DELETE without FROM, IDENTITY and (MAX) in CREATE TABLE, ...) to SQLite,
-// compares text case-insensitively (collation CI, LIKE) and maps SQLite values back to SQL Server types.
+// N'' literals, [names], DELETE without FROM, IDENTITY and (MAX) in CREATE TABLE, information_schema.tables,
+// the DBCC DBREINDEX cursor loop as REINDEX, ...) to SQLite, compares text case-insensitively (collation CI,
+// LIKE) and maps SQLite values back to SQL Server types.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
@@ -8,7 +9,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 sealed class Stmt {
-    public string Sql, Error;
+    public string Sql, Error, ForEach;
     public int ErrorNumber;
     public bool NoOp;
     public byte Cmd;
@@ -24,6 +25,8 @@ static class TSql {
         public bool Is(string w) => K == 'w' && T.Equals(w, StringComparison.OrdinalIgnoreCase);
         public bool P(string p) => K == 'p' && T == p;
     }
+
+    const string InformationSchemaTables = "(SELECT name AS table_name, 'BASE TABLE' COLLATE CI AS table_type FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%')";
 
     static readonly HashSet<string> TextTypes = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "NVARCHAR", "UNIQUEIDENTIFIER" };
 
@@ -120,6 +123,12 @@ static class TSql {
             if (t.Count == 0)
                 return new Stmt { NoOp = true };
         }
+        // A cursor over a query whose loop runs DBCC DBREINDEX on each fetched name: REINDEX each name.
+        int cursor = t.FindIndex(k => k.Is("CURSOR"));
+        if (cursor > 0 && W(t, cursor + 1, "FOR") && t.Exists(k => k.Is("DBREINDEX"))) {
+            int open = t.FindIndex(cursor, k => k.Is("OPEN"));
+            return new Stmt { Sql = One(t.GetRange(cursor + 2, (open < 0 ? t.Count : open) - cursor - 2)).Sql, ForEach = "REINDEX {0}" };
+        }
         if (t[0].K != 'w')
             return new Stmt { ErrorNumber = 156, Error = "Incorrect syntax near '" + t[0].T + "'." };
         string verb = t[0].T.ToUpperInvariant();
@@ -134,8 +143,14 @@ static class TSql {
         if (verb == "CREATE")
             Ddl(t);
         var sb = new StringBuilder();
-        for (int i = 0; i < t.Count; i++)
+        for (int i = 0; i < t.Count; i++) {
+            if (t[i].Is("information_schema") && P(t, i + 1, ".") && W(t, i + 2, "tables")) {
+                sb.Append(InformationSchemaTables).Append(' ');
+                i += 2;
+                continue;
+            }
             sb.Append(t[i].Is("CONTAINS") && P(t, i + 1, "(") ? "ft_contains" : Emit(t[i])).Append(' ');
+        }
         if (limit != null)
             sb.Append("LIMIT ").Append(limit);
         byte cmd = verb switch { "SELECT" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
