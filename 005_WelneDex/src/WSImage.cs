@@ -430,11 +430,9 @@ namespace WelneDex
             {
                 case FluencyImageRotation.ROTATE90:
                     _image.RotateFlip(RotateFlipType.Rotate90FlipNone);
-                    Img = _image;
                     break;
                 case FluencyImageRotation.ROTATE270:
                     _image.RotateFlip(RotateFlipType.Rotate270FlipNone);
-                    Img = _image;
                     break;
                 case FluencyImageRotation.ROTATE180:
                     _image.RotateFlip(RotateFlipType.Rotate180FlipNone);
@@ -447,6 +445,8 @@ namespace WelneDex
                     _image.RotateFlip(RotateFlipType.Rotate180FlipX);
                     break;
             }
+            // Set again through Img, so the stored size follows a 90 or 270 degree turn.
+            Img = _image;
 
         }
         #endregion

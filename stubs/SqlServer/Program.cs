@@ -263,7 +263,7 @@ sealed class TdsConnection {
                         var values = new List<object>();
                         Db.Run(st.Sql, ps, (names, decls, rows, affected) => values.AddRange(rows.Select(r => r[0])));
                         foreach (object value in values)
-                            Db.Run(string.Format(st.ForEach, "\"" + Convert.ToString(value)!.Replace("\"", "\"\"") + "\""), ps, (names, decls, rows, affected) => { });
+                            Db.Run(string.Format(st.ForEach, TSql.Ident(Convert.ToString(value)!)), ps, (names, decls, rows, affected) => { });
                         w.Done(doneToken, 0x01, 0, 0);
                         continue;
                     }

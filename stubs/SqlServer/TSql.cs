@@ -158,10 +158,12 @@ static class TSql {
     }
 
     static string Emit(Tok k) => k.K switch {
-        'i' => "\"" + k.T.Replace("\"", "\"\"") + "\"",
+        'i' => Ident(k.T),
         'v' => k.T.ToLowerInvariant(),
         _ => k.T
     };
+
+    public static string Ident(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     static void Ddl(List<Tok> t) {
         bool identity = false;
