@@ -255,6 +255,10 @@ namespace Tests {
             t.Query = first.ToString();
             t.TableName = "EngAra";
             Assert.Equal("true", _p.DeleteTU(t).Result);
+            t.Query = Row("CusCusTM", "drei", "trois", srcLang: "DEU", tarLang: "FRA").ToString();
+            t.TableName = "DeuFra";
+            Assert.Equal("true", _p.DeleteTU(t).Result);
+            Assert.Equal(0, Id("SELECT COUNT(*) FROM CusCusTM"));
             Assert.True(_p.DeleteTUs(new TransferObject { TmList = new List<TM> { new TM { TableName = "AraEng", GlobalID = second }, new TM { TableName = "AraEng", GlobalID = -1 } } }));
             Assert.Equal(0, Id("SELECT COUNT(*) FROM AraEngTM"));
             Assert.False(_p.DeleteTUs(new TransferObject { TmList = new List<TM> { new TM { TableName = "AraEng", GlobalID = second } } }));
@@ -263,7 +267,8 @@ namespace Tests {
         [Fact]
         public void GetTMTable_ReturnsADataTableOrAJavaList() {
             int id = Row("AraEngTM", Palace, "qasr", true);
-            TransferObject t = Req();
+            _f.Sql("UPDATE AraEngTM SET Security = 2 WHERE ID = @p0", Row("AraEngTM", "the secret room", "sirr", true));
+            TransferObject t = Req(level: 1);
             t.Query = "SELECT * FROM AraEngTM WHERE Approved = 1";
             DataTable table = Utilities.Deserialize<DataTable>(_p.GetTMTable(t, false).Result);
             Assert.Equal(Palace, table.Rows[0]["Source"]);
@@ -449,7 +454,7 @@ namespace Tests {
             TransferObject t = Req();
             t.Adminuser = new AdminUser {
                 AddList = new List<UserList> { new UserList { Username = "maria", Password = "pw", SecurityLevel = 1, Active = 1 }, new UserList { Username = "anna", Password = "other", SecurityLevel = 4 } },
-                UpdateList = new List<UserList> { new UserList { Id = otto, Username = "otto", Password = "new", SecurityLevel = 3, Active = 0 } }
+                UpdateList = new List<UserList> { new UserList { Id = otto, Username = "otto", Password = "new", SecurityLevel = 3, Active = 0 }, new UserList { Id = Id("SELECT ID FROM Users WHERE Username = 'anna'"), Username = "anna", Password = "", SecurityLevel = 2, Active = 1 } }
             };
             Assert.Equal("True", _p.SetAdminUsers(t).Result);
             Assert.Equal(ResponseCode.Success, _p.Authorize(Req("maria", "pw")));
@@ -460,7 +465,7 @@ namespace Tests {
 
             TransferObject users = _p.GetAdminUsers(Req());
             Assert.Equal(new[] { "anna", "maria" }, users.Table.Rows.Cast<DataRow>().Select(x => (string)x["Username"]));
-            Assert.Equal(Fluencyx32.Encrypt("pw"), users.Table.Rows[1]["password"]);
+            Assert.False(users.Table.Columns.Contains("password"));
             Assert.Equal(2, Utilities.Deserialize<DataTable>(users.Result).Rows.Count);
         }
 

@@ -317,11 +317,9 @@ namespace FluencyServer
         {
             if (_settings.NotifyPMSeventyTwo)
             {
-                // This try wraps the whole loop, so one failing project stops the 72-hour
-                // reminders for the rest of this run.
-                try
+                foreach (var p in projects)
                 {
-                    foreach (var p in projects)
+                    try
                     {
                         if (!p.SeventyTwoReminderSent)
                         {
@@ -363,10 +361,10 @@ namespace FluencyServer
                             }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    _systemDal.SaveErrorLog("Error in sending project due reminders: " + ex.ToString());
+                    catch (Exception ex)
+                    {
+                        _systemDal.SaveErrorLog("Error in sending project due reminders: " + ex.ToString());
+                    }
                 }
             }
         }
@@ -375,9 +373,9 @@ namespace FluencyServer
         {
             if (_settings.NotifyPMFourtyEight)
             {
-                try
+                foreach (var p in projects)
                 {
-                    foreach (var p in projects)
+                    try
                     {
                         if (!p.FourtyEightReminderSent)
                         {
@@ -414,10 +412,10 @@ namespace FluencyServer
                             }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    _systemDal.SaveErrorLog("Error in sending project due reminders: " + ex.ToString());
+                    catch (Exception ex)
+                    {
+                        _systemDal.SaveErrorLog("Error in sending project due reminders: " + ex.ToString());
+                    }
                 }
             }
         }
@@ -426,9 +424,9 @@ namespace FluencyServer
         {
             if (_settings.NotifyPMTwentryFour)
             {
-                try
+                foreach (var p in projects)
                 {
-                    foreach (var p in projects)
+                    try
                     {
                         if (!p.TwentyFourReminderSent)
                         {
@@ -465,10 +463,10 @@ namespace FluencyServer
                             }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    _systemDal.SaveErrorLog("Error in sending project due reminders: " + ex.ToString());
+                    catch (Exception ex)
+                    {
+                        _systemDal.SaveErrorLog("Error in sending project due reminders: " + ex.ToString());
+                    }
                 }
             }
         }
@@ -477,9 +475,9 @@ namespace FluencyServer
         {
             if (_settings.NotifyPMOverDue)
             {
-                try
+                foreach (var p in projects)
                 {
-                    foreach (var p in projects)
+                    try
                     {
                         if (!p.OverdueReminderSent)
                         {
@@ -523,10 +521,10 @@ namespace FluencyServer
                             }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    _systemDal.SaveErrorLog("Error in sending project overdue reminders: " + ex.ToString());
+                    catch (Exception ex)
+                    {
+                        _systemDal.SaveErrorLog("Error in sending project overdue reminders: " + ex.ToString());
+                    }
                 }
             }
         }
@@ -549,80 +547,87 @@ namespace FluencyServer
             {
                 foreach (var project in projects)
                 {
-                    if (!project.IsRolledBack)
+                    try
                     {
-                        var pm = DALOps.WSTUserGetForUserName(project.GetDefaultPMUsername(), false);
-                        var wstFiles = DALOps.WSTFileGetForProject(project.ProjectID, false, true);
-                        foreach (var file in wstFiles)
+                        if (!project.IsRolledBack)
                         {
-                            // Files at 99 percent progress or more are treated as done and
-                            // skipped.
-                            if (file.Progress < 99)
+                            var pm = DALOps.WSTUserGetForUserName(project.GetDefaultPMUsername(), false);
+                            var wstFiles = DALOps.WSTFileGetForProject(project.ProjectID, false, true);
+                            foreach (var file in wstFiles)
                             {
-                                // Items are walked in version order, and the break below stops at
-                                // the first one that qualifies. So a file sends at most one
-                                // pending mail per run.
-                                foreach (var item in file.FileItems.OrderBy(o => o.VersionNumber).ToList())
+                                // Files at 99 percent progress or more are treated as done and
+                                // skipped.
+                                if (file.Progress < 99)
                                 {
-                                    // Only the item for the file's current assigned level gets a
-                                    // reminder. The item also needs a named vendor and must not be
-                                    // complete or already notified.
-                                    if (!item.PendingNotified && !item.Complete &&
-                                        file.TranslationLevelAssign.Trim() ==
-                                        item.TranslationLevel.Trim() && !string.IsNullOrWhiteSpace(item.Username))
+                                    // Items are walked in version order, and the break below stops at
+                                    // the first one that qualifies. So a file sends at most one
+                                    // pending mail per run.
+                                    foreach (var item in file.FileItems.OrderBy(o => o.VersionNumber).ToList())
                                     {
-                                        // This uses the same one-day window as the PM reminders,
-                                        // counted back NotifyVendorDays from the item deadline.
-                                        // Example: with 2 and a deadline on day 300 at 17:00, the
-                                        // mail is sent on day 298 after 17:00.
-                                        if (DateTime.UtcNow.AddDays(_settings.NotifyVendorDays) > item.ItemDeadline &&
-                                            DateTime.UtcNow.AddDays(_settings.NotifyVendorDays).DayOfYear ==
-                                            item.ItemDeadline.DayOfYear)
+                                        // Only the item for the file's current assigned level gets a
+                                        // reminder. The item also needs a named vendor and must not be
+                                        // complete or already notified.
+                                        if (!item.PendingNotified && !item.Complete &&
+                                            file.TranslationLevelAssign.Trim() ==
+                                            item.TranslationLevel.Trim() && !string.IsNullOrWhiteSpace(item.Username))
                                         {
-                                            item.PendingNotified = true;
-                                            // The item is marked as notified even when its user is
-                                            // not found, so a missing user is never retried.
-                                            DALOps.WSTFileItemSetPendingNotified(item.ItemID, true);
-                                            var user = DALOps.WSTUserGetForUserName(item.Username, false);
-                                            if (user != null)
+                                            // This uses the same one-day window as the PM reminders,
+                                            // counted back NotifyVendorDays from the item deadline.
+                                            // Example: with 2 and a deadline on day 300 at 17:00, the
+                                            // mail is sent on day 298 after 17:00.
+                                            if (DateTime.UtcNow.AddDays(_settings.NotifyVendorDays) > item.ItemDeadline &&
+                                                DateTime.UtcNow.AddDays(_settings.NotifyVendorDays).DayOfYear ==
+                                                item.ItemDeadline.DayOfYear)
                                             {
-                                                var emailParams = new EmailParameters();
-
-                                                emailParams.Body =
-                                                    "Dear " + WebUtility.HtmlEncode(user.FirstName) + ",<br/><br/>" +
-                                                    "A task (" + WebUtility.HtmlEncode(item.TranslationLevel) + ") in project " +
-                                                    WebUtility.HtmlEncode(project.ProjectName) + " (task ID: " + item.ItemID +
-                                                    "), which has been assigned to you, will be due in " +
-                                                    _settings.NotifyVendorDays +" day(s).<br/><br/>" +
-                                                    "Please log in to the FluencyFlow portal to see the status of this item.<br/><br/>" +
-                                                    "(Please note that late tasks may affect your rating for new assignments.)";
-                                                emailParams.Body = GetEmailBody(emailParams.Body, TemplateType.Reminder_default, -1);
-                                                emailParams.Subject = LanguageResource.AddCapToFirstLetter(item.TranslationLevel) + " Project task due soon";
-                                                emailParams.ToList.Add(user.Email);
-                                                // Only the tightest setting, one day, marks the mail
-                                                // as priority.
-                                                emailParams.IsPriority = _settings.NotifyVendorDays == 1;
-
-                                                if (pm != null)
+                                                item.PendingNotified = true;
+                                                // The item is marked as notified even when its user is
+                                                // not found, so a missing user is never retried.
+                                                DALOps.WSTFileItemSetPendingNotified(item.ItemID, true);
+                                                var user = DALOps.WSTUserGetForUserName(item.Username, false);
+                                                if (user != null)
                                                 {
-                                                    // Vendor replies go to the project's default PM when
-                                                    // one is found.
-                                                    emailParams.ReplyToEmail = pm.Email;
-                                                    emailParams.ReplyToName = pm.FullName;
+                                                    var emailParams = new EmailParameters();
+
+                                                    emailParams.Body =
+                                                        "Dear " + WebUtility.HtmlEncode(user.FirstName) + ",<br/><br/>" +
+                                                        "A task (" + WebUtility.HtmlEncode(item.TranslationLevel) + ") in project " +
+                                                        WebUtility.HtmlEncode(project.ProjectName) + " (task ID: " + item.ItemID +
+                                                        "), which has been assigned to you, will be due in " +
+                                                        _settings.NotifyVendorDays +" day(s).<br/><br/>" +
+                                                        "Please log in to the FluencyFlow portal to see the status of this item.<br/><br/>" +
+                                                        "(Please note that late tasks may affect your rating for new assignments.)";
+                                                    emailParams.Body = GetEmailBody(emailParams.Body, TemplateType.Reminder_default, -1);
+                                                    emailParams.Subject = LanguageResource.AddCapToFirstLetter(item.TranslationLevel) + " Project task due soon";
+                                                    emailParams.ToList.Add(user.Email);
+                                                    // Only the tightest setting, one day, marks the mail
+                                                    // as priority.
+                                                    emailParams.IsPriority = _settings.NotifyVendorDays == 1;
+
+                                                    if (pm != null)
+                                                    {
+                                                        // Vendor replies go to the project's default PM when
+                                                        // one is found.
+                                                        emailParams.ReplyToEmail = pm.Email;
+                                                        emailParams.ReplyToName = pm.FullName;
+                                                    }
+
+                                                    DALOps.SecurityAuditEntry(item.Username, item.ItemID, Fluency.Enterprise.QueryType.VendorInternalNotifyPending, "File ID: " + file.FileID);
+                                                    _processor.SendEmails(emailParams);
                                                 }
 
-                                                DALOps.SecurityAuditEntry(item.Username, item.ItemID, Fluency.Enterprise.QueryType.VendorInternalNotifyPending, "File ID: " + file.FileID);
-                                                _processor.SendEmails(emailParams);
+                                                // The break leaves the item loop once an item matches
+                                                // its window, whether or not any mail was sent.
+                                                break;
                                             }
-
-                                            // The break leaves the item loop once an item matches
-                                            // its window, whether or not any mail was sent.
-                                            break;
                                         }
                                     }
                                 }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        _systemDal.SaveErrorLog("Error in sending vendor pending reminders: " + ex.ToString());
                     }
                 }
             }
@@ -636,61 +641,68 @@ namespace FluencyServer
             {
                 foreach (var project in projects)
                 {
-                    if (!project.IsRolledBack)
+                    try
                     {
-                        var pm = DALOps.WSTUserGetForUserName(project.GetDefaultPMUsername(), false);
-                        var wstFiles = DALOps.WSTFileGetForProject(project.ProjectID, false, true);
-                        foreach (var file in wstFiles)
+                        if (!project.IsRolledBack)
                         {
-                            if (file.Progress < 99)
+                            var pm = DALOps.WSTUserGetForUserName(project.GetDefaultPMUsername(), false);
+                            var wstFiles = DALOps.WSTFileGetForProject(project.ProjectID, false, true);
+                            foreach (var file in wstFiles)
                             {
-                                foreach (var item in file.FileItems.OrderBy(o=>o.VersionNumber).ToList())
+                                if (file.Progress < 99)
                                 {
-                                    if (!item.OverdueNotified && !item.Complete && file.TranslationLevelAssign.Trim() ==
-                                        item.TranslationLevel.Trim() && !string.IsNullOrWhiteSpace(item.Username))
+                                    foreach (var item in file.FileItems.OrderBy(o=>o.VersionNumber).ToList())
                                     {
-                                        if (DateTime.UtcNow > item.ItemDeadline &&
-                                            DateTime.UtcNow.DayOfYear ==
-                                            item.ItemDeadline.DayOfYear)
+                                        if (!item.OverdueNotified && !item.Complete && file.TranslationLevelAssign.Trim() ==
+                                            item.TranslationLevel.Trim() && !string.IsNullOrWhiteSpace(item.Username))
                                         {
-                                            // The overdue flag is stored before the user lookup
-                                            // and the send. A failure after this point does not
-                                            // lead to a second mail.
-                                            DALOps.WSTFileItemSetOverdueNotified(item.ItemID, true);
-                                            var user = DALOps.WSTUserGetForUserName(item.Username, false);
-                                            if (user != null)
+                                            if (DateTime.UtcNow > item.ItemDeadline &&
+                                                DateTime.UtcNow.DayOfYear ==
+                                                item.ItemDeadline.DayOfYear)
                                             {
-                                                var emailParams = new EmailParameters();
-
-                                                emailParams.Body =
-                                                   "Dear " + WebUtility.HtmlEncode(user.FirstName) + ",<br/><br/>" +
-                                                    "A task (" + WebUtility.HtmlEncode(item.TranslationLevel) + ") in project " +
-                                                    WebUtility.HtmlEncode(project.ProjectName) + " (item ID: " + item.ItemID +
-                                                    "), which has been assigned to you, is now due.<br/><br/>" +
-                                                    "Please log in to the FluencyFlow portal to see the status of this item.<br/><br/>" +
-                                                    "(Please note that late tasks may affect your rating for new assignments.)";
-                                                emailParams.Body = GetEmailBody(emailParams.Body, TemplateType.Reminder_default, -1);
-                                                emailParams.Subject = LanguageResource.AddCapToFirstLetter(item.TranslationLevel) + " Project task overdue";
-                                                emailParams.ToList.Add(user.Email);
-                                                // Overdue vendor mail is always marked as priority.
-                                                emailParams.IsPriority = true;
-
-                                                if (pm != null)
+                                                // The overdue flag is stored before the user lookup
+                                                // and the send. A failure after this point does not
+                                                // lead to a second mail.
+                                                DALOps.WSTFileItemSetOverdueNotified(item.ItemID, true);
+                                                var user = DALOps.WSTUserGetForUserName(item.Username, false);
+                                                if (user != null)
                                                 {
-                                                    emailParams.ReplyToEmail = pm.Email;
-                                                    emailParams.ReplyToName = pm.FullName;
+                                                    var emailParams = new EmailParameters();
+
+                                                    emailParams.Body =
+                                                       "Dear " + WebUtility.HtmlEncode(user.FirstName) + ",<br/><br/>" +
+                                                        "A task (" + WebUtility.HtmlEncode(item.TranslationLevel) + ") in project " +
+                                                        WebUtility.HtmlEncode(project.ProjectName) + " (item ID: " + item.ItemID +
+                                                        "), which has been assigned to you, is now due.<br/><br/>" +
+                                                        "Please log in to the FluencyFlow portal to see the status of this item.<br/><br/>" +
+                                                        "(Please note that late tasks may affect your rating for new assignments.)";
+                                                    emailParams.Body = GetEmailBody(emailParams.Body, TemplateType.Reminder_default, -1);
+                                                    emailParams.Subject = LanguageResource.AddCapToFirstLetter(item.TranslationLevel) + " Project task overdue";
+                                                    emailParams.ToList.Add(user.Email);
+                                                    // Overdue vendor mail is always marked as priority.
+                                                    emailParams.IsPriority = true;
+
+                                                    if (pm != null)
+                                                    {
+                                                        emailParams.ReplyToEmail = pm.Email;
+                                                        emailParams.ReplyToName = pm.FullName;
+                                                    }
+
+                                                    DALOps.SecurityAuditEntry(item.Username, item.ItemID, Fluency.Enterprise.QueryType.VendorInternalNotifyOverdue, "File ID: " + file.FileID);
+                                                    _processor.SendEmails(emailParams);
                                                 }
 
-                                                DALOps.SecurityAuditEntry(item.Username, item.ItemID, Fluency.Enterprise.QueryType.VendorInternalNotifyOverdue, "File ID: " + file.FileID);
-                                                _processor.SendEmails(emailParams);
+                                                break;
                                             }
-
-                                            break;
                                         }
                                     }
                                 }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        _systemDal.SaveErrorLog("Error in sending vendor overdue reminders: " + ex.ToString());
                     }
                 }
             }

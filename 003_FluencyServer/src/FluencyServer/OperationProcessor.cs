@@ -357,15 +357,15 @@ namespace FluencyServer {
                 tarLocale = "SrcLocale";
             }
             if (sourceObj.TmList.Count > 0) {
-                using (SqlConnection con = FluencyDBConMulti()) {
-                    con.Open();
-                    ParallelOptions po = new ParallelOptions();
-                    try { po.MaxDegreeOfParallelism = _systemDAL.CoreCount / 2; } catch { }
-                    Parallel.ForEach(sourceObj.TmList, po, (segment) => {
+                ParallelOptions po = new ParallelOptions();
+                try { po.MaxDegreeOfParallelism = _systemDAL.CoreCount / 2; } catch { }
+                Parallel.ForEach(sourceObj.TmList, po, (segment) => {
+                    using (SqlConnection con = FluencyDBConMulti()) {
+                        con.Open();
                         if (!TranslateUsingTMsSegment(sourceObj.TmQuery, sourceObj.Security.Login.ToLower(), con, segment, sourceObj.ClientSecurityLevel, src, tar, srcLocale, tarLocale))
                             allGood = false;
-                    });
-                }
+                    }
+                });
             }
             if (!allGood) {
                 sourceObj.Response = ResponseCode.BadQuery;
@@ -1050,7 +1050,7 @@ namespace FluencyServer {
                         _systemDAL.SaveErrorLog(ex.ToString());
                 }
             }
-            if (rowsAffected > -1)
+            if (rowsAffected > 0)
                 return true;
             return false;
         }
@@ -1141,6 +1141,7 @@ namespace FluencyServer {
             if (QueryFilter(sourceObj.Query) && CheckGetQuery(sourceObj.Query)) {
                 using (SqlConnection con = FluencyDBCon()) {
                     try {
+                        sourceObj.Query += " AND Security <= " + sourceObj.ClientSecurityLevel;
                         using (SqlCommand cmd = new SqlCommand(sourceObj.Query, con)) {
                             using (SqlDataAdapter adapter = new SqlDataAdapter()) {
                                 using (DataTable tmTable = new DataTable("TMTable")) {
@@ -1867,7 +1868,7 @@ namespace FluencyServer {
                     BlackWhiteTerm tempUnit = CheckForBWNulls(unit);
                     using (SqlCommand cmd = con.CreateCommand()) {
                         try {
-                            cmd.CommandText = "SELECT * FROM " + unit.Tablename + " WHERE Source = @source and Target = @target and srclang = @srclang and tarlang = @tarlang";
+                            cmd.CommandText = "SELECT * FROM " + BWTable(unit.Tablename) + " WHERE Source = @source and Target = @target and srclang = @srclang and tarlang = @tarlang";
                             cmd.Parameters.AddWithValue("@source", tempUnit.Source.Trim());
                             cmd.Parameters.AddWithValue("@target", tempUnit.Target.Trim());
                             cmd.Parameters.AddWithValue("@srclang", tempUnit.SrcLang);
@@ -1915,7 +1916,7 @@ namespace FluencyServer {
             term = CheckForBWNulls(term);
             try {
                 using (SqlConnection con = FluencyDBCon())
-                using (SqlCommand cmd = new SqlCommand("INSERT INTO " + term.Tablename + " (Source, Target, Notes, SrcLang, TarLang, SrcLoc, TarLoc, Client, Domain, Project, Security) Values(@source, @target, @notes, @srclang, @tarlang, @srcloc, @tarloc, @client, @domain, @project, @security)", con)) {
+                using (SqlCommand cmd = new SqlCommand("INSERT INTO " + BWTable(term.Tablename) + " (Source, Target, Notes, SrcLang, TarLang, SrcLoc, TarLoc, Client, Domain, Project, Security) Values(@source, @target, @notes, @srclang, @tarlang, @srcloc, @tarloc, @client, @domain, @project, @security)", con)) {
                     cmd.Parameters.AddWithValue("@source", term.Source.Trim());
                     cmd.Parameters.AddWithValue("@target", term.Target.Trim());
                     cmd.Parameters.AddWithValue("@notes", term.Notes);
@@ -1963,7 +1964,7 @@ namespace FluencyServer {
             term = CheckForBWNulls(term);
             try {
                 using (SqlConnection con = FluencyDBCon())
-                using (SqlCommand cmd = new SqlCommand("UPDATE " + term.Tablename + " Set Source = @source, Target = @target, Notes = @notes, SrcLang = @srclang, Tarlang = @tarlang, SrcLoc = @srcloc, TarLoc = @tarloc, client = @client, Domain = @domain, Project = @project, Security = @security where ID = @id", con)) {
+                using (SqlCommand cmd = new SqlCommand("UPDATE " + BWTable(term.Tablename) + " Set Source = @source, Target = @target, Notes = @notes, SrcLang = @srclang, Tarlang = @tarlang, SrcLoc = @srcloc, TarLoc = @tarloc, client = @client, Domain = @domain, Project = @project, Security = @security where ID = @id", con)) {
                     cmd.Parameters.AddWithValue("@id", term.ID);
                     cmd.Parameters.AddWithValue("@source", term.Source.Trim());
                     cmd.Parameters.AddWithValue("@target", term.Target.Trim());
@@ -1994,7 +1995,7 @@ namespace FluencyServer {
                     con.Open();
                     foreach (BlackWhiteTerm item in sourceObj.BwList) {
                         using (SqlCommand cmd = con.CreateCommand()) {
-                            cmd.CommandText = "DELETE FROM " + item.Tablename + " WHERE ID = @id";
+                            cmd.CommandText = "DELETE FROM " + BWTable(item.Tablename) + " WHERE ID = @id";
                             cmd.Parameters.AddWithValue("@id", item.ID);
                             cmd.ExecuteNonQuery();
                         }
@@ -2013,7 +2014,7 @@ namespace FluencyServer {
             bool error = false;
             try {
                 using (SqlConnection con = FluencyDBCon())
-                using (SqlCommand cmd = new SqlCommand("delete from " + table + " where ID = @id", con)) {
+                using (SqlCommand cmd = new SqlCommand("delete from " + BWTable(table) + " where ID = @id", con)) {
                     con.Open();
                     cmd.Parameters.AddWithValue("@id", id);
                     cmd.ExecuteNonQuery();
@@ -2049,6 +2050,12 @@ namespace FluencyServer {
             if (term.TarLoc == null)
                 term.TarLoc = "";
             return term;
+        }
+
+        private static string BWTable(string table) {
+            if (table == null || (table.ToLower() != "blacklist" && table.ToLower() != "whitelist"))
+                throw new ArgumentException("Not a black or white list table: " + table);
+            return table;
         }
         #endregion
         #region StyleGuides
@@ -2270,7 +2277,7 @@ namespace FluencyServer {
                 using (SqlDataAdapter adapter = new SqlDataAdapter()) {
                     try {
                         con.Open();
-                        using (SqlCommand cmd = new SqlCommand("select ID, Username, password, securitylevel, Active from [Users] order by username", con)) {
+                        using (SqlCommand cmd = new SqlCommand("select ID, Username, securitylevel, Active from [Users] order by username", con)) {
                             adapter.SelectCommand = cmd;
                             adapter.Fill(outObj.Table);
                         }
@@ -2364,7 +2371,7 @@ namespace FluencyServer {
                             active = false;
                         try {
                             con.Open();
-                            cmd.CommandText = "Update [Users] Set Username = @username, Password = @password, SecurityLevel = @securitylevel, Active = @active where ID = @id";
+                            cmd.CommandText = "Update [Users] Set Username = @username, Password = COALESCE(NULLIF(@password, ''), Password), SecurityLevel = @securitylevel, Active = @active where ID = @id";
                             cmd.Parameters.AddWithValue("@id", item.Id);
                             cmd.Parameters.AddWithValue("@username", item.Username);
                             cmd.Parameters.AddWithValue("@password", EncryptPassword(item.Password));

@@ -84,9 +84,7 @@ namespace Fluency.Enterprise {
         }
 
         public static string InvertServerTableIfNeeded(string dict) {
-            if (ServerTablenameNeedsInvert(dict))
-                return LanguageResource.GetServerSupported(dict, false);
-            return dict;
+            return LanguageResource.GetServerSupported(dict, false);
         }
 
         public static TM InvertServerTU(TM item) {
