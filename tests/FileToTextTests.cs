@@ -83,6 +83,7 @@ namespace Tests
 
         [Theory]
         [InlineData(".VCF", "greeting=Hello world\nfarewell=Goodbye", "Hello world\nGoodbye", GetTextResult.FileType.TXT)]
+        [InlineData("txt", "\"path\" = \"C:\\temp\"\n\"quote\" = \"Say \\\"hi\\\"\"\n", "C:\\temp\nSay \"hi\"", GetTextResult.FileType.TXT)]
         [InlineData("rtf", @"{\rtf1\ansi Hello {\b bold} world.\par Second line.}", "Hello bold world.\nSecond line.", GetTextResult.FileType.RTF)]
         [InlineData("html", "<html><body><p>Hello &amp; welcome</p></body></html>", "Hello & welcome", GetTextResult.FileType.HTML)]
         [InlineData("inx", "<Doc><pcnt>c_Hello world</pcnt><pcnt>c_Second<?ACE 7?>line</pcnt></Doc>", "Hello world Second line", GetTextResult.FileType.INX)]
@@ -94,8 +95,11 @@ namespace Tests
         [InlineData("json", "{\"greeting\": \"Hello world\", \"items\": [\"One\", \"Two\"], \"count\": 3}", "Hello world\nOne\nTwo", GetTextResult.FileType.JSON)]
         [InlineData("json", "{\"greeting\": ", "", GetTextResult.FileType.JSON)]
         [InlineData("resx", "<root><!-- <data name=\"c\"><value>Comment</value></data> --><data name=\"a\"><value>Hello world</value></data><data name=\"i\" type=\"System.Drawing.Bitmap\"><value>AAAA</value></data><data name=\"b\"><value>Second</value></data></root>", "Hello world\nSecond", GetTextResult.FileType.RESX)]
+        [InlineData("resx", "<root><data name=\"a\"><value>Hello world</value></data><data name=\"b\"/></root>", "Hello world", GetTextResult.FileType.RESX)]
         [InlineData("properties", "# comment\ngreeting = Hello world\nlong=first \\\n   second\n", "Hello world\nfirst second", GetTextResult.FileType.PROPERTIES)]
+        [InlineData("properties", "greeting = Hello world\nkeyonly\nsecond=Second\n", "Hello world\nSecond", GetTextResult.FileType.PROPERTIES)]
         [InlineData("rc", "#include \"res.h\"\nSTRINGTABLE\nBEGIN\n    IDS_HELLO \"Hello world\"\n    IDS_TAB \"Second\\tline\"\nEND\n", "Hello world\nSecond line", GetTextResult.FileType.RC)]
+        [InlineData("rc", "STRINGTABLE\nBEGIN\n    IDS_HELLO \"Hello world\" // greeting\n    IDS_TWO \"Second\",\nEND\n", "Hello world\nSecond", GetTextResult.FileType.RC)]
         [InlineData("ttx", "<Body><Tu><Tuv Lang=\"EN-US\">Hello <df Bold=\"on\">world</df></Tuv><Tuv Lang=\"DE-DE\">Hallo Welt</Tuv></Tu><Tu><Tuv Lang=\"EN-US\">Second</Tuv><Tuv Lang=\"DE-DE\">Zweite</Tuv></Tu></Body>", "Hello world\nSecond", GetTextResult.FileType.TTX)]
         [InlineData("srt", "1\n00:00:01,000 --> 00:00:02,000\nHello &amp;\nworld\n\n2\n00:00:03,000 --> 00:00:04,000\nSecond\n", "Hello & world\nSecond", GetTextResult.FileType.SRT)]
         [InlineData("ass", "[Script Info]\nTitle: x\n\n[Events]\nFormat: Layer, Start, End, Style, Text\nDialogue: 0,0:00:01.00,0:00:02.00,Default,{\\b1}Hello,\\Nworld\nDialogue: 0,0:00:03.00,0:00:04.00,Default,Second\n", "Hello, world\nSecond", GetTextResult.FileType.SSA)]
@@ -105,7 +109,8 @@ namespace Tests
         [InlineData("sbv", "0:00:01.000,0:00:02.000\nHello world\n\n0:00:03.000,0:00:04.000\nSecond\n", "Hello world\nSecond", GetTextResult.FileType.SBV)]
         [InlineData("xliff", Xliff, "Hello world\nSecond", GetTextResult.FileType.XLIFF)]
         [InlineData("xml", "<root><title>Hello world</title><p>Bold <b>text</b> here</p><x translate=\"no\">Skip</x></root>", "Hello world\nBold {T0}text{T1} here", GetTextResult.FileType.XML)]
-        [InlineData("svg", "<svg xmlns=\"http://www.w3.org/2000/svg\"><text x=\"1\">Hello <tspan>world</tspan></text><rect/><text>Second</text></svg>", "Hello {T0}world{T1}{T2}\nSecond", GetTextResult.FileType.SVG)]
+        [InlineData("xml", "<root><p>Add salt; stir &lt;b&gt;well&lt;/b&gt;</p></root>", "Add salt; stir {X0}well{X1}", GetTextResult.FileType.XML)]
+        [InlineData("svg", "<svg xmlns=\"http://www.w3.org/2000/svg\"><text x=\"1\">Hello <tspan>world</tspan></text><rect/><text>Second</text></svg>", "Hello {T0}world{T1}\nSecond", GetTextResult.FileType.SVG)]
         public void TextFormats(string extension, string input, string expected, GetTextResult.FileType type)
         {
             GetTextResult result = GetTextUtility.GetText(Bytes(input), extension);

@@ -26,8 +26,9 @@ namespace FileToText
             string XMLData = Utilities.GetStringFromByteArray(binData);
             // Escaped angle brackets are shielded before the HTML decode so they are not turned
             // into real markup, then put back as numeric character references so the XML parser
-            // still reads them as text.
-            XMLData = XMLUtilities.SanitizeXML(XMLUtilities.XMLEncode(WebUtilities.HTMLDecode(XMLData.Replace("&lt;", "lt;").Replace("&gt;", "gt;")), XMLUtilities.EncodeProcess.Encode, XMLUtilities.EncodedEntityType.Complete).Replace("lt;","&#60;").Replace("gt;","&#62;"));
+            // still reads them as text. The shields are control characters that XML text cannot
+            // hold.
+            XMLData = XMLUtilities.SanitizeXML(XMLUtilities.XMLEncode(WebUtilities.HTMLDecode(XMLData.Replace("&lt;", "\u0001").Replace("&gt;", "\u0002")), XMLUtilities.EncodeProcess.Encode, XMLUtilities.EncodedEntityType.Complete).Replace("\u0001","&#60;").Replace("\u0002","&#62;"));
             XDocument xDoc = null;
             try
             {
@@ -754,8 +755,8 @@ namespace FileToText
                 return false;
             if (this.Comments != arg1.Comments)
                 return false;
-            // Path must not be null on this instance, since SequenceEqual is called on it.
-            return Path.SequenceEqual(arg1.Path);
+            // Markers made without segment info have a null Path.
+            return Path == arg1.Path || (Path != null && arg1.Path != null && Path.SequenceEqual(arg1.Path));
         }
 
         public override int GetHashCode()

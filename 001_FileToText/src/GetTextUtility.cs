@@ -23,7 +23,7 @@ namespace FileToText
 
         /// <summary>
         /// Derived once from the assembly location: the path is cut before the
-        /// first "bin", then "Temp" is placed beside it.
+        /// last "bin" folder, then "Temp" is placed beside it.
         /// </summary>
         public static string TempDirectory
         {
@@ -36,9 +36,9 @@ namespace FileToText
 
                     // For "c:/app/bin/debug/x.dll" this gives "c:/app/", whose directory part is
                     // "c:\app", so the temp folder is "c:\app\Temp".
-                    if (path.Contains("bin"))
+                    if (path.Contains("/bin/"))
                     {
-                        path = path.Substring(0, path.IndexOf("bin"));
+                        path = path.Substring(0, path.LastIndexOf("/bin/") + 1);
                     }
 
                     _tempDirectory = Path.Combine(Path.GetDirectoryName(path), "Temp");
@@ -333,6 +333,8 @@ namespace FileToText
             }
             catch (Exception x)
             {
+                result.IsError = true;
+                result.ErrorData = x.ToString();
                 LogError("Error at main level: " + x.ToString());
             }
 
@@ -423,8 +425,7 @@ namespace FileToText
         }
 
         /// <summary>
-        /// Copy then delete; if newName exists or the copy fails, the old file is still deleted and
-        /// its data is lost.
+        /// Copy then delete; if newName exists or the copy fails, the old file is kept.
         /// </summary>
         public static void RenameFile(string oldName, string newName)
         {
@@ -434,7 +435,7 @@ namespace FileToText
                 {
                     File.Copy(oldName, newName);
                 }
-                catch { }
+                catch { return; }
             }
 
             Utilities.DeleteFile(oldName);

@@ -28,8 +28,6 @@ namespace FileToText
                     {
                         using (StreamReader reader = new StreamReader(xmlFile,  true))
                         {
-                            // temptext is not reset when a read fails, so that story repeats the
-                            // previous story's text.
                             temptext = reader.ReadToEnd();
                             reader.Close();
                             reader.Dispose();
@@ -37,6 +35,8 @@ namespace FileToText
                     }
                     catch
                     {
+                        // A story that cannot be read is skipped.
+                        temptext = "";
                     }
 
                     if (temptext != "")

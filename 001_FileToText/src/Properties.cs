@@ -26,31 +26,30 @@ namespace FileToText
                         while (tmpRead.Peek() >= 0)
                         {
                             str = tmpRead.ReadLine();
-                            // Escapes are converted before the comment test, so an escaped leading
-                            // # or ! is treated like a literal one.
-                            str = Utilities.ConvertHexToString(str);
+                            // Escapes are converted after the comment test, so an escaped leading
+                            // # or ! belongs to the key.
                             if (string.IsNullOrWhiteSpace(str) == false && str[0] != '#' && str[0] != '!')
                             {
+                                str = Utilities.ConvertHexToString(str);
                                 str = str.Replace(" = ", "=");
                                 str = str.Replace(" : ", ":");
                                 strtmp = str + "\n";
                                 // A line ending in a backslash continues on the next line, whose
-                                // leading spaces are trimmed; a missing next line makes ReadLine
-                                // return null and Trim throws, ending parsing.
+                                // leading spaces are trimmed; a missing next line adds nothing.
                                 while (strtmp.Contains("\\\n"))
                                 {
                                     str = strtmp;
                                     str = str.Replace("\\\n", "");
-                                    str += tmpRead.ReadLine().Trim();
+                                    str += tmpRead.ReadLine()?.Trim();
                                     strtmp = str + "\n";
                                 }
                                 // Escaped spaces are masked so they are not taken for the key
                                 // separator, then restored.
                                 str = str.Replace(@"\ ", @"\#");
+                                // A line with no separator keeps itmp at 0 and gives no value.
+                                itmp = 0;
                                 for (int cnt = 0; cnt < str.Length; cnt++)
                                 {
-                                    // itmp is not reset per line, so a line with no separator
-                                    // reuses the previous line's position.
                                     if (str[cnt] == ' ' || str[cnt] == '=' || str[cnt] == ':')
                                     {
                                         itmp = cnt;

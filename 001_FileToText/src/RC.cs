@@ -36,28 +36,25 @@ namespace FileToText
                                 if (chnktmp.ToLower().Contains("begin"))
                                 {
                                     chunk = chunk + chnktmp + "\n";
-                                    // Reads until a line that is exactly END in any case; leading
-                                    // whitespace before END means the loop keeps going, and a null
-                                    // line throws into the catch.
-                                    while (chnktmp != null && chnktmp.ToLower() != "end")
+                                    // Reads until a line that is END in any case, spaces around it
+                                    // allowed; a null line throws into the catch.
+                                    while (chnktmp != null && chnktmp.Trim().ToLower() != "end")
                                     {
                                         chnktmp = tmpRead.ReadLine();
                                         foundstart = chnktmp.IndexOf("\"");
                                         if (foundstart > -1)
                                         {
-                                            // Searching from the opening quote finds that same
-                                            // quote, so this test always holds once a quote is
-                                            // present.
-                                            int foundend = chnktmp.IndexOf("\"", foundstart);
-                                            if (foundend > -1)
+                                            // The last quote on the line closes the string, so
+                                            // text after it (a comma, a comment) is left out.
+                                            int foundend = chnktmp.LastIndexOf("\"");
+                                            if (foundend > foundstart)
                                             {
                                                 chunk += chnktmp.Substring(0, foundstart + 1);
                                                 totalStringCount++;
 
-                                                // The string is taken from the first quote to one
-                                                // character before the end, e.g. the line 1 "Hi"
-                                                // gives Hi.
-                                                output.Append(" " + RCHideMetaTags(chnktmp.Substring(foundstart + 1, chnktmp.Length - foundstart - 2)));
+                                                // The string is taken between the first and the
+                                                // last quote, e.g. the line 1 "Hi", gives Hi.
+                                                output.Append(" " + RCHideMetaTags(chnktmp.Substring(foundstart + 1, foundend - foundstart - 1)));
                                                 totalStringCount++;
 
                                                 output.Append("\n");

@@ -52,12 +52,13 @@ namespace FileToText
 
             while (foundstart > -1)
             {
-                // Without a closing data tag foundend is -1 and ResxCheckData throws on the
-                // negative length, outside any try.
+                // An entry without a closing data tag ends the reading.
                 foundstart = tempData.IndexOf("<data", firststart);
                 if (foundstart > -1)
                 {
                     foundend = tempData.IndexOf("</data>", foundstart);
+                    if (foundend < 0)
+                        break;
 
                     if (ResxCheckData(tempData, foundstart, foundend))
                     {
@@ -68,9 +69,10 @@ namespace FileToText
                             if (foundend > -1)
                             {
                                 totalStringCount++;
-                                // Skips the seven characters of "<value>", so a value tag with
-                                // attributes keeps part of its tag in the text.
-                                temp = temp + " " + tempData.Substring(foundstart + 7, foundend - foundstart - 7) + "\n";
+                                // The text starts after the value tag's '>', so attributes are
+                                // left out.
+                                foundstart = tempData.IndexOf(">", foundstart) + 1;
+                                temp = temp + " " + tempData.Substring(foundstart, foundend - foundstart) + "\n";
                                 firststart = foundend;
                             }
                             else

@@ -70,13 +70,14 @@ namespace FileToText
                     if (groupTags == false || i + 1 >= innerXml.Length || innerXml[i + 1] != '<')
                     {
                         inTag = false;
+                        tagText.Clear();
                         string tagID = TagManager.CreateTag('T', tagNum++); ;
                         textToTranslate.Append(tagID);
                     }
                 }
             }
-            // tagText is never cleared, so after any tag one more marker is appended at the end of
-            // the segment.
+            // tagText is cleared at each closed tag, so only a tag left open at the end gets a
+            // marker here.
             if (tagText.Length > 0)
             {
                 string tagID = TagManager.CreateTag('T', tagNum++);

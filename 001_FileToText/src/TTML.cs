@@ -6,14 +6,14 @@ namespace FileToText
     public class TTML
     {
         /// <summary>
-        /// Decodes entities before stripping tags, then replaces each tag with a space so words on
-        /// either side stay apart.
+        /// Replaces each tag with a space so words on either side stay apart, then decodes
+        /// entities, so escaped brackets stay text.
         /// </summary>
         public static string GetTTML(byte[] data)
         {
             string tempData = Utilities.GetStringFromByteArray(data);
-            tempData = WebUtilities.HTMLDecode(tempData.Trim());
-            tempData = XMLUtilities.XmlTags.Replace(tempData, " ");
+            tempData = XMLUtilities.XmlTags.Replace(tempData.Trim(), " ");
+            tempData = WebUtilities.HTMLDecode(tempData);
             return tempData;
         }
     }

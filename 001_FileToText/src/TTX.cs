@@ -36,21 +36,24 @@ namespace FileToText
                     while (text.IndexOf("<Tuv") > -1)
                     {
                         start = text.IndexOf("<Tuv");
-                        // Skips past the opening tag by a fixed length of the prefix plus seven
-                        // characters.
-                        start = start + start_string.Length + 7;
+                        // Skips past the opening tag to its closing '>'.
+                        start = text.IndexOf(">", start + start_string.Length) + 1;
 
                         end = text.IndexOf("</Tuv>", start);
 
                         string x = " " + text.Substring(start, (end - start));
 
                         from = text.IndexOf("<Tuv", start);
-                        from = from + start_string.Length + 7;
+                        // A Tu holding only its source Tuv has no target to skip.
+                        if (from < 0 || from > text.IndexOf("</Tu>", start))
+                            from = start;
+                        else
+                            from = text.IndexOf(">", from + start_string.Length) + 1;
 
                         int to = text.IndexOf("</Tuv>", from);
 
-                        // Text is cut forward to the next Tuv's closing tag, so each pass consumes
-                        // two Tuv elements and records only the first.
+                        // Text is cut forward to the closing tag of the Tu's last Tuv, so each pass
+                        // consumes one Tu and records only its source.
                         text = text.Substring(from);
 
                         end = text.IndexOf("</Tuv>");

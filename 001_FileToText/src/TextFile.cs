@@ -46,7 +46,7 @@ namespace FileToText
         /// The key may not contain the delimiter or a line break, so the first delimiter on a line
         /// splits key from value.
         /// </summary>
-        private const string noEscapeKeyValDetectorTemplate = "^([^{0}\\n\\r]+)({0})(.*)$";
+        private const string noEscapeKeyValDetectorTemplate = "^([^{0}\\n\\r]+)({0})(.*?)\\r?$";
         /// <summary>
         /// Detector form with a lazy non-quote run as the delimiter; group 2 then captures the
         /// delimiter actually used, counted in DetectKeyValueDelimiter.
@@ -241,6 +241,10 @@ namespace FileToText
 
                 if (lastQuoteCheck)
                     break;
+                // A backslash before an ordinary character is kept as it is.
+                if (nextCharEscaped)
+                    b.Append('\\');
+                nextCharEscaped = false;
                 b.Append(c);
             }
 
