@@ -3,10 +3,13 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Text;
 using FileToText;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Filters;
 using PdfSharp.Pdf.IO;
 using Xunit;
 
@@ -83,6 +86,39 @@ namespace Tests
             }
         }
 
+        // One page drawing the picture as raw 8-bit samples, ink on paper tones, in grey or RGB; Flate-encoded
+        // when a filter is asked for, named alone or in an array.
+        private static byte[] ImagePdf(bool rgb, int paper, int ink, bool flate, bool filterArray = false)
+        {
+            int channels = rgb ? 3 : 1;
+            byte[] samples = new byte[1000 * 240 * channels];
+            using (Bitmap picture = new Bitmap(new MemoryStream(Picture(ImageFormat.Png))))
+                for (int i = 0; i < samples.Length; i++)
+                    samples[i] = (byte)(ink + (paper - ink) * picture.GetPixel(i / channels % 1000, i / channels / 1000).G / 255);
+            using (PdfDocument document = new PdfDocument())
+            using (MemoryStream stream = new MemoryStream())
+            {
+                PdfPage page = document.AddPage();
+                PdfDictionary image = new PdfDictionary(document);
+                document.Internals.AddObject(image);
+                image.Elements["/Type"] = new PdfName("/XObject");
+                image.Elements["/Subtype"] = new PdfName("/Image");
+                image.Elements["/Width"] = new PdfInteger(1000);
+                image.Elements["/Height"] = new PdfInteger(240);
+                image.Elements["/ColorSpace"] = new PdfName(rgb ? "/DeviceRGB" : "/DeviceGray");
+                image.Elements["/BitsPerComponent"] = new PdfInteger(8);
+                if (flate)
+                    image.Elements["/Filter"] = filterArray ? (PdfItem)new PdfArray(document, new PdfName("/FlateDecode")) : new PdfName("/FlateDecode");
+                image.CreateStream(flate ? new FlateDecode().Encode(samples, PdfFlateEncodeMode.Default) : samples);
+                PdfDictionary xObjects = new PdfDictionary(document);
+                xObjects.Elements["/Im0"] = image.Reference;
+                page.Resources.Elements["/XObject"] = xObjects;
+                page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes("q 500 0 0 120 20 600 cm /Im0 Do Q"));
+                document.Save(stream);
+                return stream.ToArray();
+            }
+        }
+
         private string Save(byte[] data, string extension)
         {
             string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + "." + extension);
@@ -101,10 +137,14 @@ namespace Tests
         [InlineData(".GIF", true)]
         public void ImageIsReadByOcr(string extension, bool languageGiven)
         {
+            Func<int> gifs = () => Directory.CreateDirectory(GetTextUtility.TempDirectory).GetFiles().Count(f => f.Extension.ToLower() == ".gif");
+            int gifsBefore = gifs();
             GetTextResult result = GetTextUtility.GetText(Picture(languageGiven ? ImageFormat.Gif : ImageFormat.Png), extension, languageGiven ? Eng : null, true);
 
             Assert.Contains("brown foxes", result.Text);
             Assert.True(result.IsOCRResult);
+            // A GIF is converted to TIFF for OCR; neither temporary file stays behind.
+            Assert.Equal(gifsBefore, gifs());
         }
 
         [Fact]
@@ -158,7 +198,7 @@ namespace Tests
             GetTextResult text = GetTextUtility.GetText(Pdf(1, new int[0], "Some words on a page"), "pdf");
             Assert.Equal("", text.Text);
             Assert.Equal(-1, text.ImageCount);
-            Assert.True(text.IsOCRResult);
+            Assert.False(text.IsOCRResult);
             Assert.Equal(GetTextResult.FileType.PDF, text.FileExtension);
 
             byte[] scan = Pdf(1, new[] { 0 });
@@ -194,12 +234,24 @@ namespace Tests
             List<OCRPage> images = PdfImageExtractor.ConvertPDFtoImages(pdf);
             Assert.Equal(2, images.Count);
             Assert.EndsWith("_0003_0000.tif", images[1].ImageLocation);
+            // An image whose filter is given as an array is extracted too.
+            Assert.Single(PdfImageExtractor.ConvertPDFtoImages(Save(ImagePdf(false, 255, 0, true, true), "pdf")));
 
             Assert.Equal(3, PDFToTiff.GetPageCount(pdf));
             Assert.Equal(1, PDFToTiff.GetPageCount(Save(new byte[] { 1, 2, 3 }, "pdf")));
             List<OCRPage> tiffs = PDFToTiff.ConvertPDFtoTiffs(folder, pdf, true);
             Assert.Equal(2, tiffs.Count);
             Assert.True(File.Exists(Path.Combine(folder, "Page_0002.tif")));
+            // Converting again into the same folder, as the retry after a memory abort does, lists the pages already written.
+            Assert.Equal(2, PDFToTiff.ConvertPDFtoTiffs(folder, pdf, false).Count);
+            // Flate-encoded RGB and grey (grey ink on grey paper) images are read in their own tones; an unfiltered image
+            // is not converted, so it gives no page.
+            foreach (byte[] scan in new[] { ImagePdf(true, 255, 0, true), ImagePdf(false, 220, 53, true) })
+            {
+                List<OCRPage> page = PDFToTiff.ConvertPDFtoTiffs(Directory.CreateDirectory(Path.Combine(folder, Guid.NewGuid().ToString("N"))).FullName, Save(scan, "pdf"), false);
+                Assert.Contains("brown foxes", ImageProcessor.DoOCR(File.ReadAllBytes(page[0].ImageLocation), "tif", Eng).Text);
+            }
+            Assert.Empty(PDFToTiff.ConvertPDFtoTiffs(Directory.CreateDirectory(Path.Combine(folder, "plain")).FullName, Save(ImagePdf(false, 255, 0, false), "pdf"), false));
 
             Assert.Contains("brown foxes", ImageProcessor.DoOCR(File.ReadAllBytes(images[0].ImageLocation), "tif", Eng).Text);
         }

@@ -39,9 +39,9 @@ namespace FileToText
                 {
                     // Text counts as sufficient when it exceeds 10% of 250 words per page; e.g. 4
                     // pages need more than 100 words. A zero page count also returns null. Only
-                    // the first language code is used, so the list must not be empty when text is
-                    // found.
-                    if (result.ImageCount < 1 || Words.WordCountSpecific(sourceLanguageCodes[0], pText) > ((result.ImageCount * 250) * .1))
+                    // the first language code is used; without one the words are counted
+                    // generically.
+                    if (result.ImageCount < 1 || (sourceLanguageCodes != null && sourceLanguageCodes.Count > 0 ? Words.WordCountSpecific(sourceLanguageCodes[0], pText) : Words.WordCountGeneric(pText)) > ((result.ImageCount * 250) * .1))
                     {
                         return null;
                     }
@@ -120,6 +120,7 @@ namespace FileToText
                 catch (Exception err)
                 {
                     GetTextUtility.LogError("Error at OCR head: " + err.ToString());
+                    throw;
                 }
                 finally
                 {
@@ -131,6 +132,8 @@ namespace FileToText
                     catch (Exception) { }
                 }
             }
+            else
+                GetTextUtility.DeleteTempFolder(tempFolder);
 
             return null;
         }

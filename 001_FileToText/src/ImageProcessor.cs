@@ -26,8 +26,9 @@ namespace FileToText
                 using (WSImage wsi = new WSImage())
                 {
                     wsi.LoadImage(filename);
-                    // The TIFF is written only if the image loaded. Otherwise the new name points
-                    // to no file, and the original .gif path is lost to the delete in finally.
+                    // The TIFF is written only if the image loaded, otherwise the new name points
+                    // to no file. The .gif is deleted here, as finally deletes only the new name.
+                    Utilities.DeleteFile(filename);
                     filename = Path.ChangeExtension(filename, ".tif");
                     if (wsi.Img != null)
                     {

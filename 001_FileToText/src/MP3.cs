@@ -6,7 +6,7 @@ namespace FileToText
     public class MP3
     {
         /// <summary>
-        /// Reads only the duration; the reader is not disposed with the stream.
+        /// Reads only the duration; the reader is disposed with the stream.
         /// </summary>
         public static GetTextResult GetMP3Audio(byte[] data)
         {
@@ -14,8 +14,8 @@ namespace FileToText
             result.IsMediaTranscription = true;
             using (Stream stream = new MemoryStream(data))
             {
-                Mp3FileReader reader = new Mp3FileReader(stream);
-                result.MediaLength = reader.TotalTime.TotalSeconds;
+                using (Mp3FileReader reader = new Mp3FileReader(stream))
+                    result.MediaLength = reader.TotalTime.TotalSeconds;
             }
             return result;
         }

@@ -23,9 +23,18 @@ namespace FileToText
 
             string filename = GetTextUtility.SaveOutFile(data, ".doc");
 
-            using (MSWORDExtractor word_extractor = new MSWORDExtractor(filename))
+            try
             {
-                strText = word_extractor.LoadText().Replace("\a", " ");
+                using (MSWORDExtractor word_extractor = new MSWORDExtractor(filename))
+                {
+                    strText = word_extractor.LoadText().Replace("\a", " ");
+                }
+            }
+            catch
+            {
+                // The temporary file is removed before the error goes on to the caller.
+                Utilities.DeleteFile(filename);
+                throw;
             }
 
             // PageCount is set only on the Tern path.

@@ -19,7 +19,7 @@ namespace FileToText
             // finally block deletes it on every exit.
             string fileName = GetTextUtility.SaveOutFile(data, "pdf");
             GetTextResult result = new GetTextResult();
-            result.IsOCRResult = true;
+            result.IsOCRResult = false;
             try
             {
                 string pdfText = PDFConverter.ConvertPDFToText(fileName, false).Trim();
@@ -45,12 +45,12 @@ namespace FileToText
                 // enough text per page means the PDF is not a scan
                 if (string.IsNullOrWhiteSpace(pdfText) == false)
                 {
+                    result.Text = pdfText;
                     // Text counts as real when there are no pages or the words exceed a tenth of
                     // 250 per page, e.g. 4 pages need more than 100 words.
                     if (result.ImageCount < 1 || wordCount > result.ImageCount * 250 * 0.1)
                     {
                         doOCR = false;
-                        result.Text = pdfText;
                     }
                 }
 
@@ -58,11 +58,13 @@ namespace FileToText
                 {
                     try
                     {
-                        // The OCR result replaces the whole result, so the embedded text is only
-                        // kept by being prepended when OCR produced text.
+                        // The OCR result replaces the whole result, so the embedded text is kept
+                        // by being prepended to the OCR text, or on its own when OCR gave none.
                         result = ProcessOCR(fileName, sourceLanguageCodes);
                         if (string.IsNullOrWhiteSpace(result.Text) == false)
                             result.Text = pdfText + " " + result.Text;
+                        else
+                            result.Text = pdfText;
                     }
                     catch (Exception ex)
                     {
@@ -105,8 +107,8 @@ namespace FileToText
 
             if (result.Pages.Count > 0)
             {
-                // ImageCount and OCR are only set when rendering produced pages; otherwise an
-                // empty result with no text is returned.
+                // ImageCount and OCR are only set when rendering produced pages; otherwise the
+                // empty image folder is removed and an empty result with no text is returned.
                 result.ImageCount = result.Pages.Count;
                 try
                 {
@@ -114,6 +116,8 @@ namespace FileToText
                 }
                 catch (Exception ex)
                 {
+                    result.IsError = true;
+                    result.ErrorData = ex.ToString();
                     GetTextUtility.LogError("Error at OCR head: " + ex.ToString());
                 }
                 try
@@ -124,6 +128,8 @@ namespace FileToText
                 }
                 catch { };
             }
+            else
+                GetTextUtility.DeleteTempFolder(imageFolder);
             return result;
         }
 

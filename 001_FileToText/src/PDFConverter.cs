@@ -67,6 +67,8 @@ namespace FileToText
                         f.ClosePdf();
                     }
                 }
+                else
+                    f.ClosePdf();
             }
             catch (Exception)
             {

@@ -162,7 +162,7 @@ namespace FileToText
         public void RenderImage(ImageRenderInfo renderInfo)
         {
             PdfImageObject image = renderInfo.GetImage();
-            PdfName filter = (PdfName)image.Get(PdfName.FILTER);
+            PdfObject filter = image.Get(PdfName.FILTER);
             // Images with no /Filter entry are ignored. furtherExt is computed but never used.
             if (filter != null)
             {

@@ -33,15 +33,15 @@ namespace FileToText
                         string currentText = PdfTextExtractor.GetTextFromPage(reader, i, strategy);
                         string orig = currentText;
                         // This round-trips the text through the system ANSI code page. If that
-                        // introduces "????", which suggests characters were lost, the original
+                        // introduces a "?", which means a character was lost, the original
                         // extraction is kept instead.
                         currentText = Encoding.UTF8.GetString(Encoding.Convert(
                             Encoding.Default,
                             Encoding.UTF8,
                             Encoding.Default.GetBytes(currentText))) + " ";
-                        if (currentText.Contains("????"))
+                        if (currentText.Count(c => c == '?') > orig.Count(c => c == '?'))
                         {
-                            text.Append(orig);
+                            text.Append(orig + " ");
                         }
                         else
                         {

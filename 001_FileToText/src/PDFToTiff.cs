@@ -92,8 +92,7 @@ namespace FileToText
                 GC.Collect();
                 Thread.Sleep(4000);
                 // After a memory abort, the whole file is redone sequentially. Pages whose TIFF
-                // already exists are skipped by ProcessPage, so those pages are missing from the
-                // retried result.
+                // already exists are not converted again by ProcessPage, only listed.
                 filenames = ConvertPDFtoTiffs(imageFolder, sourcePdf, false);
             }
             return filenames;
@@ -147,6 +146,11 @@ namespace FileToText
                     }
                 }
             }
+            else
+            {
+                lock (filenames)
+                    filenames.Add(new OCRPage() { ImageLocation = filename });
+            }
         }
 
         /// <summary>
@@ -167,8 +171,7 @@ namespace FileToText
                 int width = image.Elements.GetInteger("/Width");
                 int height = image.Elements.GetInteger("/Height");
                 int bitsPerComponent = image.Elements.GetInteger("/BitsPerComponent");
-                // The switch has no default case: an unlisted filter writes no file but still
-                // counts as success, so the page is added with a missing image.
+                // An unlisted filter writes no file and fails the image, as JBIG2 does.
                 var pixelFormat = PixelFormat.Format1bppIndexed;
 
                 using (var memStream = new MemoryStream(image.Stream.Value))
@@ -192,19 +195,37 @@ namespace FileToText
                             }
                             break;
                         case "/FLATEDECODE":
+                            // RGB images hold three components per pixel, so 8 bits per component
+                            // make 24 bits per pixel.
+                            if (image.Elements["/ColorSpace"] is PdfName colorSpace && colorSpace.Value == "/DeviceRGB")
+                                bitsPerComponent *= 3;
                             switch (bitsPerComponent)
                             {
-                                // Only 1, 8 and 24 bits per component are mapped. 8 bpp RGB images
-                                // arrive with 8 here and are read as indexed grey, and the bitmap
-                                // keeps its default palette.
+                                // Only 1, 8 and 24 bits per pixel are mapped. 8 bpp images are read
+                                // as indexed grey, with a palette from black to white.
                                 case 1: pixelFormat = PixelFormat.Format1bppIndexed; break;
                                 case 8: pixelFormat = PixelFormat.Format8bppIndexed; break;
                                 case 24: pixelFormat = PixelFormat.Format24bppRgb; break;
                                 default: throw new Exception("Unknown pixel format " + bitsPerComponent);
                             }
                             data = new FlateDecode().Decode(data);
+                            // PDF stores red first, while GDI+ rows hold blue first.
+                            if (bitsPerComponent == 24)
+                                for (int p = 0; p + 2 < data.Length; p += 3)
+                                {
+                                    byte red = data[p];
+                                    data[p] = data[p + 2];
+                                    data[p + 2] = red;
+                                }
                             using (var bmp = new Bitmap(width, height, pixelFormat))
                             {
+                                if (pixelFormat == PixelFormat.Format8bppIndexed)
+                                {
+                                    ColorPalette palette = bmp.Palette;
+                                    for (int c = 0; c < 256; c++)
+                                        palette.Entries[c] = Color.FromArgb(c, c, c);
+                                    bmp.Palette = palette;
+                                }
                                 var bmd = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, pixelFormat);
                                 // The source rows are packed to whole bytes, while GDI+ rows are
                                 // padded to Stride, so each row is copied on its own. For example,
@@ -270,7 +291,12 @@ namespace FileToText
                             {
                                 sw.SetField(TiffTag.IMAGEWIDTH, width);
                                 sw.SetField(TiffTag.IMAGELENGTH, height);
-                                sw.SetField(TiffTag.COMPRESSION, Compression.CCITTFAX4);
+                                // /K below 0 means Group 4; 0, the default, Group 3 in one dimension,
+                                // and above 0 Group 3 in two.
+                                int k = image.Elements.GetDictionary("/DecodeParms")?.Elements.GetInteger("/K") ?? 0;
+                                sw.SetField(TiffTag.COMPRESSION, k < 0 ? Compression.CCITTFAX4 : Compression.CCITTFAX3);
+                                if (k > 0)
+                                    sw.SetField(TiffTag.T4OPTIONS, Group3Opt.ENCODING2D);
                                 sw.SetField(TiffTag.BITSPERSAMPLE, bitsPerComponent);
                                 sw.SetField(TiffTag.SAMPLESPERPIXEL, 1);
                                 sw.WriteRawStrip(0, data, data.Length);
@@ -290,6 +316,8 @@ namespace FileToText
                                 }
                             }
                             break;
+                        default:
+                            return false;
                     }
                 }
                 success = true;

@@ -111,6 +111,7 @@ namespace FileToText
                 }
                 finally
                 {
+                    process.Dispose();
                     Utilities.DeleteFile(outname);
                     Utilities.DeleteFile(filename);
                 }
@@ -165,6 +166,7 @@ namespace FileToText
                 }
                 finally
                 {
+                    process.Dispose();
                     Utilities.DeleteFile(outname);
                     Utilities.DeleteFile(filename);
                 }

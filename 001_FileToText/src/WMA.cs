@@ -17,8 +17,8 @@ namespace FileToText
             String path = GetTextUtility.SaveOutFile(data, ".wma");
             try
             {
-                MediaFoundationReader aa = new MediaFoundationReader(path);
-                r.MediaLength = aa.TotalTime.TotalSeconds;
+                using (MediaFoundationReader aa = new MediaFoundationReader(path))
+                    r.MediaLength = aa.TotalTime.TotalSeconds;
             }
             finally
             {
