@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using WelneDex;
 using Xunit;
 
@@ -30,6 +33,59 @@ namespace Tests
             Assert.Contains("LOCATION:Room 4\r\n", ics);
             Assert.Contains("DESCRIPTION:line one\\nline two\r\n", ics);
             Assert.Matches(@"DTSTAMP:\d{8}T\d{6}Z\r\n", ics);
+
+            zone = TimeZoneInfo.FindSystemTimeZoneById("Australia/Adelaide");
+            ics = Encoding.UTF8.GetString(EasyMail.CreateICSInvite(zone, new DateTime(2026, 6, 1, 10, 0, 0), new DateTime(2026, 6, 1, 11, 0, 0), "Room 4", "Review", ""));
+            Assert.Contains("TZOFFSETFROM:1030\r\nTZOFFSETTO:0930\r\n", ics);
+            Assert.Contains("TZOFFSETFROM:0930\r\nTZOFFSETTO:1030\r\n", ics);
+        }
+
+        [Fact]
+        public async Task EasyMail_FullMailboxIsRetriedOnceWithoutAttachments()
+        {
+            // An SMTP server whose mailbox is full: every message is refused with 552.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int messages = 0;
+            _ = Task.Run(() =>
+            {
+                while (true)
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    using (StreamReader reader = new StreamReader(client.GetStream()))
+                    using (StreamWriter writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                    {
+                        writer.WriteLine("220 ready");
+                        for (string line; (line = reader.ReadLine()) != null && line != "QUIT";)
+                        {
+                            if (line != "DATA")
+                                writer.WriteLine("250 OK");
+                            else
+                            {
+                                writer.WriteLine("354 go on");
+                                for (string data; (data = reader.ReadLine()) != null && data != ".";) { }
+                                messages++;
+                                writer.WriteLine("552 5.2.2 Exceeded storage allocation");
+                            }
+                        }
+                        writer.WriteLine("221 bye");
+                    }
+            });
+            try
+            {
+                EmailParameters parameters = new EmailParameters { SMTPServer = "127.0.0.1", SMTPPort = ((IPEndPoint)listener.LocalEndpoint).Port, FromEmail = "pm@fluency.test", ToList = { "vendor@fluency.test" }, Subject = "Files", Body = "Attached." };
+                parameters.AddAttachment(new byte[] { 1, 2, 3 }, "files.zip");
+                using (EasyMail mail = new EasyMail(parameters))
+                {
+                    Task<EasyMail.SendResult> send = Task.Run(() => mail.Send());
+                    Assert.Same(send, await Task.WhenAny(send, Task.Delay(10000)));
+                    Assert.Equal(EasyMail.SendResult.UNKNOWN_FAILED, await send);
+                    Assert.Equal(2, messages);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         private static Bitmap SkewedLines(double degrees)
@@ -68,6 +124,15 @@ namespace Tests
                 image.ResizeImage(200, 150);
                 image.RotatImage(WSImage.FluencyImageRotation.ROTATE270);
                 Assert.InRange(Math.Abs(image.GetSkewAngle()), 3, 5);
+            }
+
+            using (WSImage image = new WSImage())
+            using (Bitmap blank = new Bitmap(400, 300))
+            {
+                using (Graphics g = Graphics.FromImage(blank))
+                    g.Clear(Color.White);
+                image.LoadImage(blank);
+                Assert.True(image.ShouldHitandMissFilter());
             }
         }
 
@@ -145,6 +210,11 @@ namespace Tests
                             Assert.Equal(page.Size, reloaded.Img.Size);
                         }
                     }
+
+                    string png = Path.Combine(dir, "page." + WSImage.ImageExt.PNG);
+                    byte[] saved = File.ReadAllBytes(png);
+                    Assert.False(image.SaveImage(png, WSImage.ImageExt.ICO, 90));
+                    Assert.Equal(saved, File.ReadAllBytes(png));
                 }
             }
             finally
@@ -159,6 +229,25 @@ namespace Tests
         public void TimeUtilities_GetTimeFromLongInt(long seconds, string expected)
         {
             Assert.Equal(expected, TimeUtilities.GetTimeFromLongInt(seconds));
+        }
+
+        [Fact]
+        public void TimeUtilities_GetTimezoneFindsAZoneByItsName()
+        {
+            Assert.Equal(TimeSpan.FromHours(-8), TimeUtilities.GetTimezone("Pacific Time (PST)").BaseUtcOffset);
+        }
+
+        [Fact]
+        public void TextUtilities_ReadsGridCellsAndCsvFields()
+        {
+            using (System.Windows.Forms.DataGridView grid = new System.Windows.Forms.DataGridView())
+            {
+                grid.Columns.Add("name", "Name");
+                grid.Rows.Add();
+                Assert.Equal("", TextUtilities.DataRowGetValue(grid.Rows[0], "name"));
+            }
+
+            Assert.Equal(new List<string> { "a", "", "b" }, TextUtilities.GetStringArrayFromCSVLine("a,\"\",b"));
         }
 
         [Fact]

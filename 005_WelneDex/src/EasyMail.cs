@@ -157,7 +157,7 @@ namespace WelneDex
                             ErrorLog += ex.InnerException.ToString();
                             return SendResult.SERVER_ERROR;
                         }
-                        else if (ex.Message.Contains("Exceeded storage allocation"))
+                        else if (ex.Message.Contains("Exceeded storage allocation") && mailMsg.Attachments.Count > 0)
                         {
                             ErrorLog += ex.Message + "; ";
                             mailMsg.Attachments.Clear();
@@ -165,11 +165,12 @@ namespace WelneDex
                             // Retries the whole send with every attachment dropped, both from this
                             // message and from Parameters, so the caller's attachment list is
                             // emptied by this path. ErrorLog keeps the earlier entries and invalid
-                            // recipients are logged a second time.
+                            // recipients are logged a second time. A message with no attachments
+                            // is not retried.
                             return Send();
                         }
 
-                        // Failures not matched above give no ErrorLog entry.
+                        ErrorLog += ex.Message + "; ";
                         return SendResult.UNKNOWN_FAILED;
                     }
                 }
@@ -188,9 +189,7 @@ namespace WelneDex
 
         public static bool EmailValid(string email)
         {
-            // A null email throws here instead of returning false, because Trim is called before
-            // the null check.
-            if (string.IsNullOrWhiteSpace(email.Trim()))
+            if (string.IsNullOrWhiteSpace(email))
                 return false;
 
             try
@@ -209,26 +208,24 @@ namespace WelneDex
             string bytesRaw = TextUtilities.GetEmbeddedText("ICSTemplate.txt");
 
             bytesRaw = bytesRaw.Replace("[TIMEZONEID]", orgTimeZone.Id);
-            // Uses the offset in effect now, not at the meeting date, so an invite for a date on
-            // the other side of a daylight change gets the current offset. The value is scaled to
-            // hhmm form, e.g. 2.0 hours becomes 0200.
-            bytesRaw = bytesRaw.Replace("[DAYLIGHTUTCOFFSET]", ((int)(TimeUtilities.GetUTCOffsetForTimezone(DateTime.UtcNow, orgTimeZone.Id) * 100d)).ToString("D4"));
+            // The daylight offset is the larger of the zone's offsets in January and July of the
+            // meeting year, whatever the season now. Offsets are written in hhmm form, e.g. +5:30
+            // becomes 0530. Negative offsets format with a leading minus, e.g. -0500.
+            TimeSpan daylightOffset = TimeSpan.FromTicks(Math.Max(orgTimeZone.GetUtcOffset(new DateTime(startDateTime.Year, 1, 1)).Ticks, orgTimeZone.GetUtcOffset(new DateTime(startDateTime.Year, 7, 1)).Ticks));
+            bytesRaw = bytesRaw.Replace("[DAYLIGHTUTCOFFSET]", (daylightOffset.Hours * 100 + daylightOffset.Minutes).ToString("D4"));
 
-            // The cast to int applies before the multiply, so any fractional hour is truncated: a
-            // +5:30 zone gives 500, not 550. Negative offsets format with a leading minus, e.g.
-            // -0500.
-            int orgBaseUTCOffset = (int)orgTimeZone.BaseUtcOffset.TotalHours * 100;
+            int orgBaseUTCOffset = orgTimeZone.BaseUtcOffset.Hours * 100 + orgTimeZone.BaseUtcOffset.Minutes;
             bytesRaw = bytesRaw.Replace("[BASEUTCOFFSET]", orgBaseUTCOffset.ToString("D4"));
             bytesRaw = bytesRaw.Replace("[DATESTAMP]", TimeUtilities.GetUTCFormatShort(DateTime.UtcNow));
             // The trailing Z is stripped so the time is read as local to the TIMEZONEID block
             // rather than as UTC.
             bytesRaw = bytesRaw.Replace("[STARTTIME]", TimeUtilities.GetUTCFormatShort(startDateTime).Replace("Z", ""));
             bytesRaw = bytesRaw.Replace("[ENDTIME]", TimeUtilities.GetUTCFormatShort(endDateTime).Replace("Z", ""));
-            // Newlines are escaped as literal \n so the message stays on one content line of the
-            // calendar file. Subject and location are inserted unescaped.
-            bytesRaw = bytesRaw.Replace("[MESSAGE]", message.Replace("\n", "\\n"));
-            bytesRaw = bytesRaw.Replace("[SUBJECT]", subject);
-            bytesRaw = bytesRaw.Replace("[LOCATION]", location);
+            // Backslashes, semicolons, commas and line breaks are escaped (a line break as literal
+            // \n), so each text stays on one content line of the calendar file.
+            bytesRaw = bytesRaw.Replace("[MESSAGE]", message.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\n").Replace("\n", "\\n"));
+            bytesRaw = bytesRaw.Replace("[SUBJECT]", subject.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\n").Replace("\n", "\\n"));
+            bytesRaw = bytesRaw.Replace("[LOCATION]", location.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\n").Replace("\n", "\\n"));
 
             return Utilities.GetByteArrayFromString(bytesRaw);
         }

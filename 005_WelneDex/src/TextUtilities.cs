@@ -55,11 +55,12 @@ namespace WelneDex
         public static string DataRowGetValue(System.Windows.Forms.DataGridViewRow row, string column)
         {
             // Matches the first column whose header contains the name, ignoring case. "Name"
-            // therefore also matches "Last Name", and column order decides which one wins.
+            // therefore also matches "Last Name", and column order decides which one wins. An
+            // empty cell gives "".
             for (int i = 0; i < row.Cells.Count; i++)
             {
                 if (row.Cells[i].OwningColumn.HeaderText.ToLower().Contains(column.ToLower()))
-                    return row.Cells[i].Value.ToString();
+                    return Convert.ToString(row.Cells[i].Value);
             }
 
             return null;
@@ -327,8 +328,8 @@ namespace WelneDex
             if (line == null)
                 return null;
 
-            // A quote toggles quoted mode and is not kept. A doubled quote adds one literal quote,
-            // inside or outside quotes. Commas split fields only outside quotes.
+            // A quote toggles quoted mode and is not kept. A doubled quote inside quotes adds one
+            // literal quote, so "" alone is an empty field. Commas split fields only outside quotes.
             List<string> serialized = new List<string>();
             bool inQuote = false;
             string currentAddition = "";
@@ -349,7 +350,7 @@ namespace WelneDex
                 }
                 else if (line[i] == '\"')
                 {
-                    if (i < line.Length - 1 && line[i + 1] == '\"')
+                    if (inQuote && i < line.Length - 1 && line[i + 1] == '\"')
                     {
                         currentAddition += "\"";
                         i++;

@@ -11,17 +11,17 @@ namespace WelneDex
     {
         public static string GetUTCFormatShort( DateTime date )
         {
-            return date.ToString( "yyyyMMddTHHmmssZ" );
+            return date.ToString( "yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture );
         }
 
         public static string GetUTCFormat( DateTime date )
         {
-            return date.ToString( "yyyy-MM-ddTHH:mm:ssZ" );
+            return date.ToString( "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture );
         }
 
         public static string GetUTCFormatMili( DateTime date )
         {
-            return date.ToString( "yyyy-MM-ddTHH:mm:ss.ffffZ" );
+            return date.ToString( "yyyy-MM-ddTHH:mm:ss.ffffZ", CultureInfo.InvariantCulture );
         }
 
         [Conditional( "DEBUG" )]
@@ -212,7 +212,7 @@ namespace WelneDex
             foreach ( TimeZoneInfo timeZoneItem in timeZoneCollection )
             {
                 // Match using GMT offset instead
-                if ( timeZoneItem.DisplayName.Contains( abbrev ) )
+                if ( abbrev != "" && timeZoneItem.DisplayName.Contains( abbrev ) )
                     return timeZoneItem;
             }
 
@@ -221,7 +221,7 @@ namespace WelneDex
             {
                 // Match by Abbreviated Text (EST) or GMT offset
                 if ( ( zoneName.ToLower( ).Contains( timeZoneItem.StandardName.ToLower( ) ) ) ||
-                     ( zoneName.ToLower( ).Contains( timeZoneItem.DaylightName.ToLower( ) ) ) ||
+                     ( timeZoneItem.DaylightName != "" && zoneName.ToLower( ).Contains( timeZoneItem.DaylightName.ToLower( ) ) ) ||
                      ( timeZoneItem.DisplayName.ToLower( ).Contains( zoneName.ToLower( ) ) ) )
                 {
                     // The first zone in system order that passes any of the three substring tests
@@ -264,12 +264,11 @@ namespace WelneDex
                 // example 129600 seconds (36 hours) gives "36.0 hrs".
                 if ( iHours > 35 )
                 {
-                    // Only the leftover seconds are turned into a fraction. The formatted value,
-                    // for example "0.5", has its leading digit cut off by Substring(1) so it can
-                    // sit after the whole hours.
+                    // Only the leftover seconds are turned into a fraction, which is added to the
+                    // whole hours before rounding, so 36h59m50s gives "37.0 hrs".
                     seconds -= iHours * HourMultiplier;
                     decimal HoursWithFraction = ( decimal ) seconds / ( decimal ) HourMultiplier;
-                    rtStr = iHours + NumberFormat.FormatDecimalXDecPlaces( HoursWithFraction, 1, true ).Substring( 1 ) + " hrs";
+                    rtStr = NumberFormat.FormatDecimalXDecPlaces( iHours + HoursWithFraction, 1, true ) + " hrs";
                 }
                 else
                 {

@@ -78,10 +78,15 @@ namespace WelneDex
         {
             try
             {
-                // Any failure is swallowed and the current image stays as it was.
+                // Any failure is swallowed and the current image stays as it was. The file is
+                // copied into a stream that stays open, since GDI+ reads from it for the image's
+                // lifetime.
                 using (var fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
-                    var img = Image.FromStream(fileStream);
+                    var memoryStream = new MemoryStream();
+                    fileStream.CopyTo(memoryStream);
+                    memoryStream.Position = 0;
+                    var img = Image.FromStream(memoryStream);
                     var bitmap = img as Bitmap;
                     if (bitmap == null)
                         bitmap = new Bitmap(img);
@@ -98,11 +103,9 @@ namespace WelneDex
         {
             try
             {
-                using (var stream = new MemoryStream(data))
-                {
-                    // A failed decode is swallowed and the current image is left unchanged.
-                    this.Img = new Bitmap(stream);
-                }
+                // A failed decode is swallowed and the current image is left unchanged. The stream
+                // stays open, since GDI+ reads from it for the bitmap's lifetime.
+                this.Img = new Bitmap(new MemoryStream(data));
             }
             catch (Exception)
             {
@@ -158,7 +161,11 @@ namespace WelneDex
                     myEncoderParameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Compression, 6L);
                 }
 
-                // If the delete fails, the save still goes ahead and may overwrite the file.
+                // The image is encoded before an existing file is deleted, so a failed encode
+                // leaves the file as it was. If the delete fails, the write still goes ahead and
+                // may overwrite the file.
+                var encoded = new MemoryStream();
+                _image.Save(encoded, jpegInfo, myEncoderParameters);
                 if (File.Exists(filename))
                 {
                     try
@@ -171,7 +178,7 @@ namespace WelneDex
                     }
                 }
 
-                _image.Save(filename, jpegInfo, myEncoderParameters);
+                File.WriteAllBytes(filename, encoded.ToArray());
 
                 return true;
             }
@@ -390,6 +397,7 @@ namespace WelneDex
                         resizedImageGraphicsImage.DrawImage(_image, 0, 0, width, height);
                     }
 
+                    _image.Dispose();
                     Img = new Bitmap(resizedImage);
                 }
             }
@@ -632,7 +640,7 @@ namespace WelneDex
                     }
                 }
 
-                int avgChars = total / numChars;
+                int avgChars = numChars > 0 ? total / numChars : 0;
 
                 img.UnlockBits(bmpData);
             }
