@@ -212,10 +212,9 @@ namespace WelneDex
             // meeting year, whatever the season now. Offsets are written in hhmm form, e.g. +5:30
             // becomes 0530. Negative offsets format with a leading minus, e.g. -0500.
             TimeSpan daylightOffset = TimeSpan.FromTicks(Math.Max(orgTimeZone.GetUtcOffset(new DateTime(startDateTime.Year, 1, 1)).Ticks, orgTimeZone.GetUtcOffset(new DateTime(startDateTime.Year, 7, 1)).Ticks));
-            bytesRaw = bytesRaw.Replace("[DAYLIGHTUTCOFFSET]", (daylightOffset.Hours * 100 + daylightOffset.Minutes).ToString("D4"));
-
-            int orgBaseUTCOffset = orgTimeZone.BaseUtcOffset.Hours * 100 + orgTimeZone.BaseUtcOffset.Minutes;
-            bytesRaw = bytesRaw.Replace("[BASEUTCOFFSET]", orgBaseUTCOffset.ToString("D4"));
+            string HourMinutes(TimeSpan offset) => (offset.Hours * 100 + offset.Minutes).ToString("D4");
+            bytesRaw = bytesRaw.Replace("[DAYLIGHTUTCOFFSET]", HourMinutes(daylightOffset));
+            bytesRaw = bytesRaw.Replace("[BASEUTCOFFSET]", HourMinutes(orgTimeZone.BaseUtcOffset));
             bytesRaw = bytesRaw.Replace("[DATESTAMP]", TimeUtilities.GetUTCFormatShort(DateTime.UtcNow));
             // The trailing Z is stripped so the time is read as local to the TIMEZONEID block
             // rather than as UTC.
@@ -223,9 +222,10 @@ namespace WelneDex
             bytesRaw = bytesRaw.Replace("[ENDTIME]", TimeUtilities.GetUTCFormatShort(endDateTime).Replace("Z", ""));
             // Backslashes, semicolons, commas and line breaks are escaped (a line break as literal
             // \n), so each text stays on one content line of the calendar file.
-            bytesRaw = bytesRaw.Replace("[MESSAGE]", message.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\n").Replace("\n", "\\n"));
-            bytesRaw = bytesRaw.Replace("[SUBJECT]", subject.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\n").Replace("\n", "\\n"));
-            bytesRaw = bytesRaw.Replace("[LOCATION]", location.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\n").Replace("\n", "\\n"));
+            string Escape(string text) => text.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\n").Replace("\n", "\\n");
+            bytesRaw = bytesRaw.Replace("[MESSAGE]", Escape(message));
+            bytesRaw = bytesRaw.Replace("[SUBJECT]", Escape(subject));
+            bytesRaw = bytesRaw.Replace("[LOCATION]", Escape(location));
 
             return Utilities.GetByteArrayFromString(bytesRaw);
         }
