@@ -277,6 +277,10 @@ namespace Tests {
             Assert.True(entry.Approved);
             Assert.Equal("qasr", entry.Target);
             Assert.Null(entry.Notes);
+            t.Query = "SELECT * FROM AraEngTM WHERE Source LIKE '%secret%' OR Approved = 1";
+            Assert.Equal(id, Utilities.Deserialize<TmListWrapper>(_p.GetTMTable(t, true).Result).Items.Single().ID);
+            t.Query = "SELECT * FROM Users";
+            Assert.Equal(ResponseCode.BadQuery, _p.GetTMTable(t, false).Response);
         }
 
         [Fact]
@@ -365,7 +369,7 @@ namespace Tests {
             _p.SetDynamicSettings(new DynamicServerSettings { RequireApproval = true });
             t.Query = "SELECT * FROM AraEng WHERE Term LIKE '%'";
             Assert.Equal("palace", Utilities.Deserialize<DataTable>(_p.GetTermTableAll(t, false).Result).Rows.Cast<DataRow>().Single()["Term"]);
-            t.Query = "SELECT * FROM AraEng WHERE Term LIKE '%'";
+            t.Query = "SELECT * FROM AraEng WHERE Term = 'secret' OR Term LIKE '%'";
             Assert.Equal("palace", Utilities.Deserialize<TerminologyListWrapper>(_p.GetTermTableAll(t, true).Result).Items.Single().Term);
 
             t.Query = "DELETE FROM AraEng";

@@ -88,16 +88,18 @@ namespace FluencyServer
                                             "<br/><br/>Please check FluencyFlow for additional information.";
                                         emailParams.Body = GetEmailBody(emailParams.Body, TemplateType.Reminder_default, -1);
                                         emailParams.Subject = "FluencyFlow bid process delayed";
-                                        // Projects with named PMs mail only those PMs. Otherwise
-                                        // every PM and admin is mailed.
+                                        // Projects with named PMs mail only those of them that are
+                                        // still users. Otherwise every PM and admin is mailed.
                                         if (p.PmUsernames.Count > 0)
                                         {
                                             foreach (var pmUsername in p.PmUsernames)
                                             {
-                                                emailParams.ToList.Add(DALOps.WSTUserGetForUserName(pmUsername,false).Email);
+                                                var pmUser = DALOps.WSTUserGetForUserName(pmUsername, false);
+                                                if (pmUser != null)
+                                                    emailParams.ToList.Add(pmUser.Email);
                                             }
                                         }
-                                        else
+                                        if (emailParams.ToList.Count == 0)
                                         {
                                             foreach (var pm in pms)
                                             {
@@ -192,10 +194,12 @@ namespace FluencyServer
                                         {
                                             foreach (var pmUsername in p.PmUsernames)
                                             {
-                                                emailParams.ToList.Add(DALOps.WSTUserGetForUserName(pmUsername,false).Email);
+                                                var pmUser = DALOps.WSTUserGetForUserName(pmUsername, false);
+                                                if (pmUser != null)
+                                                    emailParams.ToList.Add(pmUser.Email);
                                             }
                                         }
-                                        else
+                                        if (emailParams.ToList.Count == 0)
                                         {
                                             foreach (var pm in pms)
                                             {
@@ -289,10 +293,12 @@ namespace FluencyServer
                                     {
                                         foreach (var pmUsername in p.PmUsernames)
                                         {
-                                            emailParams.ToList.Add(DALOps.WSTUserGetForUserName(pmUsername, false).Email);
+                                            var pmUser = DALOps.WSTUserGetForUserName(pmUsername, false);
+                                            if (pmUser != null)
+                                                emailParams.ToList.Add(pmUser.Email);
                                         }
                                     }
-                                    else
+                                    if (emailParams.ToList.Count == 0)
                                     {
                                         foreach (var pm in pms)
                                         {
@@ -346,10 +352,12 @@ namespace FluencyServer
                                 {
                                     foreach (var pmUsername in p.PmUsernames)
                                     {
-                                        emailParams.ToList.Add(DALOps.WSTUserGetForUserName(pmUsername, false).Email);
+                                        var pmUser = DALOps.WSTUserGetForUserName(pmUsername, false);
+                                        if (pmUser != null)
+                                            emailParams.ToList.Add(pmUser.Email);
                                     }
                                 }
-                                else
+                                if (emailParams.ToList.Count == 0)
                                 {
                                     foreach (var pm in pms)
                                     {
@@ -397,10 +405,12 @@ namespace FluencyServer
                                 {
                                     foreach (var pmUsername in p.PmUsernames)
                                     {
-                                        emailParams.ToList.Add(DALOps.WSTUserGetForUserName(pmUsername, false).Email);
+                                        var pmUser = DALOps.WSTUserGetForUserName(pmUsername, false);
+                                        if (pmUser != null)
+                                            emailParams.ToList.Add(pmUser.Email);
                                     }
                                 }
-                                else
+                                if (emailParams.ToList.Count == 0)
                                 {
                                     foreach (var pm in pms)
                                     {
@@ -448,10 +458,12 @@ namespace FluencyServer
                                 {
                                     foreach (var pmUsername in p.PmUsernames)
                                     {
-                                        emailParams.ToList.Add(DALOps.WSTUserGetForUserName(pmUsername, false).Email);
+                                        var pmUser = DALOps.WSTUserGetForUserName(pmUsername, false);
+                                        if (pmUser != null)
+                                            emailParams.ToList.Add(pmUser.Email);
                                     }
                                 }
-                                else
+                                if (emailParams.ToList.Count == 0)
                                 {
                                     foreach (var pm in pms)
                                     {
@@ -505,10 +517,12 @@ namespace FluencyServer
                                     {
                                         foreach (var pmUsername in p.PmUsernames)
                                         {
-                                            emailParams.ToList.Add(DALOps.WSTUserGetForUserName(pmUsername, false).Email);
+                                            var pmUser = DALOps.WSTUserGetForUserName(pmUsername, false);
+                                            if (pmUser != null)
+                                                emailParams.ToList.Add(pmUser.Email);
                                         }
                                     }
-                                    else
+                                    if (emailParams.ToList.Count == 0)
                                     {
                                         foreach (var pm in pms)
                                         {

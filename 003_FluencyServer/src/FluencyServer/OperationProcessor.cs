@@ -1141,7 +1141,7 @@ namespace FluencyServer {
             if (QueryFilter(sourceObj.Query) && CheckGetQuery(sourceObj.Query)) {
                 using (SqlConnection con = FluencyDBCon()) {
                     try {
-                        sourceObj.Query += " AND Security <= " + sourceObj.ClientSecurityLevel;
+                        sourceObj.Query = RestrictTableQuery(sourceObj.Query, table => TM.InvertServerTableIfNeeded(table.Substring(0, Math.Min(6, table.Length))) + "TM", "Security <= " + sourceObj.ClientSecurityLevel);
                         using (SqlCommand cmd = new SqlCommand(sourceObj.Query, con)) {
                             using (SqlDataAdapter adapter = new SqlDataAdapter()) {
                                 using (DataTable tmTable = new DataTable("TMTable")) {
@@ -1627,8 +1627,8 @@ namespace FluencyServer {
                 if (QueryFilter(sourceObj.Query) && CheckGetQuery(sourceObj.Query)) {
                     using (SqlDataAdapter adapter = new SqlDataAdapter()) {
                         using (DataTable table = new DataTable("TerminologyTable")) {
-                            sourceObj.Query += " AND security <= " + sourceObj.ClientSecurityLevel;
                             try {
+                                sourceObj.Query = RestrictTableQuery(sourceObj.Query, table => WelneDex.LanguageResource.GetServerSupported(table, true), "security <= " + sourceObj.ClientSecurityLevel);
                                 using (SqlCommand cmd = new SqlCommand(sourceObj.Query, con)) {
                                     adapter.SelectCommand = cmd;
                                     adapter.Fill(table);
@@ -1666,9 +1666,10 @@ namespace FluencyServer {
                     using (SqlDataAdapter adapter = new SqlDataAdapter()) {
                         using (DataTable table = new DataTable("TerminologyTable")) {
                             try {
+                                string restriction = "Security <= " + sourceObj.ClientSecurityLevel;
                                 if (_systemDAL.DynamicSettings != null && _systemDAL.DynamicSettings.RequireApproval)//Simple concordance can't handle unapproved
-                                    sourceObj.Query += " AND Approved = 1";
-                                sourceObj.Query += " AND Security <= " + sourceObj.ClientSecurityLevel;
+                                    restriction += " AND Approved = 1";
+                                sourceObj.Query = RestrictTableQuery(sourceObj.Query, table => WelneDex.LanguageResource.GetServerSupported(table, true), restriction);
                                 using (SqlCommand cmd = new SqlCommand(sourceObj.Query, con)) {
                                     adapter.SelectCommand = cmd;
                                     adapter.Fill(table);
@@ -1781,6 +1782,7 @@ namespace FluencyServer {
                     using (SqlDataAdapter adapter = new SqlDataAdapter())
                     using (DataTable table = new DataTable("ListTable")) {
                         try {
+                            sourceObj.Query = RestrictTableQuery(sourceObj.Query, BWTable, "Security <= " + sourceObj.ClientSecurityLevel);
                             using (SqlCommand cmd = new SqlCommand(sourceObj.Query, con)) {
                                 adapter.SelectCommand = cmd;
                                 adapter.Fill(table);
@@ -2620,6 +2622,23 @@ namespace FluencyServer {
                 return true;
             else
                 return false;
+        }
+
+        // A client's table query reads only the one known table that it names, and only the rows that the restriction
+        // lets through: its condition is bracketed and the restriction added to it. Another table, a second query or
+        // statement, a comment, or an unclosed quote or bracket is refused.
+        private static string RestrictTableQuery(string query, Func<string, string> knownTable, string restriction) {
+            string shape = Regex.Replace(query, "'(?:[^']|'')*'", literal => new string('_', literal.Length));
+            Match m = Regex.Match(shape, @"^(\s*select\s.+?\sfrom\s+\[?(\w+)\]?)(?:\s+where\s(.+?))?(\s+order\s+by\s+[\w\[\].]+(?:\s+(?:asc|desc))?(?:\s*,\s*[\w\[\].]+(?:\s+(?:asc|desc))?)*)?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            int depth = 0;
+            foreach (char c in shape)
+                if ((depth += c == '(' ? 1 : c == ')' ? -1 : 0) < 0)
+                    break;
+            if (!m.Success || depth != 0 || Regex.Matches(shape, @"\b(select|from)\b|--|/\*|;|'", RegexOptions.IgnoreCase).Count != 2
+                || !string.Equals(knownTable(m.Groups[2].Value), m.Groups[2].Value, StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentException("Invalid query");
+            string condition = m.Groups[3].Success ? "(" + query.Substring(m.Groups[3].Index, m.Groups[3].Length) + ") AND " : "";
+            return query.Substring(0, m.Groups[1].Length) + " WHERE " + condition + restriction + query.Substring(m.Groups[4].Index, m.Groups[4].Length);
         }
 
         private string GetDBLockReport() {
