@@ -175,7 +175,7 @@ namespace CalvoTia
         // Fills the font record at index pict from the parsed picture. Scale and crop are applied
         // to pic before its size is stored. The argument order of scaling before cropping is
         // significant.
-        int paraId;
+        int PictType;
         tc.ClsRtf rtf = group.rtf;
 
         /* Initialize Record */
@@ -214,9 +214,8 @@ namespace CalvoTia
             e.TerFont[pict].FieldCode = rtf.FieldCode;
         }
 
-        // From here on, paraId holds the picture type rather than a frame id, and it selects the
-        // form, drop-down or picture branch below.
-        paraId = e.TerFont[pict].PictType;
+        // The picture type selects the form, drop-down or picture branch below.
+        PictType = e.TerFont[pict].PictType;
 
 
         /*** Calculate Scales from Crops ***/
@@ -274,7 +273,7 @@ namespace CalvoTia
         }
 
         /* create form structures for controls & realize */
-        if (paraId == (int)Constants.FORM)
+        if (PictType == (int)Constants.FORM)
         {
           // A form always gets a form object, even when the input gave none, because
           // RealizeControl runs on it next.
@@ -285,7 +284,7 @@ namespace CalvoTia
           RealizeControl(pict, null);
           XlateSizeForPrt(pict);
         }
-        else if (paraId == (int)Constants.DROPDOWNPICKER)
+        else if (PictType == (int)Constants.DROPDOWNPICKER)
         {
           e.TerFont[pict].form = pic.form;
           e.TerFont[pict].FieldId = pic.FormId;
@@ -337,12 +336,12 @@ namespace CalvoTia
           return (true); /* B5.30 Ignore... no support for this sid info */
 
         /* Update Name */
-        string string1=rtf.OutBuf.Trim();
+        string name=rtf.OutBuf.Trim();
         // Only one trailing ';' is stripped from the style name.
-        int len = string1.Length;
-        if (len > 0 && string1[len - 1] == ';')
+        int len = name.Length;
+        if (len > 0 && name[len - 1] == ';')
           len--;
-        string1 = string1.Substring(0, len);
+        name = name.Substring(0, len);
 
         // The output buffer is cleared so the name does not leak into the next entry.
         rtf.OutBufLen = 0; 
@@ -385,7 +384,7 @@ namespace CalvoTia
         for (i = 0; i < e.TotalSID; i++)
           if (e.StyleId[i].InUse &&
               e.StyleId[i].type == type &&
-              strcmpi(string1, e.StyleId[i].name) == 0)
+              strcmpi(name, e.StyleId[i].name) == 0)
           {
             break;
           }
@@ -407,12 +406,12 @@ namespace CalvoTia
           e.StyleId[i] = NewStyleId();
         }
         e.StyleId[i].InUse = true;
-        e.StyleId[i].type = (int)type;
+        e.StyleId[i].type = type;
         e.StyleId[i].RtfIndex = index;
         rtfgroup.RtfSID[index] = i;
 
         /* Transfer Values to Style Record */
-        e.StyleId[i].name = string1;
+        e.StyleId[i].name = name;
         e.StyleId[i].next = group.NextStyId;
         e.StyleId[i].TypeFace = group.TypeFace;
         e.StyleId[i].TypeFaceDB = group.TypeFaceDB;
@@ -698,13 +697,13 @@ namespace CalvoTia
             }
             else if (strcmpi(rtf.CurWord, "listname") == 0)
             {
-              string temp;
+              string name;
               /* ignore anything else within name  B4.00 */
-              ReadRtfGroupText(rtf, out temp);
-              int tt = temp.Length;
-              if (tt > 0 && temp[tt - 1] == ';')
-                temp = temp.Substring(0, tt - 1); /* ignore ending ';' */
-              List.name = temp;
+              ReadRtfGroupText(rtf, out name);
+              int len = name.Length;
+              if (len > 0 && name[len - 1] == ';')
+                name = name.Substring(0, len - 1); /* ignore ending ';' */
+              List.name = name;
             }
             else if (strcmpi(rtf.CurWord, "listid") == 0)
             {
