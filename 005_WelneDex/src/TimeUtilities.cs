@@ -79,8 +79,7 @@ namespace WelneDex
 
         public static List< TimeZoneInfo > GetAllTimeZones( )
         {
-            List< TimeZoneInfo > systemTimeZones = TimeZoneInfo.GetSystemTimeZones( ).OrderBy( si => si.GetUtcOffset( DateTime.Today ).Hours ).ToList( );
-            return systemTimeZones;
+            return TimeZoneInfo.GetSystemTimeZones( ).OrderBy( si => si.GetUtcOffset( DateTime.Today ).Hours ).ToList( );
         }
 
         /// <summary>
@@ -90,8 +89,7 @@ namespace WelneDex
         {
             // The incoming Kind is overwritten with Utc, so a value that is really local time is
             // still treated as UTC.
-            DateTime convertedTime = TimeZoneInfo.ConvertTimeFromUtc( DateTime.SpecifyKind( sourceTime, DateTimeKind.Utc ), TimeZoneInfo.Local );
-            return convertedTime;
+            return TimeZoneInfo.ConvertTimeFromUtc( DateTime.SpecifyKind( sourceTime, DateTimeKind.Utc ), TimeZoneInfo.Local );
         }
 
         /// <summary>
@@ -126,14 +124,12 @@ namespace WelneDex
             TimeZoneInfo tzInfo = GetTimezone( targetZoneID );
 
             // get a DateTime that has a current time in the specified time zone
-            var tdz = TimeZoneInfo.ConvertTimeFromUtc( DateTime.UtcNow, tzInfo );
-            return tdz;
+            return TimeZoneInfo.ConvertTimeFromUtc( DateTime.UtcNow, tzInfo );
         }
 
         public static TimeZoneInfo GetLocalTimeZone( )
         {
-            var currentTimeZoneID = TimeZoneInfo.Local;
-            return currentTimeZoneID;
+            return TimeZoneInfo.Local;
         }
 
         public static int GetTimezoneDifference( DateTime sourceTime, string sourceZoneID, string targetZoneID )
@@ -267,7 +263,7 @@ namespace WelneDex
                     // Only the leftover seconds are turned into a fraction, which is added to the
                     // whole hours before rounding, so 36h59m50s gives "37.0 hrs".
                     seconds -= iHours * HourMultiplier;
-                    decimal HoursWithFraction = ( decimal ) seconds / ( decimal ) HourMultiplier;
+                    decimal HoursWithFraction = ( decimal ) seconds / HourMultiplier;
                     rtStr = NumberFormat.FormatDecimalXDecPlaces( iHours + HoursWithFraction, 1, true ) + " hrs";
                 }
                 else
