@@ -420,11 +420,9 @@ namespace WelneDex
         {
             StringBuilder sb = new StringBuilder(text.Length);
 
-            string charsInText = text;
-
-            for (int i = 0; i < charsInText.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                char item = charsInText[i];
+                char item = text[i];
 
                 // 8203 is U+200B, the zero-width space.
                 if (item != (char)8203)
