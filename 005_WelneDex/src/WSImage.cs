@@ -141,7 +141,7 @@ namespace WelneDex
         {
             try
             {
-                var jpegInfo = GetEncoder(format);
+                var codecInfo = GetEncoder(format);
                 var quality = System.Drawing.Imaging.Encoder.Quality;
 
                 // A perc of -1 means full quality, 100.
@@ -165,7 +165,7 @@ namespace WelneDex
                 // leaves the file as it was. If the delete fails, the write still goes ahead and
                 // may overwrite the file.
                 var encoded = new MemoryStream();
-                _image.Save(encoded, jpegInfo, myEncoderParameters);
+                _image.Save(encoded, codecInfo, myEncoderParameters);
                 if (File.Exists(filename))
                 {
                     try
@@ -201,7 +201,7 @@ namespace WelneDex
             byte[] returnArray = null;
 
             // Unlike SaveImage, this has no try, so encoder errors reach the caller.
-            var jpegInfo = GetEncoder(format);
+            var codecInfo = GetEncoder(format);
             var quality = System.Drawing.Imaging.Encoder.Quality;
 
             if (perc == -1)
@@ -218,7 +218,7 @@ namespace WelneDex
             {
                 using (var stream = new MemoryStream())
                 {
-                    memoryImage.Save(stream, jpegInfo, myEncoderParameters);
+                    memoryImage.Save(stream, codecInfo, myEncoderParameters);
                     returnArray = stream.ToArray();
                 }
             }
@@ -432,9 +432,9 @@ namespace WelneDex
             }
         }
 
-        public void RotatImage(FluencyImageRotation imgFormat)
+        public void RotatImage(FluencyImageRotation rotation)
         {
-            switch (imgFormat)
+            switch (rotation)
             {
                 case FluencyImageRotation.ROTATE90:
                     _image.RotateFlip(RotateFlipType.Rotate90FlipNone);
@@ -855,7 +855,7 @@ namespace WelneDex
             int blue = data[index];
             int green = data[index + 1];
             int red = data[index + 2];
-            int gray = data[index + 3];
+            int alpha = data[index + 3];
 
             return ((red * 0.299) + (green * 0.587) + (blue * 0.114)) < 140;
         }
