@@ -205,29 +205,29 @@ namespace WelneDex
 
         public static byte[] CreateICSInvite(TimeZoneInfo orgTimeZone, DateTime startDateTime, DateTime endDateTime, string location, string subject, string message)
         {
-            string bytesRaw = TextUtilities.GetEmbeddedText("ICSTemplate.txt");
+            string ics = TextUtilities.GetEmbeddedText("ICSTemplate.txt");
 
-            bytesRaw = bytesRaw.Replace("[TIMEZONEID]", orgTimeZone.Id);
+            ics = ics.Replace("[TIMEZONEID]", orgTimeZone.Id);
             // The daylight offset is the larger of the zone's offsets in January and July of the
             // meeting year, whatever the season now. Offsets are written in hhmm form, e.g. +5:30
             // becomes 0530. Negative offsets format with a leading minus, e.g. -0500.
             TimeSpan daylightOffset = TimeSpan.FromTicks(Math.Max(orgTimeZone.GetUtcOffset(new DateTime(startDateTime.Year, 1, 1)).Ticks, orgTimeZone.GetUtcOffset(new DateTime(startDateTime.Year, 7, 1)).Ticks));
             string HourMinutes(TimeSpan offset) => (offset.Hours * 100 + offset.Minutes).ToString("D4");
-            bytesRaw = bytesRaw.Replace("[DAYLIGHTUTCOFFSET]", HourMinutes(daylightOffset));
-            bytesRaw = bytesRaw.Replace("[BASEUTCOFFSET]", HourMinutes(orgTimeZone.BaseUtcOffset));
-            bytesRaw = bytesRaw.Replace("[DATESTAMP]", TimeUtilities.GetUTCFormatShort(DateTime.UtcNow));
+            ics = ics.Replace("[DAYLIGHTUTCOFFSET]", HourMinutes(daylightOffset));
+            ics = ics.Replace("[BASEUTCOFFSET]", HourMinutes(orgTimeZone.BaseUtcOffset));
+            ics = ics.Replace("[DATESTAMP]", TimeUtilities.GetUTCFormatShort(DateTime.UtcNow));
             // The trailing Z is stripped so the time is read as local to the TIMEZONEID block
             // rather than as UTC.
-            bytesRaw = bytesRaw.Replace("[STARTTIME]", TimeUtilities.GetUTCFormatShort(startDateTime).Replace("Z", ""));
-            bytesRaw = bytesRaw.Replace("[ENDTIME]", TimeUtilities.GetUTCFormatShort(endDateTime).Replace("Z", ""));
+            ics = ics.Replace("[STARTTIME]", TimeUtilities.GetUTCFormatShort(startDateTime).Replace("Z", ""));
+            ics = ics.Replace("[ENDTIME]", TimeUtilities.GetUTCFormatShort(endDateTime).Replace("Z", ""));
             // Backslashes, semicolons, commas and line breaks are escaped (a line break as literal
             // \n), so each text stays on one content line of the calendar file.
             string Escape(string text) => text.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\n").Replace("\n", "\\n");
-            bytesRaw = bytesRaw.Replace("[MESSAGE]", Escape(message));
-            bytesRaw = bytesRaw.Replace("[SUBJECT]", Escape(subject));
-            bytesRaw = bytesRaw.Replace("[LOCATION]", Escape(location));
+            ics = ics.Replace("[MESSAGE]", Escape(message));
+            ics = ics.Replace("[SUBJECT]", Escape(subject));
+            ics = ics.Replace("[LOCATION]", Escape(location));
 
-            return Utilities.GetByteArrayFromString(bytesRaw);
+            return Utilities.GetByteArrayFromString(ics);
         }
     }
     
