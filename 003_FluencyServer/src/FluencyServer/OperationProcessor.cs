@@ -376,8 +376,8 @@ namespace FluencyServer {
             }
 
             if (_systemDAL.ServerSettings._auditLevel == ServerConfig.AuditLevel.Full) {
-                string osalCorrect = WelneDex.Utilities.Serialize<List<TM>>(sourceObj.TmList);
-                LogSecurityAudit(sourceObj, osalCorrect);
+                string serializedTMs = WelneDex.Utilities.Serialize<List<TM>>(sourceObj.TmList);
+                LogSecurityAudit(sourceObj, serializedTMs);
             } else
                 LogSecurityAudit(sourceObj, sourceObj.Result);
             return sourceObj;
@@ -576,8 +576,8 @@ namespace FluencyServer {
                 }
             }
             if (_systemDAL.ServerSettings._auditLevel == ServerConfig.AuditLevel.Full) {
-                string osalCorrect = WelneDex.Utilities.Serialize<List<TM>>(outTObj.TmList);
-                LogSecurityAudit(sourceObj, osalCorrect);
+                string serializedTMs = WelneDex.Utilities.Serialize<List<TM>>(outTObj.TmList);
+                LogSecurityAudit(sourceObj, serializedTMs);
             } else
                 LogSecurityAudit(sourceObj, "");
             return outTObj;
