@@ -709,7 +709,7 @@ namespace FluencyServer {
 
         public TransferObject SearchTMConcordance(TransferObject sourceObj) {
             TransferObject outTObj = new TransferObject(sourceObj);
-            string foundSrc = ""; ;
+            string foundSrc = "";
             TMQuery queryParams = VerifyTMQuery(sourceObj.TmQuery);
             string query = "";
             string dbName = WelneDex.LanguageResource.GetServerSupported(queryParams.Dict, false);
@@ -792,8 +792,7 @@ namespace FluencyServer {
                         while (reader.Read() && outTObj.TmList.Count < queryParams.ResultLimit) {
                             try {
                                 if (!foundSrc.Contains(reader[strTar].ToString())) {
-                                    TM tempRef = new TM(reader, queryParams.Dict, srcLang, tarLang, srcLocale, tarLocale, src, tar, queryParams.GetProperties);
-                                    outTObj.TmList.Add(tempRef);
+                                    outTObj.TmList.Add(new TM(reader, queryParams.Dict, srcLang, tarLang, srcLocale, tarLocale, src, tar, queryParams.GetProperties));
                                     foundSrc = foundSrc + reader[strTar].ToString() + " ";
                                 }
                             } catch { }
@@ -1850,8 +1849,7 @@ namespace FluencyServer {
                             item.Project = (string)value;
                             break;
                         case "Security":
-                            int tempSecurity = (int)value;
-                            item.Security = tempSecurity;
+                            item.Security = (int)value;
                             break;
                         default:
                             break;
