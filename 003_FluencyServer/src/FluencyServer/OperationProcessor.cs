@@ -1700,7 +1700,7 @@ namespace FluencyServer {
         }
 
         private List<FluencyServerCore.JavaProxy.TerminologyItem> TerminologyTableToList(DataTable termTable) {
-            List<FluencyServerCore.JavaProxy.TerminologyItem> tmList = new List<FluencyServerCore.JavaProxy.TerminologyItem>(termTable.Rows.Count);
+            List<FluencyServerCore.JavaProxy.TerminologyItem> termList = new List<FluencyServerCore.JavaProxy.TerminologyItem>(termTable.Rows.Count);
             foreach (DataRow row in termTable.Rows) {
                 FluencyServerCore.JavaProxy.TerminologyItem item = new FluencyServerCore.JavaProxy.TerminologyItem();
                 foreach (DataColumn cell in termTable.Columns) {
@@ -1767,9 +1767,9 @@ namespace FluencyServer {
                             break;
                     }
                 }
-                tmList.Add(item);
+                termList.Add(item);
             }
-            return tmList;
+            return termList;
         }
         #endregion
 
@@ -2061,7 +2061,7 @@ namespace FluencyServer {
         #region StyleGuides
         public TransferObject SearchRules(TransferObject tObj) {
             TransferObject outTObj = new TransferObject(tObj);
-            bool query2 = false;
+            bool hasSearchText = false;
             try {
                 using (SqlConnection con = FluencyDBCon())
                 using (SqlCommand cmd = con.CreateCommand()) {
@@ -2070,10 +2070,10 @@ namespace FluencyServer {
                         if (!string.IsNullOrEmpty(tObj.Query)) {
                             sql += "SearchContent LIKE @search ";
                             cmd.Parameters.AddWithValue("@search", "%" + WelneDex.Utilities.DBTextNormalizer(tObj.Query.Trim(), true) + "%");
-                            query2 = true;
+                            hasSearchText = true;
                         }
                         if (!string.IsNullOrEmpty(tObj.Result)) {
-                            if (query2)
+                            if (hasSearchText)
                                 sql += "AND ";
                             sql += "Category = @category";
                             cmd.Parameters.AddWithValue("@category", tObj.Result.Trim());
