@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -2198,8 +2197,6 @@ namespace FluencyServer {
             filterItem.domain = new List<string>();
             filterItem.locale = new List<string>();
             filterItem.project = new List<string>();
-            Stopwatch myTimer = new Stopwatch();
-            myTimer.Start();
             try {
                 if (sourceObj.TableName.ToLower() == "blacklist" || sourceObj.TableName.ToLower() == "whitelist") {
                     using (SqlConnection con = FluencyDBCon())
@@ -2264,8 +2261,6 @@ namespace FluencyServer {
                 outTObj.Response = ResponseCode.BadQuery;
                 _systemDAL.SaveErrorLog("Doc Filter Error: " + ex.ToString());
             }
-            myTimer.Stop();
-            string timeremaining = myTimer.Elapsed.ToString();
             return outTObj;
         }
 
