@@ -2487,8 +2487,7 @@ namespace FluencyServer {
             try {
                 using (SqlConnection con = FluencyDBCon())
                 using (SqlCommand cmd = con.CreateCommand()) {
-                    string sql = "SELECT ID, Approved, Target FROM AraEngTM WHERE Contains((SourceStr), N'\"The ancient stone palace\"') ";
-                    cmd.CommandText = sql;
+                    cmd.CommandText = "SELECT ID, Approved, Target FROM AraEngTM WHERE Contains((SourceStr), N'\"The ancient stone palace\"') ";
                     con.Open();
                     using (SqlDataReader reader = cmd.ExecuteReader()) {
                         if (reader.Read()) {
@@ -2506,8 +2505,7 @@ namespace FluencyServer {
                 using (SqlCommand cmd = con.CreateCommand())
                 using (SqlDataAdapter adapter = new SqlDataAdapter())
                 using (DataTable table = new DataTable("TerminologyTable")) {
-                    string query = "select * from AraEng";
-                    cmd.CommandText = query;
+                    cmd.CommandText = "select * from AraEng";
                     adapter.SelectCommand = cmd;
                     adapter.Fill(table);
 
