@@ -1183,7 +1183,7 @@ namespace FluencyServer {
             string dict = queryParams.Dict;
             string sourceLang = queryParams.SrcLang;
             string targLang = queryParams.TarLang;
-            string newSql = "";
+            string searchPhrase = "";
             string srcColumn = "SourceStr";
             string srclangtarlangsql = "";
             int maxWords = WelneDex.Words.WordCountSpecific(sourceLang, sourceText, WelneDex.Words.WordCountMethod.SpaceOrDBLength);
@@ -1192,18 +1192,18 @@ namespace FluencyServer {
             if (TM.ServerTablenameNeedsInvert(dict))
                 srcColumn = "TargetStr";
             if (!isDirectMatch) {
-                newSql = WelneDex.Words.GetWordsFromText(sourceText, startLoc, totalWords, sourceLang);
-                if (newSql == "")
-                    newSql = sourceText;
+                searchPhrase = WelneDex.Words.GetWordsFromText(sourceText, startLoc, totalWords, sourceLang);
+                if (searchPhrase == "")
+                    searchPhrase = sourceText;
             } else
-                newSql = sourceText;
-            newSql = WelneDex.TextUtilities.TIN(newSql, 4000);
+                searchPhrase = sourceText;
+            searchPhrase = WelneDex.TextUtilities.TIN(searchPhrase, 4000);
             dict = TM.CheckTablename(dict);
             dict = WelneDex.LanguageResource.GetServerSupported(dict, false);
             int localTopCount = 500;
-            if ((WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && newSql.Length < 5) || (!WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && newSql.Length < 3))
+            if ((WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && searchPhrase.Length < 5) || (!WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && searchPhrase.Length < 3))
                 localTopCount = 30;
-            srclangtarlangsql = "SELECT TOP " + localTopCount + " * FROM " + dict + "TM WHERE Contains((" + srcColumn + "), N'\"" + AppDoubler(newSql) + "\"')";
+            srclangtarlangsql = "SELECT TOP " + localTopCount + " * FROM " + dict + "TM WHERE Contains((" + srcColumn + "), N'\"" + AppDoubler(searchPhrase) + "\"')";
             if (WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && maxWords == 1 && isDirectMatch)
                 srclangtarlangsql = srclangtarlangsql + " AND " + srcColumn + " = N'" + AppDoubler(sourceText) + "'";
 
