@@ -41,7 +41,6 @@ namespace FluencyServer
             // Without an SMTP server configured, the queue is left untouched.
             if (!string.IsNullOrEmpty(_systemDal.ServerSettings._smtpServer))
             {
-                //settings retrieved
                 try
                 {
                     //email queue retrieved
@@ -51,9 +50,7 @@ namespace FluencyServer
                     {
                         try
                         {
-                            int errCheck = email.ID;
-
-                            if (errCheck < 1)
+                            if (email.ID < 1)
                             {
                                 // Items with an ID below 1 stay in the queue and are skipped.
                                 continue;
