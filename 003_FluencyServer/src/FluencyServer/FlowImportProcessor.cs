@@ -47,9 +47,7 @@ namespace FluencyServer
 
                     // A queue item with an ID below 1 is logged and left in the queue, since the
                     // delete step below is never reached.
-                    int errCheck = transfer.FlowItemID;
-
-                    if (errCheck < 1)
+                    if (transfer.FlowItemID < 1)
                     {
                         _systemDal.SaveErrorLog("Error in importing TMs or Terms, queue items have no ID!");
                         return;
