@@ -283,7 +283,7 @@ namespace FluencyServer
                                         }
                                     }
 
-                                    content.AppendLine("<br/><br/>(FluencyFlow is set to notify project managers if there is no activity on an assignment, " + NumberFormat.FormatDecimalXDecPlaces((decimal)_settings.NotifyPMNoVendorActivityDays, 1, true) + " day(s) after a project starts.)");
+                                    content.AppendLine("<br/><br/>(FluencyFlow is set to notify project managers if there is no activity on an assignment, " + NumberFormat.FormatDecimalXDecPlaces(_settings.NotifyPMNoVendorActivityDays, 1, true) + " day(s) after a project starts.)");
 
                                     var emailParams = new EmailParameters();
                                     emailParams.Body = content.ToString();
@@ -761,7 +761,7 @@ namespace FluencyServer
                                         var emailParams = new EmailParameters();
                                         emailParams.Body =
                                             "Dear " + WebUtility.HtmlEncode(client.FirstName) + ",<br/><br/>" +
-                                            "This is an automated reminder that payment for translation project " + WebUtility.HtmlEncode(project.ProjectName) + " is still outstanding.<br /> Invoice Number: <b>" + WebUtility.HtmlEncode(Convert.ToString(project.InvoiceNumber)) + "</b><br /><br /> If you have already sent a payment, then please disregard this email.";
+                                            "This is an automated reminder that payment for translation project " + WebUtility.HtmlEncode(project.ProjectName) + " is still outstanding.<br /> Invoice Number: <b>" + WebUtility.HtmlEncode(project.InvoiceNumber) + "</b><br /><br /> If you have already sent a payment, then please disregard this email.";
                                         var wstUser = DALOps.WSTUserGetForUserName(project.GetDefaultPMUsername(), false);
                                         if (wstUser != null)
                                         {
