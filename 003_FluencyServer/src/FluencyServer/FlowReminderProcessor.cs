@@ -800,10 +800,10 @@ namespace FluencyServer
             {
                 // The client-specific template is tried first. If it has no template bytes, the
                 // lookup falls back to the default owner, -1, and then to the bare body text.
-                var templates = DALOps.TemplatesGetTemplate(template, clientID);
-                if (templates.Template != null)
+                var emailTemplate = DALOps.TemplatesGetTemplate(template, clientID);
+                if (emailTemplate.Template != null)
                 {
-                    var s = Utilities.GetStringFromByteArray(templates.Template);
+                    var s = Utilities.GetStringFromByteArray(emailTemplate.Template);
                     // The template must contain the "[BODY TEXT]" marker. Without it the reminder
                     // text is dropped and only the template goes out.
                     return s.Replace("[BODY TEXT]", bodyText);
