@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -376,8 +375,8 @@ namespace FluencyServer {
             }
 
             if (_systemDAL.ServerSettings._auditLevel == ServerConfig.AuditLevel.Full) {
-                string osalCorrect = WelneDex.Utilities.Serialize<List<TM>>(sourceObj.TmList);
-                LogSecurityAudit(sourceObj, osalCorrect);
+                string serializedTMs = WelneDex.Utilities.Serialize<List<TM>>(sourceObj.TmList);
+                LogSecurityAudit(sourceObj, serializedTMs);
             } else
                 LogSecurityAudit(sourceObj, sourceObj.Result);
             return sourceObj;
@@ -576,8 +575,8 @@ namespace FluencyServer {
                 }
             }
             if (_systemDAL.ServerSettings._auditLevel == ServerConfig.AuditLevel.Full) {
-                string osalCorrect = WelneDex.Utilities.Serialize<List<TM>>(outTObj.TmList);
-                LogSecurityAudit(sourceObj, osalCorrect);
+                string serializedTMs = WelneDex.Utilities.Serialize<List<TM>>(outTObj.TmList);
+                LogSecurityAudit(sourceObj, serializedTMs);
             } else
                 LogSecurityAudit(sourceObj, "");
             return outTObj;
@@ -709,7 +708,7 @@ namespace FluencyServer {
 
         public TransferObject SearchTMConcordance(TransferObject sourceObj) {
             TransferObject outTObj = new TransferObject(sourceObj);
-            string foundSrc = ""; ;
+            string foundSrc = "";
             TMQuery queryParams = VerifyTMQuery(sourceObj.TmQuery);
             string query = "";
             string dbName = WelneDex.LanguageResource.GetServerSupported(queryParams.Dict, false);
@@ -792,8 +791,7 @@ namespace FluencyServer {
                         while (reader.Read() && outTObj.TmList.Count < queryParams.ResultLimit) {
                             try {
                                 if (!foundSrc.Contains(reader[strTar].ToString())) {
-                                    TM tempRef = new TM(reader, queryParams.Dict, srcLang, tarLang, srcLocale, tarLocale, src, tar, queryParams.GetProperties);
-                                    outTObj.TmList.Add(tempRef);
+                                    outTObj.TmList.Add(new TM(reader, queryParams.Dict, srcLang, tarLang, srcLocale, tarLocale, src, tar, queryParams.GetProperties));
                                     foundSrc = foundSrc + reader[strTar].ToString() + " ";
                                 }
                             } catch { }
@@ -1185,7 +1183,7 @@ namespace FluencyServer {
             string dict = queryParams.Dict;
             string sourceLang = queryParams.SrcLang;
             string targLang = queryParams.TarLang;
-            string newSql = "";
+            string searchPhrase = "";
             string srcColumn = "SourceStr";
             string srclangtarlangsql = "";
             int maxWords = WelneDex.Words.WordCountSpecific(sourceLang, sourceText, WelneDex.Words.WordCountMethod.SpaceOrDBLength);
@@ -1194,18 +1192,18 @@ namespace FluencyServer {
             if (TM.ServerTablenameNeedsInvert(dict))
                 srcColumn = "TargetStr";
             if (!isDirectMatch) {
-                newSql = WelneDex.Words.GetWordsFromText(sourceText, startLoc, totalWords, sourceLang);
-                if (newSql == "")
-                    newSql = sourceText;
+                searchPhrase = WelneDex.Words.GetWordsFromText(sourceText, startLoc, totalWords, sourceLang);
+                if (searchPhrase == "")
+                    searchPhrase = sourceText;
             } else
-                newSql = sourceText;
-            newSql = WelneDex.TextUtilities.TIN(newSql, 4000);
+                searchPhrase = sourceText;
+            searchPhrase = WelneDex.TextUtilities.TIN(searchPhrase, 4000);
             dict = TM.CheckTablename(dict);
             dict = WelneDex.LanguageResource.GetServerSupported(dict, false);
             int localTopCount = 500;
-            if ((WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && newSql.Length < 5) || (!WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && newSql.Length < 3))
+            if ((WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && searchPhrase.Length < 5) || (!WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && searchPhrase.Length < 3))
                 localTopCount = 30;
-            srclangtarlangsql = "SELECT TOP " + localTopCount + " * FROM " + dict + "TM WHERE Contains((" + srcColumn + "), N'\"" + AppDoubler(newSql) + "\"')";
+            srclangtarlangsql = "SELECT TOP " + localTopCount + " * FROM " + dict + "TM WHERE Contains((" + srcColumn + "), N'\"" + AppDoubler(searchPhrase) + "\"')";
             if (WelneDex.LanguageResource.isLanguageHaveSpace(sourceLang, false) && maxWords == 1 && isDirectMatch)
                 srclangtarlangsql = srclangtarlangsql + " AND " + srcColumn + " = N'" + AppDoubler(sourceText) + "'";
 
@@ -1701,7 +1699,7 @@ namespace FluencyServer {
         }
 
         private List<FluencyServerCore.JavaProxy.TerminologyItem> TerminologyTableToList(DataTable termTable) {
-            List<FluencyServerCore.JavaProxy.TerminologyItem> tmList = new List<FluencyServerCore.JavaProxy.TerminologyItem>(termTable.Rows.Count);
+            List<FluencyServerCore.JavaProxy.TerminologyItem> termList = new List<FluencyServerCore.JavaProxy.TerminologyItem>(termTable.Rows.Count);
             foreach (DataRow row in termTable.Rows) {
                 FluencyServerCore.JavaProxy.TerminologyItem item = new FluencyServerCore.JavaProxy.TerminologyItem();
                 foreach (DataColumn cell in termTable.Columns) {
@@ -1768,9 +1766,9 @@ namespace FluencyServer {
                             break;
                     }
                 }
-                tmList.Add(item);
+                termList.Add(item);
             }
-            return tmList;
+            return termList;
         }
         #endregion
 
@@ -1850,8 +1848,7 @@ namespace FluencyServer {
                             item.Project = (string)value;
                             break;
                         case "Security":
-                            int tempSecurity = (int)value;
-                            item.Security = tempSecurity;
+                            item.Security = (int)value;
                             break;
                         default:
                             break;
@@ -2063,7 +2060,7 @@ namespace FluencyServer {
         #region StyleGuides
         public TransferObject SearchRules(TransferObject tObj) {
             TransferObject outTObj = new TransferObject(tObj);
-            bool query2 = false;
+            bool hasSearchText = false;
             try {
                 using (SqlConnection con = FluencyDBCon())
                 using (SqlCommand cmd = con.CreateCommand()) {
@@ -2072,10 +2069,10 @@ namespace FluencyServer {
                         if (!string.IsNullOrEmpty(tObj.Query)) {
                             sql += "SearchContent LIKE @search ";
                             cmd.Parameters.AddWithValue("@search", "%" + WelneDex.Utilities.DBTextNormalizer(tObj.Query.Trim(), true) + "%");
-                            query2 = true;
+                            hasSearchText = true;
                         }
                         if (!string.IsNullOrEmpty(tObj.Result)) {
-                            if (query2)
+                            if (hasSearchText)
                                 sql += "AND ";
                             sql += "Category = @category";
                             cmd.Parameters.AddWithValue("@category", tObj.Result.Trim());
@@ -2200,8 +2197,6 @@ namespace FluencyServer {
             filterItem.domain = new List<string>();
             filterItem.locale = new List<string>();
             filterItem.project = new List<string>();
-            Stopwatch myTimer = new Stopwatch();
-            myTimer.Start();
             try {
                 if (sourceObj.TableName.ToLower() == "blacklist" || sourceObj.TableName.ToLower() == "whitelist") {
                     using (SqlConnection con = FluencyDBCon())
@@ -2266,8 +2261,6 @@ namespace FluencyServer {
                 outTObj.Response = ResponseCode.BadQuery;
                 _systemDAL.SaveErrorLog("Doc Filter Error: " + ex.ToString());
             }
-            myTimer.Stop();
-            string timeremaining = myTimer.Elapsed.ToString();
             return outTObj;
         }
 
@@ -2494,8 +2487,7 @@ namespace FluencyServer {
             try {
                 using (SqlConnection con = FluencyDBCon())
                 using (SqlCommand cmd = con.CreateCommand()) {
-                    string sql = "SELECT ID, Approved, Target FROM AraEngTM WHERE Contains((SourceStr), N'\"The ancient stone palace\"') ";
-                    cmd.CommandText = sql;
+                    cmd.CommandText = "SELECT ID, Approved, Target FROM AraEngTM WHERE Contains((SourceStr), N'\"The ancient stone palace\"') ";
                     con.Open();
                     using (SqlDataReader reader = cmd.ExecuteReader()) {
                         if (reader.Read()) {
@@ -2513,8 +2505,7 @@ namespace FluencyServer {
                 using (SqlCommand cmd = con.CreateCommand())
                 using (SqlDataAdapter adapter = new SqlDataAdapter())
                 using (DataTable table = new DataTable("TerminologyTable")) {
-                    string query = "select * from AraEng";
-                    cmd.CommandText = query;
+                    cmd.CommandText = "select * from AraEng";
                     adapter.SelectCommand = cmd;
                     adapter.Fill(table);
 
