@@ -9,12 +9,6 @@ using WelneDex;
 
 namespace FileToText
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Drawing;
-    using System.IO;
-    using WelneDex;
-
     /// <summary>
     /// Support PDF conversions to Tiff files.
     /// </summary>

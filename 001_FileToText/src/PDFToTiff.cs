@@ -14,12 +14,7 @@ using WelneDex;
 namespace FileToText
 {
     using BitMiracle.LibTiff.Classic;
-    using System;
-    using System.Collections.Generic;
-    using System.Drawing;
-    using System.IO;
     using System.Threading;
-    using WelneDex;
 
     /// <summary>
     /// Support PDF conversions to Tiff files.

@@ -6,8 +6,6 @@ using WelneDex;
 
 namespace FileToText
 {
-    using WelneDex;
-
     /// <summary>
     /// Turns key=value style text into a newline-joined list of its values; text that does not look
     /// like key=value comes back unchanged.
