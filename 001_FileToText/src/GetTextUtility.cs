@@ -575,7 +575,7 @@ namespace FileToText
         {
             string info = RandomGenerator.GetRandomAlphaNumber(15);
 
-            return Path.Combine(TempDirectory, info.ToString() + ".tmp");
+            return Path.Combine(TempDirectory, info + ".tmp");
         }
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace FileToText
         public static string GetHTML(byte[] data)
         {
             // Decodes the bytes, strips markup and trims surrounding whitespace.
-            return WebUtilities.HTMLStrip(Utilities.GetStringFromByteArray(data).ToString()).Trim();
+            return WebUtilities.HTMLStrip(Utilities.GetStringFromByteArray(data)).Trim();
         }
     }
 }

@@ -319,7 +319,7 @@ namespace FileToText
             }
             catch (Exception ex)
             {
-                if (ex.Message.ToString() != "GetName: Object is not a name.")
+                if (ex.Message != "GetName: Object is not a name.")
                     Console.WriteLine(ex.ToString());
                 success = false;
             }

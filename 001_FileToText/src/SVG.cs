@@ -71,7 +71,7 @@ namespace FileToText
                     {
                         inTag = false;
                         tagText.Clear();
-                        string tagID = TagManager.CreateTag('T', tagNum++); ;
+                        string tagID = TagManager.CreateTag('T', tagNum++);
                         textToTranslate.Append(tagID);
                     }
                 }
