@@ -22,8 +22,7 @@ namespace FileToText
         {
             try
             {
-                SautinSoft.PdfFocus pfocus = new SautinSoft.PdfFocus();
-                SautinSoft.PdfFocus f = pfocus;
+                SautinSoft.PdfFocus f = new SautinSoft.PdfFocus();
                 // Activate SautinSoft.PdfFocus.
                 f.Serial = "YOUR-PDFFOCUS-SERIAL";
                 // Open a PDF document.
