@@ -54,15 +54,15 @@ namespace FileToText
             if (nvPr == null)
                 return true;
             // Shapes drawn by the user on a master or layout are real content and are kept.
-            if ((bool?)nvPr.Attribute((XName)"userDrawn") == true)
+            if ((bool?)nvPr.Attribute("userDrawn") == true)
                 return true;
-            string Type = (from XAttribute Attrib in ((System.Collections.IEnumerable)nvPr.XPathEvaluate("p:ph/@type", Namespaces.RESOLVER)).Cast<XAttribute>() select Attrib.Value).FirstOrDefault();
+            string type = (from XAttribute attrib in (System.Collections.IEnumerable)nvPr.XPathEvaluate("p:ph/@type", Namespaces.RESOLVER) select attrib.Value).FirstOrDefault();
             ST_PlaceholderType pht;
             // An unknown or absent placeholder type is kept only when the placeholder has no idx
             // either.
-            if (Type == null || !Enum.TryParse<ST_PlaceholderType>(Type, out pht))
-                return (from XAttribute Attrib in ((System.Collections.IEnumerable)nvPr.XPathEvaluate("p:ph/@idx", Namespaces.RESOLVER)).Cast<XAttribute>()
-                        select (uint?)Attrib).FirstOrDefault() == null;
+            if (type == null || !Enum.TryParse<ST_PlaceholderType>(type, out pht))
+                return (from XAttribute attrib in (System.Collections.IEnumerable)nvPr.XPathEvaluate("p:ph/@idx", Namespaces.RESOLVER)
+                        select (uint?)attrib).FirstOrDefault() == null;
             switch (pht)
             {
                 // Text placeholders on masters and layouts are template prompts, which the slides
