@@ -23,7 +23,7 @@ namespace FileToText
         /// Set only by DetectKeyValueDelimiter, so it must run before Escape, Unescape or
         /// ExtractValues; until then it holds DOUBLE, the enum's zero value.
         /// </summary>
-        private TextFile.EscapeType escapeType;
+        private EscapeType escapeType;
         private const string quoteEscapeKeySectionString = "(\"(?:\"\")*[\\s\\S]+?\"(?:\"\")*)";
         private const string quoteEscapeValSectionString = "(\"(?:\"\")*[\\s\\S]*?\"(?:\"\")*)";
         /// <summary>
@@ -49,8 +49,8 @@ namespace FileToText
         /// Detector form with a lazy non-quote run as the delimiter; group 2 then captures the
         /// delimiter actually used, counted in DetectKeyValueDelimiter.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex quoteEscapeKeyValDetector = new System.Text.RegularExpressions.Regex(string.Format("^(\"(?:\"\")*[\\s\\S]+?\"(?:\"\")*)({0})(((\"(?:\"\")*[\\s\\S]*?\"(?:\"\")*)\\2?)+)", "[^\"\\r\\n]+?"), (System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
-        private static readonly System.Text.RegularExpressions.Regex slashEscapeKeyValDetector = new System.Text.RegularExpressions.Regex(string.Format("^((?<!\\\\)\"[\\s\\S]+?(?<=(?<!\\\\)(?:\\\\\\\\)?)\")({0})((((?<!\\\\)\"[\\s\\S]*?(?<=(?<!\\\\)(?:\\\\\\\\)?)\")\\2?)+)", "[^\"\\r\\n]+?"), (System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
+        private static readonly System.Text.RegularExpressions.Regex quoteEscapeKeyValDetector = new System.Text.RegularExpressions.Regex(string.Format(quoteEscapeKeyValDectectorTemplate, "[^\"\\r\\n]+?"), (System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
+        private static readonly System.Text.RegularExpressions.Regex slashEscapeKeyValDetector = new System.Text.RegularExpressions.Regex(string.Format(slashEscapeKeyValDectectorTemplate, "[^\"\\r\\n]+?"), (System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant));
 
         /// <summary>
         /// Decodes the bytes and returns the values of a key=value file, or the whole text when no
