@@ -23,11 +23,11 @@ namespace FileToText
 
                 try
                 {
-                    int tifftest = PDFToTiff.GetPageCount(pdfFilename);
+                    int tiffPageCount = PDFToTiff.GetPageCount(pdfFilename);
                     // The second page counter is used only when the first one reports zero pages.
-                    if (result.ImageCount == 0 && tifftest > 0)
+                    if (result.ImageCount == 0 && tiffPageCount > 0)
                     {
-                        result.ImageCount = tifftest;
+                        result.ImageCount = tiffPageCount;
                     }
                 }
                 catch

@@ -797,30 +797,30 @@ namespace FileToText
                     var first = true;
 					string previousPath = null;
 					var moreMarkers = new List<SectionMarker>(numberOfJsonValues);
-                    foreach (var todo in JsonWalker.WalkJson(tkn, false))
+                    foreach (var token in JsonWalker.WalkJson(tkn, false))
                     {
                         //when we reach a new path; off to a new line!
 
-                        if (previousPath != todo.path)
+                        if (previousPath != token.path)
                         {
-                            previousPath = todo.path;
+                            previousPath = token.path;
 
                             if (!first) theBuilder.Append('\n');
                             else first = false;
                         }
 
-                        // The marker records where the value's text starts in the output.
-                        var marker = theBuilder.Length;
+                        // Where the value's text starts in the output.
+                        var start = theBuilder.Length;
 
                         //build our doc
-                        theBuilder.Append(todo.data).Append('\n');
+                        theBuilder.Append(token.data).Append('\n');
 
                         moreMarkers.Add(new SectionMarker()
                         {
-                            GroupNum = todo.groupNum,
-                            Start = marker,
-                            Text = todo.data,
-                            Length = todo.data.Length
+                            GroupNum = token.groupNum,
+                            Start = start,
+                            Text = token.data,
+                            Length = token.data.Length
                         });
                     }
 

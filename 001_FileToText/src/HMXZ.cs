@@ -23,9 +23,9 @@ namespace FileToText
             if (tempPath != "")
             {
 
-                foreach (string sharedStringFile in GetXMLFiles(tempPath))
+                foreach (string xmlFile in GetXMLFiles(tempPath))
                 {
-                    localResult = GetTextUtility.GetText(File.ReadAllBytes(sharedStringFile), Path.GetExtension(sharedStringFile), sourceLanguageCodes,doOCR,doEmbeddedImageOCR);
+                    localResult = GetTextUtility.GetText(File.ReadAllBytes(xmlFile), Path.GetExtension(xmlFile), sourceLanguageCodes,doOCR,doEmbeddedImageOCR);
                     if (!localResult.IsError)
                     {
                         sb.AppendLine(localResult.Text);

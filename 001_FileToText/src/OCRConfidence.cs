@@ -67,11 +67,11 @@ namespace FileToText
                 string imageFilename2 = Path.Combine(Path.GetDirectoryName(imageFilename), Path.GetFileNameWithoutExtension(imageFilename) + lang2) + Path.GetExtension(imageFilename);
                 File.Copy(imageFilename, imageFilename2, true);
                 TesseractOCR ocr = new TesseractOCR(new List<string>() { lang2 });
-                string orcFilename = ocr.OCRImage(imageFilename2, TesseractOCR.OCR_OUTPUT.HOCR);
+                string hocr = ocr.OCRImage(imageFilename2, TesseractOCR.OCR_OUTPUT.HOCR);
                 // List<T> is not thread-safe, so adds from parallel workers are serialised.
                 lock (results)
                 {
-                    results.Add(new Strecimal(ocr.OCRGetConfidence(orcFilename), lang2));
+                    results.Add(new Strecimal(ocr.OCRGetConfidence(hocr), lang2));
                 }
                 return;
             });

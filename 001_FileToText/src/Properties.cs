@@ -13,7 +13,7 @@ namespace FileToText
     {
         public static string GetProperties(byte[] data)
         {
-            int itmp = 0;
+            int separatorIndex = 0;
             StringBuilder output = new StringBuilder();
             string str = "";
             string strtmp = "";
@@ -46,20 +46,20 @@ namespace FileToText
                                 // Escaped spaces are masked so they are not taken for the key
                                 // separator, then restored.
                                 str = str.Replace(@"\ ", @"\#");
-                                // A line with no separator keeps itmp at 0 and gives no value.
-                                itmp = 0;
+                                // A line with no separator keeps separatorIndex at 0 and gives no value.
+                                separatorIndex = 0;
                                 for (int cnt = 0; cnt < str.Length; cnt++)
                                 {
                                     if (str[cnt] == ' ' || str[cnt] == '=' || str[cnt] == ':')
                                     {
-                                        itmp = cnt;
+                                        separatorIndex = cnt;
                                         break;
                                     }
                                 }
                                 str = str.Replace(@"\#", @"\ ");
-                                if (itmp > 0)
+                                if (separatorIndex > 0)
                                 {
-                                    output.AppendLine(str.Substring(itmp + 1, str.Length - itmp - 1));
+                                    output.AppendLine(str.Substring(separatorIndex + 1, str.Length - separatorIndex - 1));
                                 }
                             }
                         }

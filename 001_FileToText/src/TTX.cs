@@ -41,7 +41,7 @@ namespace FileToText
 
                         end = text.IndexOf("</Tuv>", start);
 
-                        string x = " " + text.Substring(start, (end - start));
+                        string segment = " " + text.Substring(start, (end - start));
 
                         from = text.IndexOf("<Tuv", start);
                         // A Tu holding only its source Tuv has no target to skip.
@@ -59,8 +59,8 @@ namespace FileToText
                         end = text.IndexOf("</Tuv>");
                         text = text.Substring(end);
 
-                        x = ReplaceTTXCodes(x) + "\r\n\t\t\t\r\n";
-                        sb.Append(x);
+                        segment = ReplaceTTXCodes(segment) + "\r\n\t\t\t\r\n";
+                        sb.Append(segment);
                     }
                     sb.Append(" ");
                 }

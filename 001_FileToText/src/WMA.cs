@@ -17,8 +17,8 @@ namespace FileToText
             String path = GetTextUtility.SaveOutFile(data, ".wma");
             try
             {
-                using (MediaFoundationReader aa = new MediaFoundationReader(path))
-                    r.MediaLength = aa.TotalTime.TotalSeconds;
+                using (MediaFoundationReader reader = new MediaFoundationReader(path))
+                    r.MediaLength = reader.TotalTime.TotalSeconds;
             }
             finally
             {

@@ -21,8 +21,8 @@ namespace FileToText
             String path = GetTextUtility.SaveOutFile(data, ".wmv");
             try
             {
-                TagLib.File aa = TagLib.File.Create(path);
-                r.MediaLength = aa.Properties.Duration.TotalSeconds;
+                TagLib.File mediaFile = TagLib.File.Create(path);
+                r.MediaLength = mediaFile.Properties.Duration.TotalSeconds;
             }
             finally
             {

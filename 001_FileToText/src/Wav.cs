@@ -17,8 +17,8 @@ namespace FileToText
 
             using (Stream memStream = new MemoryStream(data))
             {
-                WaveFileReader x = new WaveFileReader(memStream);
-                r.MediaLength = x.TotalTime.TotalSeconds;
+                WaveFileReader reader = new WaveFileReader(memStream);
+                r.MediaLength = reader.TotalTime.TotalSeconds;
             }
 
             return r;
