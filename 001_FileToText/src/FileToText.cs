@@ -74,7 +74,6 @@ namespace FileToText
                            case XmlNodeType.Attribute:
                                var attr = item as XAttribute;
                                result = attr.Value;
-                               string macName = attr.Parent.Name.LocalName + "-" + attr.Name.LocalName;
                                break;
                            case XmlNodeType.CDATA:
                                string val = ((XCData)item).Value;
@@ -83,7 +82,6 @@ namespace FileToText
                                // tags from the same code table.
                                string unTagged = TagPlainText(val, groupTags, doc, false);
                                result = Taggify(unTagged, doc.CodeTable, tagRules);
-                               string macname = item.Parent.Name.LocalName + "-CData";
                                break;
                            case XmlNodeType.Element:
                                var element = item as XElement;
@@ -328,15 +326,10 @@ namespace FileToText
                 return textIn;
             }
 
-            int id = codeTable.Count;
             string textOut = textIn;
             for (int i = 0; i < tagRules.Length; ++i)
             {
-                textOut = tagRules[i].Replace(textOut, (m) =>
-                 {
-                     var s = AddRedundantCodeValue(m.Value, codeTable, 'M');
-                     return s;
-                 });
+                textOut = tagRules[i].Replace(textOut, (m) => AddRedundantCodeValue(m.Value, codeTable, 'M'));
             }
             return textOut;
         }
