@@ -64,8 +64,7 @@ namespace FileToText
                 GetTextUtility.DeleteTempFolder(tempPath);
             }
             Utilities.DeleteFile(filename);
-            string temptext = sb.ToString();
-            result.Text = temptext;
+            result.Text = sb.ToString();
             return result;
         }
         private static List<string> GetExcelSharedStrings(string tempFolder)

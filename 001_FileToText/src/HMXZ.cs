@@ -35,8 +35,7 @@ namespace FileToText
             }
             Utilities.DeleteFile(filename);
 
-            string temptext = sb.ToString();
-            result.Text = temptext;
+            result.Text = sb.ToString();
             return result;
         }
 
