@@ -18,8 +18,8 @@ namespace FileToText
             try
             {
                 // The temp file is deleted in finally even when TagLib cannot parse it.
-                TagLib.File tmpFile = TagLib.File.Create(tempFile);
-                result.MediaLength = tmpFile.Properties.Duration.TotalSeconds;
+                TagLib.File mediaFile = TagLib.File.Create(tempFile);
+                result.MediaLength = mediaFile.Properties.Duration.TotalSeconds;
             }
             finally
             {

@@ -17,8 +17,8 @@ namespace FileToText
 
             try
             {
-                TagLib.File tmpFile = TagLib.File.Create(tempFile);
-                result.MediaLength = tmpFile.Properties.Duration.TotalSeconds;
+                TagLib.File mediaFile = TagLib.File.Create(tempFile);
+                result.MediaLength = mediaFile.Properties.Duration.TotalSeconds;
             }
             finally
             {
