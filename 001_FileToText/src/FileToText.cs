@@ -74,7 +74,6 @@ namespace FileToText
                            case XmlNodeType.Attribute:
                                var attr = item as XAttribute;
                                result = attr.Value;
-                               string macName = attr.Parent.Name.LocalName + "-" + attr.Name.LocalName;
                                break;
                            case XmlNodeType.CDATA:
                                string val = ((XCData)item).Value;
@@ -83,7 +82,6 @@ namespace FileToText
                                // tags from the same code table.
                                string unTagged = TagPlainText(val, groupTags, doc, false);
                                result = Taggify(unTagged, doc.CodeTable, tagRules);
-                               string macname = item.Parent.Name.LocalName + "-CData";
                                break;
                            case XmlNodeType.Element:
                                var element = item as XElement;
@@ -328,15 +326,10 @@ namespace FileToText
                 return textIn;
             }
 
-            int id = codeTable.Count;
             string textOut = textIn;
             for (int i = 0; i < tagRules.Length; ++i)
             {
-                textOut = tagRules[i].Replace(textOut, (m) =>
-                 {
-                     var s = AddRedundantCodeValue(m.Value, codeTable, 'M');
-                     return s;
-                 });
+                textOut = tagRules[i].Replace(textOut, (m) => AddRedundantCodeValue(m.Value, codeTable, 'M'));
             }
             return textOut;
         }
@@ -797,30 +790,30 @@ namespace FileToText
                     var first = true;
 					string previousPath = null;
 					var moreMarkers = new List<SectionMarker>(numberOfJsonValues);
-                    foreach (var todo in JsonWalker.WalkJson(tkn, false))
+                    foreach (var token in JsonWalker.WalkJson(tkn, false))
                     {
                         //when we reach a new path; off to a new line!
 
-                        if (previousPath != todo.path)
+                        if (previousPath != token.path)
                         {
-                            previousPath = todo.path;
+                            previousPath = token.path;
 
                             if (!first) theBuilder.Append('\n');
                             else first = false;
                         }
 
-                        // The marker records where the value's text starts in the output.
-                        var marker = theBuilder.Length;
+                        // Where the value's text starts in the output.
+                        var start = theBuilder.Length;
 
                         //build our doc
-                        theBuilder.Append(todo.data).Append('\n');
+                        theBuilder.Append(token.data).Append('\n');
 
                         moreMarkers.Add(new SectionMarker()
                         {
-                            GroupNum = todo.groupNum,
-                            Start = marker,
-                            Text = todo.data,
-                            Length = todo.data.Length
+                            GroupNum = token.groupNum,
+                            Start = start,
+                            Text = token.data,
+                            Length = token.data.Length
                         });
                     }
 

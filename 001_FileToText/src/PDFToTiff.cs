@@ -14,12 +14,7 @@ using WelneDex;
 namespace FileToText
 {
     using BitMiracle.LibTiff.Classic;
-    using System;
-    using System.Collections.Generic;
-    using System.Drawing;
-    using System.IO;
     using System.Threading;
-    using WelneDex;
 
     /// <summary>
     /// Support PDF conversions to Tiff files.
@@ -324,7 +319,7 @@ namespace FileToText
             }
             catch (Exception ex)
             {
-                if (ex.Message.ToString() != "GetName: Object is not a name.")
+                if (ex.Message != "GetName: Object is not a name.")
                     Console.WriteLine(ex.ToString());
                 success = false;
             }
