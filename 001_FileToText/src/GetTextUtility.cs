@@ -352,7 +352,7 @@ namespace FileToText
         /// This function is largely copied and included here to try and speed things up just a little bit.
         /// Gets the source and target language pairing from a given FTFX, SDLXLIFF, XLF, or OM.
         /// </summary>
-        public static BriroRia3 GetLanguagePair(BriroRia3 file)
+        public static WSTFile3 GetLanguagePair(WSTFile3 file)
         {
             //Fluency Flow files always store their language pairs by longcode, so we don't have to convert them like the other files
             if (Path.GetExtension(file.Filename).ToLower().EndsWith("ftfx"))
